@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Quariza.ContentTools;
+
+// Marker component; carries no state.
+internal sealed class SnowTag : MonoBehaviour
+{
+}
