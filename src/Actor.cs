@@ -767,7 +767,7 @@ namespace Quariza.ContentTools
 
             if (drive) ActorTools.Tick(p, c, look, flat);
             // Attacks are skipped while a tool mode is active, so the same keys do not do both.
-            if (drive && ActorTools.Mode == ToolMode.None) Attacks(p, c as Humanoid, look);
+            if (drive && ActorTools.Mode == ToolKind.None) Attacks(p, c as Humanoid, look);
             if (drive) Voices(c);
         }
 

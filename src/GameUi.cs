@@ -217,13 +217,15 @@ namespace Quariza.ContentTools
             return Plugin.KeyHeld(Plugin.ResizeKey.Value);
         }
 
-        // Attaches a hover description to a control. Empty or null attaches nothing.
-        internal static void Tip(Component c, string text)
+        // Attaches a hover description to a control. Empty or null attaches nothing. Extra seconds
+        // are waited on top of the configured delay.
+        internal static void Tip(Component c, string text, float extra = 0f)
         {
             if (c == null || string.IsNullOrEmpty(text)) return;
             HoverTip t = c.gameObject.GetComponent<HoverTip>();
             if (t == null) t = c.gameObject.AddComponent<HoverTip>();
             t.Text = text;
+            t.Extra = extra;
         }
 
         // An invisible box that catches the pointer for a description, and a click if given.
@@ -264,7 +266,7 @@ namespace Quariza.ContentTools
             }
             // The description appears only after the pointer has rested for the configured delay,
             // counted in unscaled time so a paused game does not stop it.
-            if (Time.unscaledTime - _hoverSince < Plugin.HoverDelay.Value) return;
+            if (Time.unscaledTime - _hoverSince < Plugin.HoverDelay.Value + _hover.Extra) return;
             try
             {
                 if (_tipGo == null)
@@ -564,6 +566,9 @@ namespace Quariza.ContentTools
             return g;
         }
 
+        // The corner cut of a box h blueprint px high, which rows inside it keep clear of.
+        internal static float CornerPad(float h) { return Mathf.Min(h * CutPart, CutMax); }
+
         internal static BoxRef Box(Transform parent, float x, float y, float w, float h, Color fill, Color border,
             bool raycast = false)
         {
@@ -676,6 +681,13 @@ namespace Quariza.ContentTools
             }
             if (needs != 0) AddFade(box.Rt.gameObject, needs);
             return box;
+        }
+
+        // OctButton with its label centred in the button's height.
+        internal static BoxRef OctButtonC(Transform parent, string label, float x, float y, float w, float h,
+            float size, Action click, int needs = 0, Color? textColor = null, FontStyles style = FontStyles.Normal, string tip = null)
+        {
+            return OctButton(parent, label, x, y, w, h, size, h * 0.5f + size * 0.35f / S - 2f, click, needs, textColor, style, tip);
         }
 
         /// <summary>A round on/off button: the game's own lock pair, with a larger hit box
@@ -1161,6 +1173,7 @@ namespace Quariza.ContentTools
         internal sealed class HoverTip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
         {
             public string Text;
+            public float Extra;
             public void OnPointerEnter(PointerEventData e) { _hover = this; _hoverSince = Time.unscaledTime; }
             /// <summary>
             /// Only the control that set the hover clears it. A late exit from another control does

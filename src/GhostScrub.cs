@@ -690,7 +690,7 @@ internal static class GhostScrub
                 else statics.Add(p);
             }
 
-            _pieceRoot = LoopPieces.BuildStructure(statics, Vector3.zero, Quaternion.identity, snapped: true);
+            _pieceRoot = LoopPieces.BuildStructure(statics, Vector3.zero, Quaternion.identity, quiet: true);
             _pieceRoot.name = "ContentToolsGhostPieces";
             // Kept across scene loads, since this class alone decides when the structure is
             // destroyed.
@@ -737,7 +737,7 @@ internal static class GhostScrub
             if (!alive) continue;
             var q = new LoopPiece { Prefab = g.P.Prefab, State = state, Pos = g.P.Pos, Rot = g.P.Rot,
                                     Scale = g.P.Scale, Snow = snow, Snap = g.P.Snap };
-            g.Go = LoopPieces.Copy(q, g.P.Pos, g.P.Rot, snapped: true);
+            g.Go = LoopPieces.Copy(q, g.P.Pos, g.P.Rot, keepVisual: true);
             if (g.Go == null) continue;
             g.Go.transform.SetParent(_pieceRoot.transform, false);
             MakeGhostLike(g.Go);
@@ -788,7 +788,7 @@ internal static class GhostScrub
         if (_rigs[s] != null) return _rigs[s];
         var seg = _d.Segments[s];
         if (seg.Tpl == null) return null;
-        var rig = TemplateRig.Build(seg.Tpl, allowMove: true);
+        var rig = TemplateRig.Build(seg.Tpl, active: true);
         if (rig == null) return null;
         if (_holder == null) { _holder = new GameObject("ContentToolsGhostRigs"); UnityEngine.Object.DontDestroyOnLoad(_holder); }
         rig.ResetPositions();

@@ -1144,6 +1144,7 @@ namespace Quariza.ContentTools
                 {
                     p = Place(r, it.Pos, it.Rot, it.Tag, false, it.PlaceT, it.LoopFrom, it.StartT);
                     if (p == null) continue;
+                    p.Key = it.Key;   // the sender's key, which stays the same when it is nudged
                     have[it.Key] = p;
                 }
 

@@ -123,6 +123,16 @@ internal static class Library
         if (changed) BuildMenu.Refresh();
     }
 
+    /// <summary>
+    /// The recording folder moved: each entry follows its file through the map (old path to
+    /// new), then the new folder is looked at again.
+    /// </summary>
+    public static void FolderChanged(Dictionary<string, string> map)
+    {
+        foreach (var e in All) if (map.TryGetValue(e.Path, out var to)) e.Path = to;
+        Rescan();
+    }
+
     /// <summary>Removes one entry everywhere it is known, without touching the file.</summary>
     private static void Drop(RecEntry e)
     {

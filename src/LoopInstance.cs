@@ -209,7 +209,7 @@ internal sealed partial class LoopInstance
             }
             foreach (var g in groups)
             {
-                var r = new Reveal { T = g[0].T, Root = LoopPieces.BuildStructure(g, _pos, _rot, visible: true) };
+                var r = new Reveal { T = g[0].T, Root = LoopPieces.BuildStructure(g, _pos, _rot, quiet: true) };
                 _reveal.Add(r);
             }
             Plugin.Dbg($"Recording pieces: {source.Count} piece(s) built once in {groups.Count} step(s) " +
@@ -227,7 +227,7 @@ internal sealed partial class LoopInstance
         }
         Plugin.Dbg($"Recording pieces: {data.Pieces.Count} total, {source.Count} unchanged (merged), " +
             $"{removed} removed later, {damaged} damaged later; 'Pieces Appear When Placed' = {vanishMode}.");
-        if (source.Count > 0) _structure = LoopPieces.BuildStructure(source, _pos, _rot, visible: false);
+        if (source.Count > 0) _structure = LoopPieces.BuildStructure(source, _pos, _rot, quiet: false);
         // Runs before Pose so that dynamic pieces exist and reveal groups after StartT are hidden
         // before the first frame.
         UpdatePieces();

@@ -65,8 +65,6 @@ namespace Quariza.ContentTools
         public float End = -1f;
         public UnityEngine.Vector3 Scale = UnityEngine.Vector3.one;
     }
-    internal sealed class PieceChange { public float T; public int State; }
-    internal sealed class SnowChange { public float T; public float Level; }
     internal sealed class LoopPiece
     {
         public float T;

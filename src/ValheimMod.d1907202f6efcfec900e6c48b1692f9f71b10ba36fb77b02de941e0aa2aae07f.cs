@@ -90,5 +90,6 @@ namespace Quariza.ContentTools
         public bool Invis;                 // moving-leaves mode: held invisible so the playback never settles
         public float Delay;                // hide-until offset: invisible until the clock reaches this point in the loop
         public int Uid;                    // plays on its own for these clients; 0 = shared with everyone
+        public string Pid;                 // this placement's own id, for its time-scale notes
     }
 }

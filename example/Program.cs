@@ -1,0 +1,110 @@
+// The start: does the host's part. It loads the plug-in the way the loader does, boots the stand-in
+// game world and plays a session file of a person's input, printing what the game shows.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using StandIn;
+using UnityEngine;
+
+namespace Example
+{
+    internal static class Program
+    {
+        private static readonly Dictionary<string, KeyCode> Alias = new Dictionary<string, KeyCode>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "Shift", KeyCode.LeftShift }, { "Alt", KeyCode.LeftAlt }, { "Ctrl", KeyCode.LeftControl },
+            { "Esc", KeyCode.Escape }, { "Enter", KeyCode.Return }, { ".", KeyCode.Period }, { ",", KeyCode.Comma },
+        };
+
+        private static int Main(string[] args)
+        {
+            string session = args.Length > 0 ? args[0] : "example/session.txt";
+            string root = Path.GetFullPath(args.Length > 1 ? args[1] : "example/run");
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+            Paths.Init(root);
+            string pluginDir = Path.Combine(Paths.PluginPath, "ContentTools");
+            Directory.CreateDirectory(pluginDir);
+            string dll = Path.Combine(pluginDir, "Quariza.ContentTools.dll");
+            File.Copy(typeof(Quariza.ContentTools.Plugin).Assembly.Location, dll);
+
+            // The loader creates every plug-in of the plugins folder (the project's and the other mods')
+            // before the game loads its world.
+            Chainloader.Load(typeof(Quariza.ContentTools.Plugin), dll);
+            foreach (Type t in typeof(StandIn.World).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))
+                Chainloader.Load(t);
+            StandIn.World.Boot();
+            Host.Frames(2);
+
+            int n = 0;
+            foreach (string raw in File.ReadAllLines(session))
+            {
+                n++;
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                System.Console.WriteLine("> " + line);
+                try { Run(line, pluginDir); }
+                catch (Exception e) { System.Console.WriteLine("session line " + n + " failed: " + e); return 1; }
+            }
+            System.Console.WriteLine("Session done.");
+            return 0;
+        }
+
+        private static KeyCode Key(string name)
+        {
+            KeyCode k;
+            if (Alias.TryGetValue(name, out k)) return k;
+            if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
+            return (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+        }
+
+        private static void Run(string line, string pluginDir)
+        {
+            int sp = line.IndexOf(' ');
+            string cmd = sp < 0 ? line : line.Substring(0, sp);
+            string rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            string[] a = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            switch (cmd)
+            {
+                case "frames": Host.Frames(int.Parse(rest)); break;
+                case "key":
+                    KeyCode[] keys = a.Select(Key).ToArray();
+                    foreach (KeyCode k in keys) Host.KeyDown(k);
+                    Host.Frame();
+                    foreach (KeyCode k in keys.Reverse()) Host.KeyUp(k);
+                    Host.Frame();
+                    break;
+                case "hold": Host.KeyDown(Key(rest)); Host.Frame(); break;
+                case "release": Host.KeyUp(Key(rest)); Host.Frame(); break;
+                case "walk": StandIn.World.Walk(F(a[0]), F(a[1])); break;
+                case "wheel": Host.Wheel(F(rest)); Host.Frame(); break;
+                case "mouse": Host.MousePosition = new Vector3(F(a[0]), F(a[1]), 0); Host.Frame(); break;
+                case "click":
+                case "rclick":
+                    if (!Ui.Click(rest, cmd == "click" ? 0 : 1)) System.Console.WriteLine("(nothing labelled '" + rest + "' to click)");
+                    Host.Frame();
+                    break;
+                case "dclick": Ui.DoubleClick(rest); Host.Frame(); break;
+                case "hover": Ui.Hover(rest); Host.Frame(); break;
+                case "drag": Ui.Drag(string.Join(" ", a.Take(a.Length - 2)), F(a[a.Length - 2]), F(a[a.Length - 1])); Host.Frame(); break;
+                case "mdown": Host.MouseDown(int.Parse(rest)); Host.Frame(); break;
+                case "mup": Host.MouseUp(int.Parse(rest)); Host.Frame(); break;
+                case "type": Ui.Type(rest.Replace("\\n", "\n")); Host.Frame(); break;
+                case "console": StandIn.World.Console(rest); Host.Frame(); break;
+                case "place": StandIn.World.Place(rest); Host.Frame(); break;
+                case "hit": StandIn.World.Hit(); Host.Frame(); break;
+                case "save-world": StandIn.World.SaveWorld(); Host.Frame(); break;
+                case "screen": System.Console.WriteLine(Ui.Dump()); break;
+                case "files":
+                    foreach (string f in Directory.GetFiles(pluginDir, "*", SearchOption.AllDirectories).OrderBy(x => x, StringComparer.Ordinal))
+                        System.Console.WriteLine("  " + Path.GetRelativePath(pluginDir, f) + " (" + new FileInfo(f).Length + " bytes)");
+                    break;
+                default: throw new InvalidOperationException("unknown command '" + cmd + "'");
+            }
+        }
+
+        private static float F(string s) { return float.Parse(s, System.Globalization.CultureInfo.InvariantCulture); }
+    }
+}
