@@ -553,7 +553,9 @@ namespace Quariza.ContentTools
             if (e == null || !Admin.CanChange) return false;
             // Placement needs playback on, a matching recording and admin change rights. It
             // returns false otherwise.
-            return Instances.Place(e, pos, rot, 0, true, 0f, false, -1f) != null;
+            Placed pl = Instances.Place(e, pos, rot, 0, true, 0f, false, -1f);
+            Instances.AdoptSaved(pl);
+            return pl != null;
         }
 
         // the game spawned a proxy prefab (Object.Instantiate of our prefab):
@@ -567,7 +569,7 @@ namespace Quariza.ContentTools
                 // rights hold. Otherwise the spawn is only logged.
                 if (_byProxy.TryGetValue(proxy.Name, out e) && On
                     && Plugin.PlaybackOn.Value && Admin.CanChange)
-                    Instances.Place(e, proxy.transform.position, proxy.transform.rotation, 0, true, 0f, false, -1f);
+                    Instances.AdoptSaved(Instances.Place(e, proxy.transform.position, proxy.transform.rotation, 0, true, 0f, false, -1f));
                 else
                     Plugin.Dbg("Compatibility: '" + proxy.Name + "' was spawned but cannot be placed right now (off, not an admin, or no longer saved).");
             }
@@ -731,7 +733,7 @@ namespace Quariza.ContentTools
     // the recording is placed there and the stand-in removed.
     internal sealed class RecordingProxy : MonoBehaviour
     {
-        internal string Name;
+        public string Name;
         private void Awake()
         {
             // A proxy with no name does nothing, so an object without a recording name never

@@ -42,6 +42,7 @@ namespace Quariza.ContentTools
         public static void Close()
         {
             if (!_open) return;
+            RampUi.Discard();   // an open speed ramp editor goes with the window, as Cancel would
             _open = false;
             _mini = false;
             _yield = false;

@@ -2678,12 +2678,13 @@ namespace Quariza.ContentTools
             // is redrawn only if it is still open.
             _ramps = false;
             Build();
-            Dialog.Ask("DELETE ALL SAVED RAMPS?", "Every saved ramp of every recording is deleted for good. The speed ramps already on placed recordings stay as they are.", () =>
+            // AskChoice, since Ask refuses while this window is open; NO brings the window back.
+            Dialog.AskChoice("DELETE ALL SAVED RAMPS?", "Every saved ramp of every recording is deleted for good. The speed ramps already on placed recordings stay as they are.", () =>
             {
                 TimeScaleData.ClearSaved();
                 Plugin.Toast("All saved ramps deleted");
                 if (Controls.IsOpen) Build();
-            });
+            }, Build);
         }
 
         // Esc while a group is being renamed ends the rename instead of closing the window.

@@ -118,6 +118,7 @@ namespace Quariza.ContentTools
             // This runs after snapping, so the adjusted position is the one the ghost shows.
             pos = GhostScrub.PlacePos(pos, rot);
             Placed pl = Instances.Place(e, pos, rot, 0, true, GhostScrub.For(proto.Id), false, -1f);
+            Instances.AdoptSaved(pl);
             Instances.PushPlaced(pl);
             __instance.Message(MessageHud.MessageType.Center,
                 pl != null ? "Placed '" + e.Meta.Name + "' (paused: " + ControlsUi.Show(Plugin.PlayPauseKey.Value) + " plays)" + (snapped ? ", lined up with the build pieces" : "") : ("Could not place '" + e.Meta.Name + "'"));

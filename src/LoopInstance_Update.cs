@@ -43,7 +43,8 @@ internal sealed partial class LoopInstance
         if (mute != _speedMute)
         {
             _speedMute = mute;
-            foreach (var live in _live) Fx.Mute(live.Go, Silent);
+            // Only the mute flag follows the speed; the volume was scaled once when each effect spawned.
+            foreach (var live in _live) if (live.Go != null) foreach (AudioSource a in live.Go.GetComponentsInChildren<AudioSource>(true)) a.mute = Silent;
         }
 
         // Speed 0 keeps the current direction mode.

@@ -201,6 +201,7 @@ namespace Quariza.ContentTools
                 // follow it so they do not keep the old one.
                 if (ControlsUi.Sel == _p) ControlsUi.Sel = np;
                 _p = np;
+                Build();   // the boxes (the Delay box keeps its recording) are made again for the new one
             }
         }
 
