@@ -1867,7 +1867,7 @@ namespace Quariza.ContentTools
                 // over instead of counting as another double.
                 _lastHeadClick = twice ? -10f : Time.unscaledTime;
                 _lastHeadGroup = g;
-                if (!_collapsed.Remove(g)) _collapsed.Add(g);
+                if (!twice && !_collapsed.Remove(g)) _collapsed.Add(g);
                 if (twice)
                 {
                     // the first click folded it: undo that, then rename

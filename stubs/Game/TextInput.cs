@@ -24,6 +24,8 @@ public class TextInput : MonoBehaviour
         m_inputField.textComponent.transform.SetParent(m_inputField.transform, false);
         m_inputField.placeholder = new GameObject("Placeholder", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
         m_inputField.placeholder.transform.SetParent(m_inputField.transform, false);
+        // the text and its placeholder fill the field, as the game's text area does
+        foreach (RectTransform rt in new[] { m_inputField.textComponent.rectTransform, m_inputField.placeholder.rectTransform }) { rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero; }
         m_panel.SetActive(false);
     }
 

@@ -1,21 +1,13 @@
 // Stand-in for the game's ZDO, ZDOID, ZDOMan, ZDOVars and its stable string hash: an in-process key-value store per networked object.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public struct ZDOID : IEquatable<ZDOID>
+public struct ZDOID
 {
     public static readonly ZDOID None = default;
     public long UserID;
     public uint ID;
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
-    public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
-    public override bool Equals(object o) => o is ZDOID z && Equals(z);
-    public override int GetHashCode() => HashCode.Combine(UserID, ID);
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public class ZDO

@@ -115,7 +115,7 @@ namespace TMPro
     public class TextMeshProUGUI : TMP_Text { }
 
     // Focus follows the event system's selection; the host's typing comes in through StandIn.Ui.Type.
-    public class TMP_InputField : Selectable
+    public class TMP_InputField : Selectable, IPointerClickHandler
     {
         public enum CharacterValidation { None, Digit, Integer, Decimal }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
@@ -167,6 +167,7 @@ namespace TMPro
         }
         internal override void Selected(bool on) { if (on) ActivateInputField(); else DeactivateInputField(); }
         public override void OnPointerDown(PointerEventData e) { if (e.button == PointerEventData.InputButton.Left && IsInteractable()) ActivateInputField(); }
+        public void OnPointerClick(PointerEventData e) { } // the field takes its own click: it doesn't reach the objects under it
         void OnDisable() => _focus = _all = false;
 
         // Keys typed by the host: "\b" deletes, "\n" submits a single-line field.
