@@ -128,7 +128,7 @@ namespace Quariza.ContentTools
                     }
                 }
                 var text = new System.Text.StringBuilder(ReadmeText);
-                text.AppendLine("CHEAT SHEET - Quariza.ContentTools 1.0.0");
+                text.AppendLine("CHEAT SHEET - Quariza.ContentTools " + Plugin.Version);
                 text.AppendLine();
                 text.AppendLine("RECORDING PREFABS");
                 text.AppendLine(PrefabText);

@@ -108,7 +108,7 @@ namespace Quariza.ContentTools
             ZPackage z = new ZPackage();
             z.Write(Plugin.PiecesOverTime.Value); z.Write(Plugin.MergeWindow.Value); z.Write(Plugin.SequenceLoops.Value); z.Write(Plugin.KeepLooping.Value);
             z.Write(Instances.List.Count);
-            foreach (Placed p in Instances.List) { z.Write(p.Key); z.Write(p.Inst.Now); z.Write(p.Inst.On); z.Write(p.Inst.TS); z.Write(p.Invis); }
+            foreach (Placed p in Instances.List) { z.Write(p.Key); z.Write(p.Inst.Now); z.Write(p.Inst.On); z.Write(p.Inst.TS); }
             return z;
         }
 
@@ -159,12 +159,11 @@ namespace Quariza.ContentTools
             Settings = new Shared { Over = z.ReadBool(), Window = z.ReadSingle(), Seq = z.ReadBool(), Keep = z.ReadBool() };
             for (int n = z.ReadInt(); n > 0; n--)
             {
-                int key = z.ReadInt(); float t = z.ReadSingle(); bool on = z.ReadBool(); float ts = z.ReadSingle(); bool invis = z.ReadBool();
+                int key = z.ReadInt(); float t = z.ReadSingle(); bool on = z.ReadBool(); float ts = z.ReadSingle();
                 foreach (Placed p in Instances.List)
                 {
                     if (p.Key != key) continue;
                     p.Inst.TS = ts;
-                    p.Invis = p.Inst.Hidden = invis;
                     p.Inst.Follow(t, on);
                 }
             }

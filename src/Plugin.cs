@@ -616,7 +616,7 @@ namespace Quariza.ContentTools
                 }
                 // Called only for its effect. The speed shortcuts work while the controls are
                 // open, unless a key binding is being entered.
-                if (!ControlsUi.Listening && TimeScaleKeys()) { }
+                if (!ControlsUi.Listening) { PassInput = true; TimeScaleKeys(); PassInput = false; }
                 // While a key binding is being entered, Escape only cancels that entry. Otherwise
                 // Escape goes first to the controls' own handling, then to an open ramp panel, and
                 // only then closes the window.

@@ -30,10 +30,10 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
 
-    // The height of what is solid under the point (the flat ground at 0 where nothing is hit).
+    // The height of what is solid under the point: ground and pieces, not bodies (the flat ground at 0 where nothing is hit).
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
-        height = Physics.Raycast(p + Vector3.up * heightMargin, Vector3.down, out RaycastHit hit, heightMargin + 1000f) ? Mathf.Max(0f, hit.point.y) : 0f;
+        height = Physics.Raycast(p + Vector3.up * heightMargin, Vector3.down, out RaycastHit hit, heightMargin + 1000f, LayerMask.GetMask("Default", "terrain", "piece")) ? Mathf.Max(0f, hit.point.y) : 0f;
         return true;
     }
 }

@@ -186,6 +186,8 @@ namespace StandIn
 
             ItemDrop hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, Swing("swing_hammer", 2f), 2f);
             hammer.m_itemData.m_shared.m_buildPieces = table;
+            foreach (string t in new[] { "Hoe", "Cultivator" })   // the other build tools, each with its own (here empty) piece table
+                Item(t, "$item_" + t.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Tool, Swing("swing_hammer", 2f), 2f).m_itemData.m_shared.m_buildPieces = Host.AsPrefab(new GameObject("_" + t + "PieceTable")).AddComponent<PieceTable>();
             Item("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Swing("swing_club", 2.2f), 12f)
                 .m_itemData.m_shared.m_secondaryAttack = Swing("club_slam", 2.5f, Attack.AttackType.Area);
             ItemDrop fists = Item("PlayerUnarmed", "Fists", ItemDrop.ItemData.ItemType.OneHandedWeapon, Swing("punch", 2f), 6f);

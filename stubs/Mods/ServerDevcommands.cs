@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using UnityEngine;
 
 namespace ServerDevcommands
 {
@@ -12,7 +13,19 @@ namespace ServerDevcommands
         {
             new Terminal.ConsoleCommand("undo", "Undoes the last change on the undo stack.", args => UndoManager.Undo(args.Context));
             new Terminal.ConsoleCommand("redo", "Redoes the last undone change.", args => UndoManager.Redo(args.Context));
+            new Terminal.ConsoleCommand("spawn_object", "Spawns a prefab 3 m in front of the player (undoable).", args => UndoManager.Add(new Spawned(args.Args[1])));
         }
+    }
+
+    // One of its own undoable changes: a spawned object, removed by undo and spawned again by redo.
+    sealed class Spawned : IUndoAction
+    {
+        readonly string _name;
+        readonly Vector3 _at;
+        GameObject _go;
+        public Spawned(string name) { Transform t = Player.m_localPlayer.transform; _name = name; _at = t.position + t.forward * 3f; Redo(); }
+        public string Undo() { Object.Destroy(_go); return "removed " + _name; }
+        public string Redo() { _go = Object.Instantiate(ZNetScene.instance.GetPrefab(_name), _at, Quaternion.identity); return "spawned " + _name; }
     }
 
     // An entry on the undo stack; each returns the text shown for it.
