@@ -223,6 +223,7 @@ namespace StandIn
             Humanoid bat = Creature("Bat", "Bat", Character.Faction.PlainsMonsters, 0.6f, bite, voice);
             bat.m_flying = true;
             bat.GetComponent<MonsterAI>().m_randomFly = true;
+            Creature("Skeleton", "Skeleton", Character.Faction.Undead, 1.9f, fists, voice).GetComponent<MonsterAI>().m_sleeping = true;   // sleeps till woken; not spawned
             GameObject odin = Prefab("odin");
             odin.AddComponent<ZNetView>();
             odin.AddComponent<Odin>();
