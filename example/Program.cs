@@ -103,6 +103,10 @@ namespace Example
                 case "save-world": StandIn.World.SaveWorld(); Host.Frame(); break;
                 case "world": ZNet.World.m_name = rest; Host.Frame(); break; // the player goes on in another world (by name)
                 case "screen": System.Console.WriteLine(Ui.Dump()); break;
+                // The view: where the camera is and how far from the character (drawn or not), and the creatures in the world.
+                case "see": { Player p = StandIn.World.Player; Vector3 c = Camera.main.transform.position; System.Console.WriteLine("  camera at " + c + ", " + Vector3.Distance(c, p.m_eye.position).ToString("0.0") + " m from your character" + (p.GetComponentsInChildren<Renderer>().Any(r => r.enabled) ? "" : " (not drawn)"));
+                    foreach (Character ch in Character.GetAllCharacters().Where(x => !x.IsPlayer())) System.Console.WriteLine("  " + ch.m_name + " at " + ch.transform.position + ", health " + ch.GetHealth()); break; }
+                case "where": { TMPro.TMP_Text t = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().FirstOrDefault(x => x.isActiveAndEnabled && x.text == rest); System.Console.WriteLine(t == null ? "  (no '" + rest + "' on screen)" : "  '" + rest + "' at " + (Vector2)t.transform.position + " on the screen"); break; }
                 case "oldcfg": break; // written before the start
                 case "cat": foreach (string l in File.ReadAllLines(Path.Combine(pluginDir, rest))) System.Console.WriteLine("  " + l); break;
                 case "cfg": { string sec = ""; foreach (string l in File.ReadAllLines(Cfg().ConfigFilePath)) if (l.StartsWith("[")) sec = l; else if (l.Contains(rest)) System.Console.WriteLine("  " + sec + " " + l); break; }
@@ -116,11 +120,8 @@ namespace Example
                 // The local side joins as a client; the host, as the other computer, keeps a recording file aside and answers each Need with it.
                 case "client": StandIn.World.MakeClient(rest == "admin"); Host.Frame(); break;
                 case "aside": foreach (string f in Directory.GetFiles(Path.Combine(pluginDir, "Recordings"), rest + "*")) File.Move(f, Path.Combine(Directory.CreateDirectory(Aside).FullName, Path.GetFileName(f))); break;
-                case "answer":
-                    foreach (var m in Kept.Where(m => m.method.EndsWith("Need")).ToList())
-                        foreach (string f in Directory.GetFiles(Aside).Where(f => File.ReadAllText(f).Contains(Id(m.args))))
-                        { ZPackage d = new ZPackage(); d.Write(Path.GetFileName(f)); d.Write(File.ReadAllBytes(f)); ZRoutedRpc.Deliver(long.Parse(rest), "QuarizaCT_Data", d); Host.Frame(); }
-                    break;
+                case "answer": foreach (var m in Kept.Where(m => m.method.EndsWith("Need"))) foreach (string f in Directory.GetFiles(Aside).Where(f => File.ReadAllText(f).Contains(Id(m.args))))
+                    { ZPackage d = new ZPackage(); d.Write(Path.GetFileName(f)); d.Write(File.ReadAllBytes(f)); ZRoutedRpc.Deliver(long.Parse(rest), "QuarizaCT_Data", d); Host.Frame(); } break;
                 case "files":
                     foreach (string f in Directory.GetFiles(pluginDir, "*", SearchOption.AllDirectories).Concat(Directory.GetDirectories(pluginDir, "*", SearchOption.AllDirectories).Where(d => !Directory.EnumerateFileSystemEntries(d).Any())).OrderBy(x => x, StringComparer.Ordinal))
                         System.Console.WriteLine("  " + Path.GetRelativePath(pluginDir, f) + (Directory.Exists(f) ? "/ (empty folder)" : " (" + new FileInfo(f).Length + " bytes)"));

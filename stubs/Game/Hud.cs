@@ -60,6 +60,7 @@ public class BuildUi : MonoBehaviour
         {
             GameObject b = new GameObject(piece.name, typeof(RectTransform), typeof(Image), typeof(Button));
             b.transform.SetParent(transform, false);
+            ((RectTransform)b.transform).anchoredPosition = new Vector2(110f * (transform.childCount - 1), 0f);   // side by side, as the menu's grid
             TMP_Text label = new GameObject("Name", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
             label.transform.SetParent(b.transform, false);
             label.text = Localization.instance.Localize(piece.m_name);

@@ -192,6 +192,7 @@ namespace StandIn
                 .m_itemData.m_shared.m_secondaryAttack = Swing("club_slam", 2.5f, Attack.AttackType.Area);
             ItemDrop fists = Item("PlayerUnarmed", "Fists", ItemDrop.ItemData.ItemType.OneHandedWeapon, Swing("punch", 2f), 6f);
             ItemDrop tusks = Item("boar_base_attack", "Tusks", ItemDrop.ItemData.ItemType.OneHandedWeapon, Swing("attack", 1.8f), 8f);
+            tusks.m_itemData.m_shared.m_attack.m_attackHeight = 0.5f;   // a low body strikes low
             GameObject aoe = Prefab("bat_spit_aoe");
             aoe.AddComponent<Aoe>().m_damage.m_poison = 4f;
             GameObject spit = Prefab("bat_spit_projectile");
