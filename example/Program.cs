@@ -95,7 +95,7 @@ namespace Example
                 case "drag": Ui.Drag(string.Join(" ", a.Take(a.Length - 2)), F(a[a.Length - 2]), F(a[a.Length - 1])); Host.Frame(); break;
                 case "mdown": Host.MouseDown(int.Parse(rest)); Host.Frame(); break;
                 case "mup": Host.MouseUp(int.Parse(rest)); Host.Frame(); break;
-                case "type": Ui.Type(rest.Replace("\\n", "\n")); Host.Frame(); break;
+                case "type": Ui.Type(rest.Replace("\\n", "\n").Replace("\\b", "\b")); Host.Frame(); break;
                 case "console": StandIn.World.Console(rest); Host.Frame(); break;
                 case "place": StandIn.World.Place(rest); Host.Frame(); break;
                 case "hit": StandIn.World.Hit(); Host.Frame(); break;

@@ -58,6 +58,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         Vector3 v = m_moveDir * speed;
         if (!m_flying) v.y = 0f;
         Vector3 p = transform.position + v * dt;
+        // A body under gravity with nothing solid under it falls (the flat ground is at 0).
+        if (!m_air && !m_flying && p.y > 0.01f && m_body != null && m_body.useGravity && ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(p, out float gy) && gy < p.y - 0.01f) { m_air = true; m_vy = 0f; m_groundY = gy; }
         if (m_air)
         {
             m_vy -= 20f * dt;
