@@ -38,6 +38,7 @@ namespace Example
             Chainloader.Load(typeof(Quariza.ContentTools.Plugin), dll);
             foreach (Type t in typeof(StandIn.World).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))
                 Chainloader.Load(t);
+            Chainloader.Load(typeof(ApiDemo.ApiDemoPlugin)); // the example of another mod that uses the API (example/ExampleMod.cs)
             StandIn.World.Boot();
             Host.Frames(2);
 

@@ -234,6 +234,7 @@ namespace Quariza.ContentTools
             bool want = Plugin.ClassicAnim != null && Plugin.ClassicAnim.Value;
             // Switching the option off clears Clash, so turning it back on tries again.
             if (!want) { Clash = false; }
+            want &= Plugin.Enabled.Value;   // the mod off puts the game's own clips back
             if (!want && !_on) { return; }
             Animator a = _anim;
             if (a == null) { a = p.GetComponentInChildren<Animator>(); }

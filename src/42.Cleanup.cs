@@ -111,11 +111,10 @@ namespace Quariza.ContentTools
             }
             Tracked.Clear();
             // Marked effect objects are found across the scene, so even untracked ones placed by
-            // this mod are removed.
+            // this mod are removed. EffectPool.ClearAll has counted them already.
             foreach (EffectMarker m in UnityEngine.Object.FindObjectsByType<EffectMarker>(FindObjectsSortMode.None))
             {
                 UnityEngine.Object.Destroy(m.gameObject);
-                n++;
             }
             return n;
         }

@@ -245,7 +245,7 @@ namespace Quariza.ContentTools
         {
             // Only a piece table whose name contains "Infinity" (in any case) counts as another
             // tool's table.
-            if (table == null) return false;
+            if (table == null || !Plugin.CompatOn.Value || !Plugin.CompatInfinity.Value) return false;
             return (table.name ?? "").IndexOf("Infinity", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 

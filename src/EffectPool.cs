@@ -180,7 +180,7 @@ internal static class EffectPool
     {
         if (go == null) return;
         // An unknown name or a full shelf means the instance is destroyed rather than kept.
-        if (!Infos.TryGetValue(name, out var info) || info.Free.Count >= MaxFree) { Object.Destroy(go); return; }
+        if (!Infos.TryGetValue(name, out var info) || info.Free.Count >= MaxFree) { go.SetActive(false); Object.Destroy(go); return; }
         // back on the shelf under the hidden holder until it is taken again
         go.SetActive(false);
         // Parenting under the holder with worldPositionStays false keeps the local pose, and

@@ -105,9 +105,10 @@ namespace Quariza.ContentTools
                 Plugin.Warn("Undo: '" + s.Rec.Meta.Name + "' is not in the saved recordings any more, so it cannot be put back.");
                 return null;
             }
-            Placed p = Place(s.Rec, s.Pos, s.Rot, s.Tag, true, s.PlaceT, s.LoopFrom, s.StartT);
+            Placed p = Place(s.Rec, s.Pos, s.Rot, s.Tag, false, s.PlaceT, s.LoopFrom, s.StartT);
             if (p == null) { Plugin.Warn("Undo: '" + s.Rec.Meta.Name + "' could not be placed again (see the messages above)."); return null; }
             p.Uid = s.Uid;                                 // keep its identity so a later undo reaches it
+            if (_anchor != null && _anchor.Uid == s.Uid) _anchor = p;   // the anchor put back is the anchor again
             // The speed it was running at went with it when it was removed, so put it back: undoing a
             // removal must not bring the recording back wrong.
             if (!string.IsNullOrEmpty(s.Pid)) p.Pid = s.Pid;
@@ -126,6 +127,7 @@ namespace Quariza.ContentTools
             // last.
             p.Inst.Muted = s.Muted;                    // Place starts the clock; mute it afterwards
             if (s.Still) p.Inst.SetStill(true);
+            Persist();   // saved once all of it is back: id, group and delay included
             return p;
         }
 
@@ -553,6 +555,7 @@ namespace Quariza.ContentTools
             // the new one through ByUid.
             np.Uid = p.Uid;
             np.Pid = p.Pid;   // the same placement, so its own time-scale carries over
+            if (_anchor == p) _anchor = np;   // the others line up with the anchor where it now stands
             ApplySpeed(np, p.Inst.TS, p.Inst.Ramp, false);
 
             // Same order in the list, so the tag order that decides the sequence is unchanged.
@@ -831,10 +834,10 @@ namespace Quariza.ContentTools
         /// </summary>
         public static int ClearAllEffects()
         {
+            int n = 0;
             foreach (Placed p in Items)
-                if (p.Inst != null) p.Inst.ClearEffects();
-            // Always 0.
-            return 0;
+                if (p.Inst != null) n += p.Inst.ClearEffects();
+            return n;
         }
 
         public static void StopAll()

@@ -819,8 +819,8 @@ internal sealed partial class LoopInstance
         }
     }
 
-    /// <summary>Removes the effects that are playing now.</summary>
-    public void ClearEffects() => ClearLive();
+    /// <summary>Removes the effects that are playing now, and tells how many there were.</summary>
+    public int ClearEffects() { int n = _live.FindAll(l => l.Go != null).Count; ClearLive(); return n; }
 
     /// <summary>Mutes this recording's live effects.</summary>
     public void SilenceNow()
@@ -834,7 +834,7 @@ internal sealed partial class LoopInstance
         {
             if (l.Go == null) continue;
             if (l.Pooled) { RestoreLive(l); EffectPool.Release(l.Name, l.Go); }
-            else UnityEngine.Object.Destroy(l.Go);
+            else { l.Go.SetActive(false); UnityEngine.Object.Destroy(l.Go); }   // hidden at once, so no sweep finds it again
         }
         _live.Clear();
     }

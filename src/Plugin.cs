@@ -297,7 +297,8 @@ namespace Quariza.ContentTools
             if (oldSection == null && MovedFrom.TryGetValue(key, out moved)) oldSection = moved;
             if (oldSection == null) return entry;
             string name = oldKey ?? key;
-            if (oldSection == section && name == key) return entry;
+            // A value already under the new name wins: the old entry stays in the file and must not undo it.
+            if ((oldSection == section && name == key) || OldValues.ContainsKey(section + "\n" + key)) return entry;
             string old;
             if (OldValues.TryGetValue(oldSection + "\n" + name, out old))
             {
@@ -708,8 +709,8 @@ namespace Quariza.ContentTools
 
         void LateUpdate()
         {
-            // The invisible-player handling still ticks while the mod is off.
-            if (!Enabled.Value) { PlayerInvisible.Tick(); return; }
+            // The invisible-player handling and the classic animations still tick while the mod is off, so they put the game's own back.
+            if (!Enabled.Value) { Classic.Tick(); PlayerInvisible.Tick(); return; }
             Actor.LateTick();
             Classic.Tick();
             Recorder.Sample();

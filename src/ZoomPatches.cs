@@ -18,7 +18,7 @@ namespace Quariza.ContentTools
         {
             // Reset first, so After never writes back values from an earlier frame.
             _lifted = false;
-            if (Plugin.ZoomOn == null || !Plugin.ZoomOn.Value || __instance == null) return;
+            if (Plugin.ZoomOn == null || !Plugin.ZoomOn.Value || !Plugin.Enabled.Value || __instance == null) return;
             // A limit of 1 or less means 100000.
             var want = Plugin.ZoomLimit.Value > 1f ? Plugin.ZoomLimit.Value : 100000f;
             _max = __instance.m_maxDistance;

@@ -42,7 +42,7 @@ namespace ContentTools.Tests
             File.Copy(typeof(Plugin).Assembly.Location, dll);
             // A settings file of an older version: values under old sections and keys.
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "Quariza.ContentTools.cfg"),
-                "[Playback]\nScrub Radius = 7\nMerge Window Seconds = abc\n\n[General]\nZoom Out Limit In Metres = 50\n\n[Menu scale]\nRecording Controls Size = 120\n");
+                "[Playback]\nScrub Radius = 7\nMerge Window Seconds = abc\n\n[General]\nZoom Out Limit In Metres = 50\n\n[Menu scale]\nRecording Controls Size = 120\n\n[Sounds]\nPoof Sound Volume = 0.5\n\n[Effects]\nPoof Sound Volume = 0.8\n");
             System.Console.SetOut(new Capture());
             Chainloader.Load(typeof(Plugin), dll);
             foreach (Type t in typeof(StandIn.World).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))

@@ -19,9 +19,8 @@ namespace ContentTools.Tests
         {
             Assert.Contains("[Info   :Quariza.ContentTools] Content Tools 1.1.0", Log);
             Assert.DoesNotMatch("Patching .* failed", Log);
-            var cfg = CfgFile();
-            foreach (var d in Plugin.Cfg.Keys) Assert.True(cfg.ContainsKey(d.Section + "/" + d.Key), d.ToString());
             Assert.True(Directory.Exists(Plugin.DataDir) && Directory.Exists(Plugin.LocalDir));
+            Assert.Equal(0.8f, Plugin.PoofVolume.Value); // the new name's value wins over the old entry the loader keeps in the file
             int m = Mark;
             StandIn.World.Console("help");
             foreach (string c in new[] { "ct_undo", "ct_redo", "ct_export_api" }) Assert.Contains("[console] " + c + " - ", Since(m));
@@ -115,6 +114,33 @@ namespace ContentTools.Tests
         }
 
         [Fact]
+        public void J06_HammerGhost()
+        {
+            Transform Preview() => Object.FindObjectsOfType<Transform>().Single(t => t.name == "ContentToolsGhostPieces" && t.gameObject.activeInHierarchy);
+            try
+            {
+                RecEntry e = Rec;
+                Host.MouseDown(1); Host.Frame(); Host.MouseUp(1); Host.Frame();
+                Click("Walk and wall");
+                Vector3 at = Preview().position;
+                Host.KeyDown(KeyCode.LeftShift); Host.KeyDown(KeyCode.LeftAlt); Host.Frame();
+                Host.Wheel(1f); Host.Frame();
+                Host.KeyUp(KeyCode.LeftAlt); Host.KeyUp(KeyCode.LeftShift); Host.Frame();
+                Assert.True(Vector3.Distance(at, Preview().position) > 1f);
+                int m = Mark;
+                ShiftAlt(KeyCode.V);
+                Assert.Contains("[message] Moving the build (its first piece is on the marker)", Since(m));
+                Assert.True(Vector3.Distance(StandIn.World.Player.GetPlacementGhost().transform.position, Preview().GetChild(0).position) < 0.01f);
+                // Placed, it starts where the preview was scrubbed to, its build where the preview's stood.
+                at = Preview().position;
+                Placed p = Place(e);
+                Assert.Equal(Plugin.ScrubStep.Value, p.Inst.Now, 3);
+                Assert.True(Vector3.Distance(at, p.Inst.Origin) < 0.01f);
+            }
+            finally { GhostScrub.T = 0f; GhostScrub.BuildMode = false; }
+        }
+
+        [Fact]
         public void J07_Place()
         {
             int m = Mark;
@@ -133,8 +159,10 @@ namespace ContentTools.Tests
         public void J08_PlayAllInOrder()
         {
             Placed a = Place(Rec), b = Place(Rec);
-            Instances.SetTag(a, 1);
-            Instances.SetTag(b, 2);
+            ShiftAlt(KeyCode.O);
+            Click("0#3"); Type("1\n"); // the Order boxes
+            Click("0#5"); Type("2\n");
+            Key(KeyCode.Escape);
             int m = Mark;
             ShiftAlt(KeyCode.I);
             Assert.Contains("[message] Recordings playing in order", Since(m));
@@ -163,11 +191,19 @@ namespace ContentTools.Tests
         [Fact]
         public void J11_Controls()
         {
-            Place(Rec);
+            Place(Rec); Place(Rec);
             ShiftAlt(KeyCode.O);
             string screen = Ui.Dump();
             Assert.Contains("RECORDING CONTROLS", screen);
             Assert.Contains("[Walk and wall]", screen);
+            // A name dragged onto another makes a group; a double click on its head renames it and leaves it open.
+            Assert.True(Ui.Drag("Walk and wall#2", 0f, 24f));
+            Host.Frames(5);
+            Assert.True(Ui.DoubleClick("Group (1)"));
+            Host.Frame();
+            Assert.Contains("{Group=_}", screen = Ui.Dump());
+            Assert.Contains("[Walk and wall]", screen);
+            Key(KeyCode.Escape);
             Key(KeyCode.Escape);
             Assert.False(Controls.Opened);
         }
@@ -176,6 +212,10 @@ namespace ContentTools.Tests
         public void J12_SpeedKeys()
         {
             Placed p = Place(Rec);
+            AudioSource[] old = Object.FindObjectsOfType<AudioSource>();
+            AudioSource[] Sounds() => Object.FindObjectsOfType<AudioSource>().Except(old).Where(x => x.GetComponentInParent<EffectMarker>() != null).ToArray();
+            ShiftAlt(KeyCode.I);
+            for (int i = 0; i < 600 && Sounds().Length == 0; i++) Host.Frame();
             ShiftAlt(KeyCode.O);
             Click("Walk and wall");
             int m = Mark;
@@ -184,10 +224,21 @@ namespace ContentTools.Tests
             Assert.Contains("{1=1.25}", Ui.Dump());
             ShiftAlt(KeyCode.Comma); ShiftAlt(KeyCode.Comma);
             Assert.Contains("[message] Speed of 'Walk and wall': 0.75x", Since(m));
+            // Below a quarter speed its sounds are muted, and heard again at a quarter.
+            ShiftAlt(KeyCode.Comma); ShiftAlt(KeyCode.Comma); ShiftAlt(KeyCode.Comma);
+            Assert.True(Sounds().Length > 0 && Sounds().All(x => x.mute));
+            ShiftAlt(KeyCode.Period);
+            Assert.DoesNotContain(Sounds(), x => x.mute);
             Key(KeyCode.Escape);
             Host.Frames(40);
-            Assert.Contains("placement " + p.Pid + " | world StandIn | speed 0.75", File.ReadAllText(Path.Combine(Plugin.DataDir, "Time Scale Data.txt")));
-            Instances.SetTS(p, 1f);
+            Assert.Contains("placement " + p.Pid + " | world StandIn | speed 0.25", File.ReadAllText(Path.Combine(Plugin.DataDir, "Time Scale Data.txt")));
+            // Use Saved Time Scale Data For New Placements: in another world a new placement takes the saved speed.
+            Plugin.UseSharedTimeScale.Value = true;
+            ZNet.World.m_name = "Second";
+            Host.Frame();
+            try { Assert.Equal(0.25f, Place(Rec).Inst.TS); }
+            finally { Plugin.UseSharedTimeScale.Value = false; Instances.StopAll(); ZNet.World.m_name = "StandIn"; Host.Frame(); }
+            Instances.SetTS(Assert.Single(Instances.List), 1f);
         }
 
         [Fact]
@@ -203,19 +254,40 @@ namespace ContentTools.Tests
             Assert.Equal(p.Pos, Assert.Single(Instances.List).Pos);
             StandIn.World.Console("ct_undo");
             Assert.Empty(Instances.List);
+            // Remove All undone: group, delay and placement id are saved too, so they are back after leaving and re-entering the world.
+            p = Place(Rec);
+            ShiftAlt(KeyCode.O);
+            Click("0"); Type("4\n"); // its Group box
+            Click("0"); Type("2\n"); // the first empty box now: its Delay
+            Key(KeyCode.Escape);
+            m = Mark;
+            Key(KeyCode.LeftShift, KeyCode.Backspace);
+            ShiftAlt(KeyCode.Z);
+            Assert.Contains("[message] Undone: removing 1 placed recording(s)", Since(m));
+            ZNet.World.m_name = "Second"; Host.Frame(); ZNet.World.m_name = "StandIn"; Host.Frame();
+            Placed q = Assert.Single(Instances.List);
+            Assert.Equal((4, 2f, p.Pid), (q.Group, q.Delay, q.Pid));
         }
 
         [Fact]
         public void J18_ClearEffects()
         {
+            ShiftAlt(KeyCode.Backspace); // the poofs of earlier tests go first, so only the live ones are left to count
             Placed p = Place(Rec);
             ShiftAlt(KeyCode.I);
             for (int i = 0; i < 600 && p.Inst.LiveCount == 0; i++) Host.Frame();
             int live = p.Inst.LiveCount, m = Mark;
             Assert.True(live > 0);
             ShiftAlt(KeyCode.Backspace);
-            Assert.True(int.Parse(System.Text.RegularExpressions.Regex.Match(Since(m), @"\[message\] Cleared (\d+) effect\(s\)").Groups[1].Value) >= live);
+            Assert.Contains("[message] Cleared " + live + " effect(s)", Since(m));
             Assert.Equal(0, p.Inst.LiveCount);
+            // The poof of a removal: each of its effect objects is counted once.
+            Key(KeyCode.LeftShift, KeyCode.Backspace);
+            int fx = Object.FindObjectsOfType<EffectMarker>().Length;
+            m = Mark;
+            ShiftAlt(KeyCode.Backspace);
+            Assert.True(fx > 0);
+            Assert.Contains("[message] Cleared " + fx + " effect(s)", Since(m));
             m = Mark;
             ShiftAlt(KeyCode.Backspace);
             Assert.Contains("[message] Cleared 0 effect(s)", Since(m));

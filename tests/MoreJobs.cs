@@ -35,7 +35,7 @@ namespace ContentTools.Tests
         }
 
         [Fact]
-        public void J06_AdminRefusals()
+        public void J27_AdminRefusals()
         {
             StandIn.World.MakeClient(false);
             try
@@ -52,9 +52,18 @@ namespace ContentTools.Tests
                 m = Mark;
                 Place(Rec);
                 Assert.DoesNotContain("Only admins", Since(m));
+                // A player places when the recordings are not locked to admins, or Admin Options are off.
+                StandIn.World.MakeClient(false);
+                Plugin.LockToAdmins.Value = false;
+                Place(Rec);
+                Plugin.LockToAdmins.Value = true;
+                Plugin.AdminOptions.Value = false;
+                Place(Rec);
+                Assert.DoesNotContain("Only admins", Since(m));
             }
             finally
             {
+                Plugin.AdminOptions.Value = true; Plugin.LockToAdmins.Value = true;
                 foreach (string f in new[] { "m_isServer", "m_admin" }) typeof(ZNet).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ZNet.instance, true);
             }
         }
@@ -101,6 +110,12 @@ namespace ContentTools.Tests
             Host.Frames(40);
             Assert.Contains(File.ReadAllLines(Path.Combine(Plugin.DataDir, "Time Scale Data.txt")),
                 l => l.Contains("placement " + p.Pid + " ") && l.Contains("| ramp " + p.Inst.Ramp.ToText()));
+            // Closing the window drops an open editor: opened again, the window shows the list.
+            ShiftAlt(KeyCode.O);
+            Assert.True(Ui.DoubleClick("Walk and wall"));
+            ShiftAlt(KeyCode.O);
+            ShiftAlt(KeyCode.O);
+            Assert.DoesNotContain("Speed Ramping", Ui.Dump());
         }
 
         [Fact]
@@ -122,6 +137,13 @@ namespace ContentTools.Tests
             Assert.Equal(from, Assert.Single(Instances.List).Pos);
             ShiftAlt(KeyCode.Z);
             Assert.Contains("[message] Undone: placing 'Walk and wall'", Since(m));
+            // Placed At Recording Start from the panel, the Delay box goes to the recording now in it.
+            Place(Rec);
+            Key(KeyCode.E);
+            Click("Place At Recording Start");
+            Click("0#2");
+            Type("2.5\n");
+            Assert.Equal(2.5f, Assert.Single(Instances.List).Delay);
         }
 
         [Fact]
@@ -146,8 +168,9 @@ namespace ContentTools.Tests
         public void J16_GroupPlayPause()
         {
             Placed a = Place(Rec), b = Place(Rec);
-            Instances.SetGroup(a, 1);
             ShiftAlt(KeyCode.O);
+            Click("0#1"); // the first Group box
+            Type("1\n");
             Click("0#" + Regex.Matches(Ui.Dump(), @"\{0=\}").Count); // the last empty box: Group Controls
             Type("1\n");
             Key(KeyCode.Escape);

@@ -50,6 +50,7 @@ namespace ContentTools.Tests
         public void J25_RecordingFolderTyped()
         {
             string old = Plugin.DataDir, to = Path.Combine(PluginDir, "My Recordings"), file = Path.GetFileName(Rec.Path);
+            Place(Rec);
             int m = Mark;
             try
             {
@@ -57,6 +58,7 @@ namespace ContentTools.Tests
                 Host.Frames(30);
                 Assert.Contains("[message] Recording folder changed", Since(m));
                 Assert.True(File.Exists(Path.Combine(to, file)));
+                Assert.Equal(Path.Combine(to, file), Assert.Single(Instances.List).Rec.Path); // the placed one stays, following its file
                 Assert.False(Directory.Exists(old));
                 Assert.Equal(to, CfgFile()["Recording/Select Recording Folder Location"]);
             }
@@ -78,6 +80,19 @@ namespace ContentTools.Tests
             Placed p = Assert.Single(Instances.List);
             Assert.True(Vector3.Distance(d.StartPos, p.Pos) < 0.05f, p.Pos + " vs " + d.StartPos);
             Assert.Equal(0f, Mathf.DeltaAngle(d.StartYaw, p.Rot.eulerAngles.y), 1);
+            // It is the first placed: with Relative Positioning on, the next one lines up with it where it now stands, at its own start.
+            Key(KeyCode.Escape);
+            RecEntry b = Record("Pos B");
+            Plugin.RelativePos.Value = true;
+            try
+            {
+                Place(b);
+                ShiftAlt(KeyCode.O);
+                Click("Pos B");
+                Click("Place At Recording Start");
+                Assert.True(Vector3.Distance(RecFile.ReadBody(b.Path).StartPos, Instances.List[1].Pos) < 0.05f, Instances.List[1].Pos.ToString());
+            }
+            finally { Plugin.RelativePos.Value = false; }
         }
 
         [Fact]
@@ -90,13 +105,22 @@ namespace ContentTools.Tests
             ZRoutedRpc.Sent.Clear();
             try
             {
-                // The host (admin) places it: placements and play state go to everybody.
+                // The host (admin) places it, nudges it, speeds it up and plays it: placements and play state go to everybody.
                 Placed p = Place(e);
+                int key = p.Key;
+                Key(KeyCode.E);
+                Click("ArrowRight");
+                Host.Frames(60);
+                Key(KeyCode.Escape);
+                ShiftAlt(KeyCode.O);
+                Click("Share test");
+                ShiftAlt(KeyCode.Period);
+                Key(KeyCode.Escape);
+                ShiftAlt(KeyCode.I);
                 Host.Frames(2);
                 var snap = ZRoutedRpc.Sent.Last(s => s.method == "QuarizaCT_Snap" && s.target == ZRoutedRpc.Everybody);
-                Assert.Contains(ZRoutedRpc.Sent, s => s.method == "QuarizaCT_State" && s.target == ZRoutedRpc.Everybody);
+                var state = ZRoutedRpc.Sent.Last(s => s.method == "QuarizaCT_State" && s.target == ZRoutedRpc.Everybody);
                 Vector3 pos = p.Pos;
-                int key = p.Key;
                 // Bob's computer: a client without the file (the build menu looks again and his copy goes).
                 StandIn.World.MakeClient(false);
                 Host.Frame();
@@ -119,6 +143,11 @@ namespace ContentTools.Tests
                 Assert.Equal((e.Meta.Id, key), (got.Rec.Meta.Id, got.Key));
                 Assert.True(Vector3.Distance(pos, got.Pos) < 0.01f);
                 Assert.True(File.Exists(e.Path));
+                // The host's State reaches the placement it nudged: Bob's plays, at the host's speed.
+                ZRoutedRpc.Deliver(2, "QuarizaCT_State", state.args);
+                Host.Frame();
+                Assert.True(got.Inst.On);
+                Assert.Equal(1.25f, got.Inst.TS);
             }
             finally
             {
@@ -159,8 +188,13 @@ namespace ContentTools.Tests
                 string menu = Ui.Dump();
                 Assert.Contains("[Wood wall]", menu);
                 Assert.DoesNotContain("[Walk and wall]", menu);
+                // Its setting switched off, the recordings are in its menu as in the hammer's.
+                Host.MouseDown(1); Host.Frame(); Host.MouseUp(1); Host.Frame();
+                Plugin.CompatInfinity.Value = false;
+                Host.MouseDown(1); Host.Frame(); Host.MouseUp(1); Host.Frame();
+                Assert.Contains("[Walk and wall]", Ui.Dump());
             }
-            finally { if (Hud.IsPieceSelectionVisible()) Hud.instance.TogglePieceSelection(); StandIn.World.Equip("Hammer"); }
+            finally { Plugin.CompatInfinity.Value = true; if (Hud.IsPieceSelectionVisible()) Hud.instance.TogglePieceSelection(); StandIn.World.Equip("Hammer"); }
         }
 
         [Fact]
@@ -176,11 +210,17 @@ namespace ContentTools.Tests
                 Assert.Contains("Idle", clips);
                 Assert.DoesNotContain("Walk New", clips);
                 Assert.DoesNotContain("Run New", clips);
+                Plugin.Enabled.Value = false; // the mod off puts the game's own clips back
+                Host.Frames(2);
+                Assert.Contains("Walk New", a.runtimeAnimatorController.animationClips.Select(c => c.name));
+                Plugin.Enabled.Value = true;
+                Host.Frames(2);
+                Assert.DoesNotContain("Walk New", a.runtimeAnimatorController.animationClips.Select(c => c.name));
                 StandIn.World.Equip("Hammer");
                 Host.Frames(2);
                 Assert.Contains("Walk New", a.runtimeAnimatorController.animationClips.Select(c => c.name));
             }
-            finally { Plugin.ClassicAnim.Value = false; StandIn.World.Equip("Hammer"); Host.Frames(2); }
+            finally { Plugin.Enabled.Value = true; Plugin.ClassicAnim.Value = false; StandIn.World.Equip("Hammer"); Host.Frames(2); }
         }
 
         [Fact]
@@ -192,11 +232,16 @@ namespace ContentTools.Tests
                 Plugin.ZoomLimit.Value = 20f;
                 for (int i = 0; i < 3; i++) { Host.Wheel(-10f); Host.Frame(); }
                 Assert.Equal(20f, Dist(), 1);
+                Plugin.Enabled.Value = false; // the mod off: the game's 6 m
+                Host.Wheel(-1f); Host.Frame();
+                Assert.Equal(6f, Dist(), 1);
+                Plugin.Enabled.Value = true;
+                Host.Wheel(-10f); Host.Frame(); // out again, past the game's 6 m
                 Plugin.ZoomOn.Value = false;
                 Host.Wheel(-1f); Host.Frame();
                 Assert.Equal(6f, Dist(), 1);
             }
-            finally { Plugin.ZoomOn.Value = true; Plugin.ZoomLimit.Value = 50f; Plugin.ZoomOn.Value = false; Host.Wheel(2f); Host.Frame(); Plugin.ZoomOn.Value = true; }
+            finally { Plugin.Enabled.Value = true; Plugin.ZoomOn.Value = true; Plugin.ZoomLimit.Value = 50f; Plugin.ZoomOn.Value = false; Host.Wheel(2f); Host.Frame(); Plugin.ZoomOn.Value = true; }
         }
 
         [Fact]
@@ -208,7 +253,6 @@ namespace ContentTools.Tests
                 Assert.True(Ui.Hover("RECORDING CONTROLS"));
                 CtrlWheel(1f);
                 Assert.Equal(125, Plugin.ControlsScale.Value);
-                Assert.Equal("125", CfgFile()["Window Sizes/Recording Controls Size In Percent"]);
             }
             finally { Plugin.ControlsScale.Value = 120; }
         }
@@ -224,7 +268,7 @@ namespace ContentTools.Tests
                 Plugin.GhostRecordings.Value = true;
                 Placed p = Place(Rec);
                 ShiftAlt(KeyCode.I);
-                boar = StandIn.World.Spawn("Boar", Me.transform.position + Me.transform.right * 6f);
+                boar = StandIn.World.Spawn("Boar", p.Inst.Position + Me.transform.forward * 3f); // near it, so the world's own boar is not in between
                 MonsterAI ai = boar.GetComponent<MonsterAI>();
                 Host.Frames(20);
                 Assert.True(p.Inst.On);

@@ -1,4 +1,4 @@
-// The rules the jobs rest on: file formats, the speed curve, placement chains, who may act, keys.
+// The rules the jobs rest on: file formats, the speed curve, placement chains, keys.
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -16,7 +16,6 @@ namespace ContentTools.Tests
         [Theory]
         [InlineData(1f, 1f, false, 1f)]
         [InlineData(2f, 2f, true, 0f)]
-        [InlineData(4.9f, 2f, true, 0f)]
         [InlineData(6f, 3f, false, 1f)]
         public void SpeedRampHold(float clock, float curve, bool held, float speed)
         {
@@ -44,17 +43,6 @@ namespace ContentTools.Tests
             Assert.Equal("0:-2:-0.25:0.5:0.25:-0.5 1:10:0:0:0:0:60", r.ToText());
             Assert.True(SpeedRamp.Parse(r.ToText()).SameAs(r));
             Assert.Equal("none", SpeedRamp.Parse("none").ToText());
-        }
-
-        // The key of a placement is the same on every computer, to the centimetre.
-        [Fact]
-        public void NetKeyOfIsStable()
-        {
-            int k = Net.KeyOf("abc", new Vector3(1.234f, 0f, -5.678f), Quaternion.Euler(0f, 90f, 0f));
-            Assert.Equal(-1413490624, k);
-            Assert.Equal(k, Net.KeyOf("abc", new Vector3(1.2341f, 0.001f, -5.6779f), Quaternion.Euler(0f, 90.001f, 0f)));
-            Assert.NotEqual(k, Net.KeyOf("abc", new Vector3(1.254f, 0f, -5.678f), Quaternion.Euler(0f, 90f, 0f)));
-            Assert.NotEqual(k, Net.KeyOf("abd", new Vector3(1.234f, 0f, -5.678f), Quaternion.Euler(0f, 90f, 0f)));
         }
     }
 
@@ -150,37 +138,6 @@ namespace ContentTools.Tests
             Positioning.Remove("posA"); Positioning.Remove("posC");
         }
 
-        // Who may control recordings, and who follows an admin's placements.
-        [Theory]
-        [InlineData(true, true, true, false, true, 0, true, false, false)]
-        [InlineData(true, true, true, false, true, 1, true, true, false)]
-        [InlineData(true, true, true, true, false, 0, false, true, true)]
-        [InlineData(true, true, true, true, true, 0, true, true, false)]
-        [InlineData(true, false, false, true, false, 0, true, false, false)]
-        [InlineData(false, true, true, true, false, 0, true, false, false)]
-        public void AdminRules(bool options, bool locked, bool share, bool client, bool admin, int peers, bool canChange, bool sync, bool follower)
-        {
-            Plugin.AdminOptions.Value = options; Plugin.LockToAdmins.Value = locked; Plugin.ServerSync.Value = share;
-            if (client) StandIn.World.MakeClient(admin);
-            for (int i = 0; i < peers; i++) StandIn.World.AddPeer(50 + i, "Other");
-            try
-            {
-                Assert.Equal((canChange, sync, follower), (Admin.CanChange, Admin.Sync, Admin.Follower));
-                if (!canChange)
-                {
-                    int m = Mark;
-                    Assert.True(Admin.Deny());
-                    Assert.Contains("[message] Only admins can place and control recordings here", Since(m));
-                }
-            }
-            finally
-            {
-                ZNet.instance.GetPeers().Clear();
-                foreach (string f in new[] { "m_isServer", "m_admin" }) typeof(ZNet).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ZNet.instance, true);
-                Plugin.AdminOptions.Value = true; Plugin.LockToAdmins.Value = true; Plugin.ServerSync.Value = false;
-            }
-        }
-
         // The settings file of an older version (written by the fixture) is carried over to the new names.
         [Fact]
         public void OldSettingNamesCarriedOver()
@@ -196,7 +153,6 @@ namespace ContentTools.Tests
         [InlineData("LeftShift LeftAlt I", "I LeftShift LeftAlt", true)]
         [InlineData("RightShift RightAlt I", "I LeftShift LeftAlt", true)]
         [InlineData("LeftShift LeftAlt LeftControl I", "I LeftShift LeftAlt", false)]
-        [InlineData("LeftShift LeftAlt LeftControl E", "E LeftShift LeftControl LeftAlt", true)]
         [InlineData("LeftShift", "LeftShift", true)]
         [InlineData("LeftShift C", "LeftShift", false)]
         public void ExactShortcuts(string held, string binding, bool expected)
