@@ -110,12 +110,8 @@ namespace Quariza.ContentTools
                 catch { }
             }
             Tracked.Clear();
-            // Marked effect objects are found across the scene, so even untracked ones placed by
-            // this mod are removed. EffectPool.ClearAll has counted them already.
-            foreach (EffectMarker m in UnityEngine.Object.FindObjectsByType<EffectMarker>(FindObjectsSortMode.None))
-            {
-                UnityEngine.Object.Destroy(m.gameObject);
-            }
+            // EffectPool.ClearAll has already found the marked effect objects across the scene, so
+            // even untracked ones placed by this mod are removed, each counted once.
             return n;
         }
     }

@@ -179,10 +179,11 @@ internal static class EffectPool
     public static void Release(string name, GameObject go)
     {
         if (go == null) return;
-        // An unknown name or a full shelf means the instance is destroyed rather than kept.
-        if (!Infos.TryGetValue(name, out var info) || info.Free.Count >= MaxFree) { go.SetActive(false); Object.Destroy(go); return; }
-        // back on the shelf under the hidden holder until it is taken again
+        // Hidden at once, whether it is kept or destroyed, so no sweep finds it again.
         go.SetActive(false);
+        // An unknown name or a full shelf means the instance is destroyed rather than kept.
+        if (!Infos.TryGetValue(name, out var info) || info.Free.Count >= MaxFree) { Object.Destroy(go); return; }
+        // back on the shelf under the hidden holder until it is taken again
         // Parenting under the holder with worldPositionStays false keeps the local pose, and
         // ClearAll then skips it.
         go.transform.SetParent(Holder().transform, false);

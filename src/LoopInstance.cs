@@ -820,7 +820,7 @@ internal sealed partial class LoopInstance
     }
 
     /// <summary>Removes the effects that are playing now, and tells how many there were.</summary>
-    public int ClearEffects() { int n = _live.FindAll(l => l.Go != null).Count; ClearLive(); return n; }
+    public int ClearEffects() => ClearLive();
 
     /// <summary>Mutes this recording's live effects.</summary>
     public void SilenceNow()
@@ -828,15 +828,18 @@ internal sealed partial class LoopInstance
         foreach (var l in _live) Fx.Mute(l.Go, true);
     }
 
-    private void ClearLive()
+    private int ClearLive()
     {
+        int n = 0;
         foreach (var l in _live)
         {
             if (l.Go == null) continue;
+            n++;
             if (l.Pooled) { RestoreLive(l); EffectPool.Release(l.Name, l.Go); }
             else { l.Go.SetActive(false); UnityEngine.Object.Destroy(l.Go); }   // hidden at once, so no sweep finds it again
         }
         _live.Clear();
+        return n;
     }
 
     private void UpdatePieces()
