@@ -170,7 +170,7 @@ namespace Quariza.ContentTools
                 string id = e.Meta.Id;
                 // Ids already synced are skipped even if the player removed the favourite since,
                 // so a removed tag stays removed.
-                if (_synced.Contains(id)) { continue; }
+                if (_synced.Contains(id) || e.Proto == null) { continue; }
                 string tag = e.Meta.Category;
                 int ti = -1;
                 // Tags are matched by display name; the first match wins when two tags share a
