@@ -23,6 +23,8 @@ namespace Quariza.ContentTools
         // Where the copy's head points in its own space, found from its geometry when it is made.
         private static Vector3 _headLocal = Vector3.up;
         private static bool _fitted;
+        // The game's copy already moved into the palm, so it is moved only once.
+        private static GameObject _gripShifted;
         private static float _hideAt;
         private static readonly string[] HandMadeNames = { "Troll", "Troll_Summoned" };
         private static readonly List<Renderer> Hidden = new List<Renderer>();
@@ -313,10 +315,11 @@ namespace Quariza.ContentTools
                     g.transform.rotation = Quaternion.AngleAxis(40f, twist.normalized) * g.transform.rotation;
             }
             // the game's own copy is moved into the palm for creatures that grip
-            if (_visual == null && GripCreature(mob))
+            if (_visual == null && GripCreature(mob) && g != _gripShifted)
             {
                 Vector3 shift = PalmShift(GameHand(mob as Humanoid));
                 g.transform.position += shift;
+                _gripShifted = g;
                 Plugin.Dbg("The Paid Actor: the grip was moved " + shift.magnitude.ToString("0.00") + " m into the palm.");
             }
             Plugin.Dbg("The Paid Actor: the tool was " + turn.ToString("0") + " degrees away from pointing forward-up and was "
