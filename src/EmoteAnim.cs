@@ -148,7 +148,7 @@ internal sealed class EmoteAnim : MonoBehaviour
         _sustained = sustain || !oneshot;
         _t = 0f;
         // The rest pose is taken while still unmodified, before any body pose has been applied.
-        if (!_limbs) CaptureBody();
+        if (!_limbs) { if (_playing) RestoreBody(); CaptureBody(); }
         _playing = true;
         _ending = false;
         return true;
