@@ -157,7 +157,7 @@ internal static class GhostScrub
         if (_pieceRoot == null && _d.Pieces.Count > 0) BuildPieces();
         // Setting State back to -1 makes the next UpdateGhostPieces rebuild every dynamic piece
         // for the current time.
-        foreach (var g in _gdyn) { g.Go = null; g.State = -1; }   // re-shown by UpdateGhostPieces
+        foreach (var g in _gdyn) { if (g.Go != null) UnityEngine.Object.Destroy(g.Go); g.Go = null; g.State = -1; }   // re-shown by UpdateGhostPieces
         _active = -1; _posed = false;
         return true;
     }
