@@ -35,9 +35,9 @@ namespace Quariza.ContentTools
             // The cut is clamped to half the shorter side of the inset rect so the corners never
             // overlap.
             float c = Mathf.Max(0f, Mathf.Min(xmax - xmin, ymax - ymin) * 0.5f);
-            // Offsetting by d moves each diagonal edge by d, so the cut grows by d times (sqrt 2 -
-            // 1) to keep the diagonals parallel. For example, d = 1 adds about 0.414.
-            float cut = Mathf.Clamp(Cut + d * (Root2 - 1f), 0f, c);
+            // Offsetting by d moves each diagonal edge by d, so the cut changes by d times (sqrt 2 -
+            // 2) to keep the diagonals parallel. For example, d = 1 takes off about 0.586.
+            float cut = Mathf.Clamp(Cut + d * (Root2 - 2f), 0f, c);
             return new[]
             {
                 new Vector2(xmin + cut, ymin), new Vector2(xmax - cut, ymin),
