@@ -175,6 +175,10 @@ namespace Quariza.ContentTools
                     case UnityEngine.Rendering.ShaderPropertyType.Color:
                         {
                             Color c = m.GetColor(name);
+                            if (QualitySettings.activeColorSpace == ColorSpace.Linear)
+                            {
+                                c = c.linear;
+                            }
                             into.Add(new Prop { Name = name, Kind = 1, A = c.r, B = c.g, C = c.b, D = c.a });
                         }
                         break;

@@ -20,6 +20,13 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None }
+    public enum ColorSpace { Gamma, Linear }
+
+    // The project's colour space; the stand-in draws nothing, so it keeps the engine's default.
+    public static class QualitySettings
+    {
+        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Gamma;
+    }
 
     public class Renderer : Component
     {
