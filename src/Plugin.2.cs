@@ -177,6 +177,7 @@ namespace Quariza.ContentTools
             if (oldSection == null && MovedFrom.TryGetValue(key, out oldSec)) oldSection = oldSec;
             // carry the old value over only when the option really moved to another section or key
             if (oldSection != null && (oldSection != section || (oldKey ?? key) != key)
+                && !OldValues.ContainsKey(section + "\n" + key)
                 && OldValues.TryGetValue(oldSection + "\n" + (oldKey ?? key), out oldValue))
             {
                 try { entry.SetSerializedValue(oldValue); _migrated++; }
