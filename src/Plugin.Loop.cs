@@ -400,6 +400,7 @@ namespace Quariza.ContentTools
 
             Pose();
             UpdatePieces();
+            UpdateObjs();
             _posedT = _t;
         }
 
@@ -488,7 +489,7 @@ namespace Quariza.ContentTools
             // Everything live is thrown away and rebuilt for the new time.
             long p = Prof.Start();
             ClearLive(); SeekFx();
-            Pose(); UpdatePieces();
+            Pose(); UpdatePieces(); UpdateObjs();
             _posedT = _t;
             Prof.Add(3, p);
         }
