@@ -71,8 +71,8 @@ namespace Quariza.ContentTools
         // name; the first row read for an id is the one kept.
         private static void Load()
         {
-            // Marked loaded before reading, so a file that fails to read is not retried on every
-            // call; the table then stays as far as it was read.
+            // Marked loaded before reading; if a file fails to read, the mark is taken back, so
+            // the table is read again on the next call and is not written until it is read whole.
             if (_loaded) return;
             _loaded = true;
             ById.Clear();
@@ -122,6 +122,7 @@ namespace Quariza.ContentTools
             }
             catch (Exception e)
             {
+                _loaded = false;
                 Plugin.Warn("Could not read Positioning Data.txt: " + e.Message);
             }
         }
@@ -182,6 +183,7 @@ namespace Quariza.ContentTools
 
         private static void Write()
         {
+            if (!_loaded) return;
             try
             {
                 var all = new List<Entry>(ById.Values);
