@@ -71,7 +71,8 @@ namespace Quariza.ContentTools
 
         private static void Load()
         {
-            // _loaded is set before reading, so a file that fails is not retried on every call.
+            // _loaded is set before reading and cleared again if reading fails, so the next call
+            // retries and Write leaves the file alone until a read succeeds.
             // ById then keeps whatever was read before the failure.
             if (_loaded) return;
             _loaded = true;
@@ -115,7 +116,7 @@ namespace Quariza.ContentTools
                     Finish(name, its);
                 }
             }
-            catch (Exception e) { Plugin.Warn("Could not read " + FileName + ": " + e.Message); }
+            catch (Exception e) { _loaded = false; Plugin.Warn("Could not read " + FileName + ": " + e.Message); }
         }
 
         /// <summary>
@@ -156,10 +157,12 @@ namespace Quariza.ContentTools
         }
 
         /// <summary>
-        /// This rewrites the whole file from ById, oldest first. Failures are only logged.
+        /// This rewrites the whole file from ById, oldest first, unless the last Load failed.
+        /// Failures are only logged.
         /// </summary>
         private static void Write()
         {
+            if (!_loaded) return;
             try
             {
                 var all = new List<Entry>(ById.Values);

@@ -93,6 +93,14 @@ namespace ContentTools.Tests
                 Assert.True(Vector3.Distance(RecFile.ReadBody(b.Path).StartPos, Instances.List[1].Pos) < 0.05f, Instances.List[1].Pos.ToString());
             }
             finally { Plugin.RelativePos.Value = false; }
+            // "Positioning Data.txt" held open by another program while a recording is saved loses no section once it is free.
+            Key(KeyCode.Escape);
+            string data = Path.Combine(Plugin.DataDir, Positioning.FileName);
+            Positioning.FolderChanged();
+            using (new FileStream(data, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) Record("Pos C");
+            Record("Pos D");
+            StandIn.World.Walk(-4f, -4f);
+            Assert.Contains("## Pos B ##", File.ReadAllText(data));
         }
 
         [Fact]
