@@ -330,7 +330,7 @@ namespace Quariza.ContentTools
             var nameRect = new Rect(x, y, bw, 44);
             Outline(nameRect);
             GUI.SetNextControlName("ct_name");
-            // The name is limited to 40 characters and the description to 400; a limit of 0 leaves
+            // The name is limited to 40 characters and the description to 400; a limit of -1 leaves
             // the category unlimited.
             _name = GUI.TextField(nameRect, _name, 40, _field);
             if (_name.Length == 0)
@@ -347,7 +347,7 @@ namespace Quariza.ContentTools
             var catRect = new Rect(x, y, catW, 44);
             Outline(catRect);
             GUI.SetNextControlName("ct_cat");
-            _cat = GUI.TextField(catRect, _cat, 0, _field);
+            _cat = GUI.TextField(catRect, _cat, -1, _field);
             if (_cat.Length == 0)
                 GUI.Label(catRect, "Name here will appear in the Fav tab of the build menu", _hint);
             var arrow = new Rect(x + catW + 8, y, 48, 44);

@@ -84,6 +84,21 @@ namespace ContentTools.Tests
             Assert.Equal(("Save test", "Tests"), (meta.Name, meta.Category));
             Assert.True(meta.Icon.Length > 0 && File.Exists(Path.Combine(Plugin.LocalDir, "Icons", e.Meta.Id + "_v2.png")));
             Assert.DoesNotContain("SAVE RECORDING", Ui.Dump());
+            // Where the game's text box can't be copied, the drawn window takes the category too.
+            var failed = typeof(GameUi).GetField("_failed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            failed.SetValue(null, true);
+            try
+            {
+                Key(KeyCode.I);
+                Key(KeyCode.O);
+                Type("Plain");
+                Click("ct_cat");
+                Type("Tests");
+                Click("SAVE");
+                Host.Frame();
+                Assert.Contains(Library.Entries, e => e.Meta.Name == "Plain" && e.Meta.Category == "Tests");
+            }
+            finally { failed.SetValue(null, false); }
         }
 
         [Fact]

@@ -345,7 +345,7 @@ namespace StandIn
             {
                 foreach (char ch in _typed)
                     if (ch == '\b') c.Text = c.Text.Substring(0, Math.Max(0, c.Text.Length - 1));
-                    else if ((ch != '\n' || area) && (max <= 0 || c.Text.Length < max)) c.Text += ch;
+                    else if ((ch != '\n' || area) && (max < 0 || c.Text.Length < max)) c.Text += ch;
                 _typed = null;
             }
             return c.Text;
