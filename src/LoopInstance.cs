@@ -275,6 +275,7 @@ internal sealed partial class LoopInstance
         _posedT = -1f;
         Pose();                         // body returns to its spot at the new place
         UpdatePieces();
+        UpdateObjs();
         _posedT = _t;
     }
 
@@ -428,6 +429,7 @@ internal sealed partial class LoopInstance
         _revDirty = true;
         Pose();
         UpdatePieces();
+        UpdateObjs();
         _posedT = _t;
         Prof.Add(3, tJ);
     }
