@@ -122,12 +122,12 @@ namespace Quariza.ContentTools
         // How much taller than a player the creature is, from its collider, kept between 1 and 4.
         private static float SizeFactor(Character mob)
         {
-            float reach = 1.8f;
+            float height = 1.8f;
             Collider c = mob != null ? mob.GetComponent<Collider>() : null;
-            if (c != null) reach = c.bounds.size.y;
+            if (c != null) height = c.bounds.size.y;
             // 1.8 m is taken as a player's height. Example: a 3.6 m collider gives 2; anything
             // shorter than a player gives 1, anything over 7.2 m gives 4.
-            return Mathf.Clamp(reach / 1.8f, 1f, 4f);
+            return Mathf.Clamp(height / 1.8f, 1f, 4f);
         }
 
         private static bool NoTools(Character mob)

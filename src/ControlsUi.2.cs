@@ -880,7 +880,7 @@ internal static class ControlsUi
     static KeyCode[] _keyList;           // every key that can be polled
     static readonly List<KeyRow> KeyRows = new List<KeyRow>();
     static readonly List<KeyCode> Raw = new List<KeyCode>();      // the keys pressed so far, in order
-    static readonly List<KeyCode> Combo3 = new List<KeyCode>();   // ... as left-hand keys, at most four
+    static readonly List<KeyCode> ComboKeys = new List<KeyCode>();   // ... as left-hand keys, at most four
 
     internal static bool Listening { get { return _listen != null; } }   // a keyboard shortcut is being recorded
     internal static void CancelListen()
@@ -1062,7 +1062,7 @@ internal static class ControlsUi
         // count as a key.
         _listenFrame = Time.frameCount;
         Raw.Clear();
-        Combo3.Clear();
+        ComboKeys.Clear();
         Say("Press the keys you want for \"" + e.Definition.Key + "\" and let go. Esc cancels.");
         Refresh3();
     }
@@ -1118,17 +1118,17 @@ internal static class ControlsUi
             }
         }
         finally { Plugin.PassInput = false; }
-        Combo3.Clear();
+        ComboKeys.Clear();
         foreach (KeyCode k in Raw)
         {
             KeyCode n = Normal(k);
             // Right and left modifiers become one key, and only the first four distinct keys
             // count.
-            if (!Combo3.Contains(n) && Combo3.Count < 4) Combo3.Add(n);
+            if (!ComboKeys.Contains(n) && ComboKeys.Count < 4) ComboKeys.Add(n);
         }
         // Commits only when something was pressed and every key is now up, so the order of letting
         // go does not matter.
-        if (Combo3.Count > 0 && !held) Finish();
+        if (ComboKeys.Count > 0 && !held) Finish();
     }
     // Stores the recorded keys, unless another shortcut already uses them
     static void Finish()
@@ -1140,14 +1140,14 @@ internal static class ControlsUi
         bool single = e.SettingType == typeof(KeyCode);
         // The last key pressed is the main key; the ones before it are modifiers. Shift, Alt, O
         // gives Shift+Alt+O.
-        KeyCode main = Combo3[Combo3.Count - 1];
+        KeyCode main = ComboKeys[ComboKeys.Count - 1];
         object value;
         // A single-key entry keeps only the last key pressed.
         if (single) value = main;
         else
         {
-            KeyCode[] mods = new KeyCode[Combo3.Count - 1];
-            for (int i = 0; i < mods.Length; i++) mods[i] = Combo3[i];
+            KeyCode[] mods = new KeyCode[ComboKeys.Count - 1];
+            for (int i = 0; i < mods.Length; i++) mods[i] = ComboKeys[i];
             value = new KeyboardShortcut(main, mods);
         }
         string sig = Signature(value);
@@ -1162,7 +1162,7 @@ internal static class ControlsUi
             }
         }
         e.BoxedValue = value;
-        Say("\"" + e.Definition.Key + "\" is now " + Show(value) + (single && Combo3.Count > 1 ? " (this one takes a single key, so only the last key you pressed counts)." : "."));
+        Say("\"" + e.Definition.Key + "\" is now " + Show(value) + (single && ComboKeys.Count > 1 ? " (this one takes a single key, so only the last key you pressed counts)." : "."));
         Refresh3();
     }
     // Redraws page 3: the key texts, the message line and the scroll position
@@ -1172,7 +1172,7 @@ internal static class ControlsUi
         foreach (KeyRow row in KeyRows)
         {
             if (row.KeyText == null) continue;
-            string t = ReferenceEquals(_listen, row.E) ? (Combo3.Count > 0 ? ComboText() + "..." : "Press the keys...") : Show(row.E.BoxedValue);
+            string t = ReferenceEquals(_listen, row.E) ? (ComboKeys.Count > 0 ? ComboText() + "..." : "Press the keys...") : Show(row.E.BoxedValue);
             if (row.KeyText.text != t) row.KeyText.text = t;
             Color col = ReferenceEquals(_listen, row.E) ? GameUi.Gold : GameUi.White;
             if (row.KeyText.color != col) row.KeyText.color = col;
@@ -1204,7 +1204,7 @@ internal static class ControlsUi
     static string ComboText()
     {
         string s = "";
-        foreach (KeyCode k in Combo3) s += (s.Length > 0 ? "+" : "") + KeyName(k);
+        foreach (KeyCode k in ComboKeys) s += (s.Length > 0 ? "+" : "") + KeyName(k);
         return s;
     }
 

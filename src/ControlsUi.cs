@@ -117,7 +117,7 @@ namespace Quariza.ContentTools
         static readonly List<KeyRow> KeyRows = new List<KeyRow>();
         // Keys pressed so far while recording one shortcut, and the set that counts.
         static readonly List<KeyCode> Raw = new List<KeyCode>();
-        static readonly List<KeyCode> Combo3 = new List<KeyCode>();
+        static readonly List<KeyCode> ComboKeys = new List<KeyCode>();
         static KeyCode[] _keyList;
         const string K3Intro = "All of my mod's keybinds are listed here, for easily changing things.";
 
@@ -1377,7 +1377,7 @@ namespace Quariza.ContentTools
             _listenFrame = Time.frameCount;
             // Both key lists start empty for each new recording.
             Raw.Clear();
-            Combo3.Clear();
+            ComboKeys.Clear();
             Say("Press the keys you want for \"" + e.Definition.Key + "\" and let go. Esc cancels.");
             Refresh3();
         }
@@ -1441,18 +1441,18 @@ namespace Quariza.ContentTools
             {
                 Plugin.PassInput = false;
             }
-            Combo3.Clear();
+            ComboKeys.Clear();
             // Left and right modifiers merge and each key counts once. At most the first four
             // distinct keys are kept, in the order they were pressed. Raw keeps every key of this
-            // recording, so Combo3 is rebuilt from it on each frame.
+            // recording, so ComboKeys is rebuilt from it on each frame.
             foreach (KeyCode k in Raw)
             {
                 KeyCode n = Normal(k);
-                if (!Combo3.Contains(n) && Combo3.Count < 4) Combo3.Add(n);
+                if (!ComboKeys.Contains(n) && ComboKeys.Count < 4) ComboKeys.Add(n);
             }
             // Finishes only once at least one key was caught and every key is up again. Holding
             // Shift and Alt and then pressing O therefore gives one combination.
-            if (Combo3.Count > 0 && !anyHeld) Finish();
+            if (ComboKeys.Count > 0 && !anyHeld) Finish();
         }
 
         static void Finish()
@@ -1463,13 +1463,13 @@ namespace Quariza.ContentTools
             bool single = entry.SettingType == typeof(KeyCode);
             // The last kept key is the main key, and the ones before it are the modifiers. Shift,
             // Alt, O pressed in that order give O with Shift and Alt.
-            KeyCode main = Combo3[Combo3.Count - 1];
+            KeyCode main = ComboKeys[ComboKeys.Count - 1];
             object value;
             if (single) value = main;
             else
             {
-                KeyCode[] mods = new KeyCode[Combo3.Count - 1];
-                for (int i = 0; i < mods.Length; i++) mods[i] = Combo3[i];
+                KeyCode[] mods = new KeyCode[ComboKeys.Count - 1];
+                for (int i = 0; i < mods.Length; i++) mods[i] = ComboKeys[i];
                 value = new KeyboardShortcut(main, mods);
             }
             string sig = Signature(value);
@@ -1486,7 +1486,7 @@ namespace Quariza.ContentTools
             }
             entry.BoxedValue = value;
             // For a single-key setting, the note tells the player that only the last key was kept.
-            Say("\"" + entry.Definition.Key + "\" is now " + Show(value) + (single && Combo3.Count > 1 ? " (this one takes a single key, so only the last key you pressed counts)." : "."));
+            Say("\"" + entry.Definition.Key + "\" is now " + Show(value) + (single && ComboKeys.Count > 1 ? " (this one takes a single key, so only the last key you pressed counts)." : "."));
             Refresh3();
         }
 
@@ -1514,7 +1514,7 @@ namespace Quariza.ContentTools
             {
                 if (row.KeyText == null) continue;
                 string want = _listen == row.E
-                    ? (Combo3.Count > 0 ? ComboText() + "..." : "Press the keys...")
+                    ? (ComboKeys.Count > 0 ? ComboText() + "..." : "Press the keys...")
                     : Show(row.E.BoxedValue);
                 if (row.KeyText.text != want) row.KeyText.text = want;
                 Color col = _listen == row.E ? GameUi.Gold : GameUi.White;
@@ -1553,7 +1553,7 @@ namespace Quariza.ContentTools
         static string ComboText()
         {
             string s = "";
-            foreach (KeyCode k in Combo3) s = s + (s.Length > 0 ? "+" : "") + KeyName(k);
+            foreach (KeyCode k in ComboKeys) s = s + (s.Length > 0 ? "+" : "") + KeyName(k);
             return s;
         }
 

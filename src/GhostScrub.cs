@@ -373,8 +373,8 @@ internal static class GhostScrub
         // Other recording previews, and anything without a valid network view, are never snapped
         // to.
         if (owner == null || owner.GetComponent<RecProto>() != null) return false;
-        var zdo = owner.GetComponent<ZNetView>();
-        return zdo != null && zdo.IsValid();
+        var nv = owner.GetComponent<ZNetView>();
+        return nv != null && nv.IsValid();
     }
 
     // A prefab's own marks, read the same way the placed pieces are (the children tagged

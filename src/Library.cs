@@ -656,15 +656,15 @@ internal static class ListNav
         Plugin.PassInput = true; // let our own key reads through
         try
         {
-            bool down = Input.GetKey(KeyCode.UpArrow), dn = Input.GetKey(KeyCode.DownArrow);
+            bool up = Input.GetKey(KeyCode.UpArrow), down = Input.GetKey(KeyCode.DownArrow);
             if (Input.GetKeyDown(KeyCode.UpArrow)) dir = -1;
             else if (Input.GetKeyDown(KeyCode.DownArrow)) dir = 1;
-            else if (down ^ dn && _held && Time.unscaledTime >= _next)
-                dir = down ? -1 : 1;
+            else if (up ^ down && _held && Time.unscaledTime >= _next)
+                dir = up ? -1 : 1;
             // First press waits 0.4 s before repeating, then repeats every 0.06 s. Unscaled time
             // keeps this working while the game is paused.
             if (dir != 0) { _next = Time.unscaledTime + (_held ? 0.06f : 0.4f); _held = true; }
-            if (!down && !dn) _held = false;
+            if (!up && !down) _held = false;
         }
         finally { Plugin.PassInput = false; }
         return dir;

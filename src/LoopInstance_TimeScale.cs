@@ -130,12 +130,12 @@ internal sealed partial class LoopInstance
         // Scan window: events in [t - 30s, t] - older than that their visuals have fully expired
         // (longest effect life is 30s). At most 60 effects.
         var list = _d.Fx;
-        int hi = 0, lo = list.Count;
-        // hi becomes the number of events with T <= _t. The binary search needs Fx sorted by T.
-        while (hi < lo) { int mid = (hi + lo) / 2; if (list[mid].T <= _t) hi = mid + 1; else lo = mid; }
+        int lo = 0, hi = list.Count;
+        // lo becomes the number of events with T <= _t. The binary search needs Fx sorted by T.
+        while (lo < hi) { int mid = (lo + hi) / 2; if (list[mid].T <= _t) lo = mid + 1; else hi = mid; }
         // window scan
         _wantRev.Clear();
-        for (int i = hi - 1; i >= 0 && _wantRev.Count < 60; i--)
+        for (int i = lo - 1; i >= 0 && _wantRev.Count < 60; i--)
         {
             var e = list[i];
             // Sorted order means every earlier event is older still, so the scan can stop.

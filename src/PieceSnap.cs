@@ -376,20 +376,20 @@ namespace Quariza.ContentTools
         public void Apply(GameObject go)
         {
             Transform root = go.transform;
-            var shown = new HashSet<GameObject>();
+            var wearParts = new HashSet<GameObject>();
             var wear = go.GetComponentInChildren<WearNTear>(true);
             if (wear != null)
             {
                 // The wear-state objects are left alone so the piece's own wear display keeps
                 // control of which one is shown.
-                if (wear.m_new != null) shown.Add(wear.m_new);
-                if (wear.m_worn != null) shown.Add(wear.m_worn);
-                if (wear.m_broken != null) shown.Add(wear.m_broken);
+                if (wear.m_new != null) wearParts.Add(wear.m_new);
+                if (wear.m_worn != null) wearParts.Add(wear.m_worn);
+                if (wear.m_broken != null) wearParts.Add(wear.m_broken);
             }
             foreach (Node n in Nodes)
             {
                 Transform t = Find(root, n.Path);
-                if (t == null || shown.Contains(t.gameObject))
+                if (t == null || wearParts.Contains(t.gameObject))
                 {
                     continue;
                 }

@@ -43,8 +43,8 @@ internal sealed class RecDoor : MonoBehaviour, Hoverable, Interactable
         }
         // A negative dot product means the user is behind the door's forward axis; with no user
         // the door opens as -1.
-        bool infront = user != null && Vector3.Dot(transform.forward, (user.transform.position - transform.position).normalized) < 0f;
-        _state = _state != 0 ? 0 : (infront ? 1 : -1);
+        bool behind = user != null && Vector3.Dot(transform.forward, (user.transform.position - transform.position).normalized) < 0f;
+        _state = _state != 0 ? 0 : (behind ? 1 : -1);
         if (Anim != null)
         {
             Anim.SetInteger("state", _state);
