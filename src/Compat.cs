@@ -339,12 +339,12 @@ namespace Quariza.ContentTools
         // ---- actions / pieces / effects from other tools and mod code --------
         // Gate for mod-API calls: actions and tool pieces have their own
         // switches
-        private enum ConfigEntryProxy { Actions, Tools }
+        private enum ApiGate { Actions, Tools }
 
-        private static bool Allow(ConfigEntryProxy which)
+        private static bool Allow(ApiGate which)
         {
             if (!On) return false;
-            return which == ConfigEntryProxy.Actions
+            return which == ApiGate.Actions
                 ? Plugin.CompatActions.Value
                 : Plugin.CompatTools.Value;
         }
@@ -364,32 +364,32 @@ namespace Quariza.ContentTools
 
         internal static bool Act(string mod, string id, string data, Vector3? pos, Quaternion? rot)
         {
-            return Allow(ConfigEntryProxy.Actions)
+            return Allow(ApiGate.Actions)
                 && Recorder.NoteAction(mod, id, data, pos, rot);
         }
 
         internal static bool Fx(string prefab, Vector3 pos, Quaternion rot)
         {
-            return Allow(ConfigEntryProxy.Actions)
+            return Allow(ApiGate.Actions)
                 && Recorder.NoteEffectAt(prefab, pos, rot, Vector3.one);
         }
 
         internal static bool PieceLive(GameObject go)
         {
-            if (!Allow(ConfigEntryProxy.Tools) || go == null) return false;
+            if (!Allow(ApiGate.Tools) || go == null) return false;
             Piece p = go.GetComponent<Piece>();
             return p != null && Recorder.NotePieceFromTool(p);
         }
 
         internal static bool PieceVirtual(string prefab, Vector3 pos, Quaternion rot, Vector3 scale)
         {
-            return Allow(ConfigEntryProxy.Tools)
+            return Allow(ApiGate.Tools)
                 && Recorder.NoteVirtualPiece(prefab, pos, rot, scale);
         }
 
         internal static bool Obj(GameObject go)
         {
-            if (!Allow(ConfigEntryProxy.Tools) || go == null || !Recorder.Recording) return false;
+            if (!Allow(ApiGate.Tools) || go == null || !Recorder.Recording) return false;
             Recorder.OnObject(go);
             return true;
         }

@@ -242,12 +242,12 @@ internal sealed class EmoteAnim : MonoBehaviour
         // The arm angles have no bones to go to here, so they become a small wobble: a sum of 400
         // degrees gives 0.2.
         float arm = (p.LRaise + p.RRaise + p.LFwd + p.RFwd) * 0.0005f;
-        float crouch = (p.HipsYaw + p.SpineYaw + p.HeadYaw * 0.5f) * k;
+        float twist = (p.HipsYaw + p.SpineYaw + p.HeadYaw * 0.5f) * k;
         float bow = (p.SpinePitch + p.HeadPitch * 0.4f) * k;
         float sway = (p.HeadRoll + p.SpineRoll + (p.LRaise - p.RRaise) * 0.04f) * k + arm * 8f * Mathf.Sin(_t * 9f) * k;
         // Drop is a fraction of height, so 0.25 at a height of 1.8 lowers the figure by 0.45.
         float drop = (p.Drop * _height - arm * 0.1f * Mathf.Abs(Mathf.Sin(_t * 7f))) * k;
-        var turn = Quaternion.AngleAxis(crouch, Vector3.up) * Quaternion.AngleAxis(sway, root.forward)
+        var turn = Quaternion.AngleAxis(twist, Vector3.up) * Quaternion.AngleAxis(sway, root.forward)
             * Quaternion.AngleAxis(bow, root.right);
         for (int i = 0; i < _bodyParts.Count; i++)
         {

@@ -194,7 +194,7 @@ namespace Quariza.ContentTools
         private static void TickResize()
         {
             if (_root == null || !_root.activeSelf || _sizeEntry == null) return;
-            if (!CtrlHeld()) return;
+            if (!ResizeKeyHeld()) return;
             float dy = Input.mouseScrollDelta.y;
             if (Mathf.Abs(dy) < 0.01f) return;
             if (!RectTransformUtility.RectangleContainsScreenPoint((RectTransform)_root.transform, Input.mousePosition, CanvasCamera())) return;
@@ -212,7 +212,7 @@ namespace Quariza.ContentTools
             if (_rebuild != null) _rebuild.Invoke();
         }
 
-        internal static bool CtrlHeld()
+        internal static bool ResizeKeyHeld()
         {
             return Plugin.KeyHeld(Plugin.ResizeKey.Value);
         }
@@ -851,7 +851,7 @@ namespace Quariza.ContentTools
         {
             if (!Visible || Wheels.Count == 0) return;
             // While the resize key is held, the wheel belongs to TickResize.
-            if (CtrlHeld()) return;
+            if (ResizeKeyHeld()) return;
             float dy = Input.mouseScrollDelta.y;
             if (dy == 0f) return;
             // When the direction changes, travel already gathered in the other direction is

@@ -27,8 +27,8 @@ namespace Quariza.ContentTools
         // The playback settings of the side in control.
         internal sealed class Shared
         {
-            public bool Over, Seq, Keep;
-            public float Window;
+            public bool PiecesOverTime, SequenceLoops, KeepLooping;
+            public float MergeWindow;
         }
 
         private const string Hello = "QuarizaCT_Hello", Snap = "QuarizaCT_Snap", State = "QuarizaCT_State", Need = "QuarizaCT_Need", Data = "QuarizaCT_Data";
@@ -156,7 +156,7 @@ namespace Quariza.ContentTools
         private static void OnState(long from, ZPackage z)
         {
             if (Skip(from) || !Admin.Follower) return;
-            Settings = new Shared { Over = z.ReadBool(), Window = z.ReadSingle(), Seq = z.ReadBool(), Keep = z.ReadBool() };
+            Settings = new Shared { PiecesOverTime = z.ReadBool(), MergeWindow = z.ReadSingle(), SequenceLoops = z.ReadBool(), KeepLooping = z.ReadBool() };
             for (int n = z.ReadInt(); n > 0; n--)
             {
                 int key = z.ReadInt(); float t = z.ReadSingle(); bool on = z.ReadBool(); float ts = z.ReadSingle();

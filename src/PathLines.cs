@@ -8,9 +8,9 @@ namespace Quariza.ContentTools
     internal static class PathLines
     {
         /// <summary>
-        /// Each dash is 0.16 m long followed by a 0.2 m gap and is 0.056 m wide (twice Half).
+        /// Each dash is 0.16 m long followed by a 0.2 m gap and is 0.056 m wide (twice HalfWidth).
         /// </summary>
-        private const float On = 0.16f, Period = 0.36f, Half = 0.028f;   // little raised pills
+        private const float DashLength = 0.16f, Period = 0.36f, HalfWidth = 0.028f;   // little raised pills
         private const float ShowRange = 90f;   // path pieces inside this radius are drawn
         private const float Lift = 0.06f;      // just above the ground, so the terrain does not swallow them
         private static Material _mat;
@@ -127,7 +127,7 @@ namespace Quariza.ContentTools
                         // is skipped.
                         if (over.sqrMagnitude > 1e-6f)
                         {
-                            over = over.normalized * Half;
+                            over = over.normalized * HalfWidth;
                             if (!began)
                             {
                                 began = true;
@@ -141,11 +141,11 @@ namespace Quariza.ContentTools
                                 // The phase comes from distance along the whole path, so dashes
                                 // run on across segment joins.
                                 float phase = d % Period;
-                                if (phase < On)
+                                if (phase < DashLength)
                                 {
                                     // The step has a floor of 1e-4 so float rounding can never
                                     // stall the loop at one distance.
-                                    float seen = Mathf.Max(1e-4f, Mathf.Min(On - phase, accB - d));
+                                    float seen = Mathf.Max(1e-4f, Mathf.Min(DashLength - phase, accB - d));
                                     Vector3 p0 = a + along * (d - acc);
                                     Vector3 p1 = a + along * (d + seen - acc);
                                     GL.Vertex(p0 - over); GL.Vertex(p0 + over); GL.Vertex(p1 + over); GL.Vertex(p1 - over);

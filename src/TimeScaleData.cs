@@ -41,7 +41,7 @@ namespace Quariza.ContentTools
         private sealed class Section
         {
             public string Id, Name, File;
-            public readonly List<Entry> E = new List<Entry>();
+            public readonly List<Entry> Entries = new List<Entry>();
         }
 
         internal sealed class Saved
@@ -118,7 +118,7 @@ namespace Quariza.ContentTools
                     if (body.StartsWith("placement ", StringComparison.OrdinalIgnoreCase))
                     {
                         var en = ParseEntry(body);
-                        if (en != null) cur.E.Add(en);
+                        if (en != null) cur.Entries.Add(en);
                         continue;
                     }
                     idx++;
@@ -286,11 +286,11 @@ namespace Quariza.ContentTools
                 };
                 ById[recId] = sec;
             }
-            foreach (var en in sec.E)
+            foreach (var en in sec.Entries)
                 if (en.Pid == pid) return en;
             if (!create) return null;
             var e = new Entry { Pid = pid };
-            sec.E.Add(e);
+            sec.Entries.Add(e);
             return e;
         }
 
@@ -333,9 +333,9 @@ namespace Quariza.ContentTools
             if (string.IsNullOrEmpty(recId) || string.IsNullOrEmpty(pid)) return;
             Load();
             if (!ById.TryGetValue(recId, out var sec)) return;
-            if (sec.E.RemoveAll(x => x.Pid == pid) == 0) return;
+            if (sec.Entries.RemoveAll(x => x.Pid == pid) == 0) return;
             // The last placement gone takes the whole section with it.
-            if (sec.E.Count == 0) ById.Remove(recId);
+            if (sec.Entries.Count == 0) ById.Remove(recId);
             Dirty();
         }
 
@@ -348,7 +348,7 @@ namespace Quariza.ContentTools
             Load();
             if (!ById.TryGetValue(recId, out var sec)) return false;
             var pick = new List<Entry>();
-            foreach (var e in sec.E)
+            foreach (var e in sec.Entries)
             {
                 // The world is compared after the same '|' to '/' change Set applies. Placements
                 // in this world are never picked.
@@ -437,7 +437,7 @@ namespace Quariza.ContentTools
                     sb.AppendLine();
                     sb.AppendLine("* " + sec.File);
                     sb.AppendLine("* " + sec.Id);
-                    foreach (var en in sec.E)
+                    foreach (var en in sec.Entries)
                         sb.AppendLine("* placement " + en.Pid + " | world " + en.World + " | speed "
                             + F(en.TS) + " | ramp " + (en.Ramp != null ? en.Ramp.ToText() : "none"));
                 }
