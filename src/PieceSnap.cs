@@ -511,9 +511,9 @@ namespace Quariza.ContentTools
 
         /// <summary>
         /// Kind 0 writes the name, the kind byte and one float, while any other kind also writes
-        /// B..D. RP must mirror this exactly.
+        /// B..D. ReadProps must mirror this exactly.
         /// </summary>
-        private static void W(BinaryWriter w, List<Prop> props)
+        private static void WriteProps(BinaryWriter w, List<Prop> props)
         {
             w.Write(props.Count);
             foreach (Prop p in props)
@@ -530,13 +530,13 @@ namespace Quariza.ContentTools
             }
         }
 
-        private static List<Prop> RP(BinaryReader r)
+        private static List<Prop> ReadProps(BinaryReader r)
         {
             int n = r.ReadInt32();
             var list = new List<Prop>(n);
             for (int i = 0; i < n; i++)
             {
-                // Only Kind 1 reads the extra three floats, matching W.
+                // Only Kind 1 reads the extra three floats, matching WriteProps.
                 var p = new Prop { Name = r.ReadString(), Kind = r.ReadByte(), A = r.ReadSingle() };
                 if (p.Kind == 1)
                 {
@@ -549,14 +549,14 @@ namespace Quariza.ContentTools
             return list;
         }
 
-        private static void WK(BinaryWriter w, string[] k)
+        private static void WriteKeywords(BinaryWriter w, string[] k)
         {
             w.Write(k.Length);
             // Null keyword entries are saved as "", so they read back as empty strings, not null.
             foreach (string s in k) w.Write(s ?? "");
         }
 
-        private static string[] RK(BinaryReader r)
+        private static string[] ReadKeywords(BinaryReader r)
         {
             int n = r.ReadInt32();
             var k = new string[n];
@@ -564,8 +564,8 @@ namespace Quariza.ContentTools
             return k;
         }
 
-        private static void WC(BinaryWriter w, Color c) { w.Write(c.r); w.Write(c.g); w.Write(c.b); w.Write(c.a); }
-        private static Color RC(BinaryReader r) { return new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
+        private static void WriteColor(BinaryWriter w, Color c) { w.Write(c.r); w.Write(c.g); w.Write(c.b); w.Write(c.a); }
+        private static Color ReadColor(BinaryReader r) { return new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
 
         /// <summary>
         /// The layout is nodes, renderers, labels, then lights, each block prefixed by its count.
@@ -580,13 +580,13 @@ namespace Quariza.ContentTools
             {
                 w.Write(sr.Path);
                 w.Write(sr.Enabled);
-                W(w, sr.Block);
+                WriteProps(w, sr.Block);
                 w.Write(sr.Mats.Count);
                 foreach (Mat km in sr.Mats)
                 {
                     w.Write(km.Index);
-                    W(w, km.Props);
-                    WK(w, km.Keywords);
+                    WriteProps(w, km.Props);
+                    WriteKeywords(w, km.Keywords);
                 }
             }
             w.Write(Texts.Count);
@@ -595,15 +595,15 @@ namespace Quariza.ContentTools
                 w.Write(st.Path);
                 // A null label text is saved as "" and reads back as "".
                 w.Write(st.Value ?? "");
-                WC(w, st.Color);
+                WriteColor(w, st.Color);
                 w.Write(st.Enabled);
                 w.Write(st.HasMat);
                 // Properties and keywords are written only when HasMat is set, and Read checks the
                 // same flag.
                 if (st.HasMat)
                 {
-                    W(w, st.Props);
-                    WK(w, st.Keywords);
+                    WriteProps(w, st.Props);
+                    WriteKeywords(w, st.Keywords);
                 }
             }
             w.Write(Lamps.Count);
@@ -616,7 +616,7 @@ namespace Quariza.ContentTools
                 w.Write(lp.Pos.x); w.Write(lp.Pos.y); w.Write(lp.Pos.z);
                 w.Write(lp.Rot.x); w.Write(lp.Rot.y); w.Write(lp.Rot.z); w.Write(lp.Rot.w);
                 w.Write(lp.Type);
-                WC(w, lp.Color);
+                WriteColor(w, lp.Color);
                 w.Write(lp.Intensity);
                 w.Write(lp.Range);
                 // The spot angle is saved for every light type.
@@ -641,13 +641,13 @@ namespace Quariza.ContentTools
             for (int i = 0; i < n; i++)
             {
                 var sr = new Rend { Path = r.ReadString(), Enabled = r.ReadBoolean() };
-                sr.Block = RP(r);
+                sr.Block = ReadProps(r);
                 int m = r.ReadInt32();
                 for (int j = 0; j < m; j++)
                 {
                     var km = new Mat { Index = r.ReadInt32() };
-                    km.Props = RP(r);
-                    km.Keywords = RK(r);
+                    km.Props = ReadProps(r);
+                    km.Keywords = ReadKeywords(r);
                     sr.Mats.Add(km);
                 }
                 snap.Rends.Add(sr);
@@ -657,11 +657,11 @@ namespace Quariza.ContentTools
             {
                 // The object initializer evaluates in source order, which matches the order Write
                 // used for these fields.
-                var st = new Text { Path = r.ReadString(), Value = r.ReadString(), Color = RC(r), Enabled = r.ReadBoolean(), HasMat = r.ReadBoolean() };
+                var st = new Text { Path = r.ReadString(), Value = r.ReadString(), Color = ReadColor(r), Enabled = r.ReadBoolean(), HasMat = r.ReadBoolean() };
                 if (st.HasMat)
                 {
-                    st.Props = RP(r);
-                    st.Keywords = RK(r);
+                    st.Props = ReadProps(r);
+                    st.Keywords = ReadKeywords(r);
                 }
                 snap.Texts.Add(st);
             }
@@ -672,7 +672,7 @@ namespace Quariza.ContentTools
                 lp.Pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 lp.Rot = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 lp.Type = r.ReadInt32();
-                lp.Color = RC(r);
+                lp.Color = ReadColor(r);
                 lp.Intensity = r.ReadSingle();
                 lp.Range = r.ReadSingle();
                 lp.Angle = r.ReadSingle();

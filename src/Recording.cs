@@ -161,20 +161,20 @@ namespace Quariza.ContentTools
                 w.Write(s.Keys.Count);
                 foreach (LoopKey k in s.Keys)
                 {
-                    w.Write(k.T); V(w, k.Pos); Q(w, k.Rot);
+                    w.Write(k.T); WriteVec(w, k.Pos); WriteQuat(w, k.Rot);
                     w.Write(k.Q.Length); for (int i = 0; i < k.Q.Length; i++) w.Write(k.Q[i]);
                     w.Write(k.PI.Length);
-                    for (int i = 0; i < k.PI.Length; i++) { w.Write(k.PI[i]); V(w, k.PP[i]); }
+                    for (int i = 0; i < k.PI.Length; i++) { w.Write(k.PI[i]); WriteVec(w, k.PP[i]); }
                 }
             }
             w.Write(d.Fx.Count);
-            foreach (LoopFx f in d.Fx) { w.Write(f.T); w.Write(f.End); w.Write(f.Prefab); w.Write(f.Attached); V(w, f.Pos); Q(w, f.Rot); V(w, f.Scale); }
+            foreach (LoopFx f in d.Fx) { w.Write(f.T); w.Write(f.End); w.Write(f.Prefab); w.Write(f.Attached); WriteVec(w, f.Pos); WriteQuat(w, f.Rot); WriteVec(w, f.Scale); }
             w.Write(d.Pieces.Count);
             foreach (LoopPiece p in d.Pieces)
             {
                 w.Write(p.T); w.Write(p.Prefab); w.Write(p.State); w.Write(p.End);
                 w.Write(p.Changes.Count); foreach (PieceChange c in p.Changes) { w.Write(c.T); w.Write(c.State); }
-                V(w, p.Pos); Q(w, p.Rot); V(w, p.Scale);
+                WriteVec(w, p.Pos); WriteQuat(w, p.Rot); WriteVec(w, p.Scale);
             }
             w.Write(SnowMagic2);	      // each piece's initial snow level followed by its level changes, in the pieces' own order
             foreach (LoopPiece p in d.Pieces) { w.Write(p.Snow); w.Write(p.SnowChanges.Count); foreach (SnowChange c in p.SnowChanges) { w.Write(c.T); w.Write(c.Level); } }
@@ -183,23 +183,23 @@ namespace Quariza.ContentTools
             w.Write(ExtraMagic);
             foreach (LoopSegment se in d.Segments) if (se.Tpl != null) foreach (TplRenderer r in se.Tpl.Rends) for (int i = 0; i < r.Mats.Length; i++)
             {
-                bool hh = r.HasHsv != null && r.HasHsv[i]; w.Write(hh); if (hh) V(w, r.Hsv[i]);
-                bool he = r.HasEm != null && r.HasEm[i]; w.Write(he); if (he) C(w, r.Em[i]);
+                bool hh = r.HasHsv != null && r.HasHsv[i]; w.Write(hh); if (hh) WriteVec(w, r.Hsv[i]);
+                bool he = r.HasEm != null && r.HasEm[i]; w.Write(he); if (he) WriteColor(w, r.Em[i]);
             }
             w.Write(d.Objects.Count);
             foreach (LoopObj o in d.Objects)
             {
                 w.Write(o.T);
-                w.Write(o.End); w.Write(o.Prefab); V(w, o.Scale);
+                w.Write(o.End); w.Write(o.Prefab); WriteVec(w, o.Scale);
                 w.Write(o.Times.Count);
-                for (int i = 0; i < o.Times.Count; i++) { w.Write(o.Times[i]); V(w, o.Pos[i]); Q(w, o.Rot[i]); }
+                for (int i = 0; i < o.Times.Count; i++) { w.Write(o.Times[i]); WriteVec(w, o.Pos[i]); WriteQuat(w, o.Rot[i]); }
             }
             w.Write(d.HasStart);
-            if (d.HasStart) { V(w, d.StartPos); w.Write(d.StartYaw); }
+            if (d.HasStart) { WriteVec(w, d.StartPos); w.Write(d.StartYaw); }
             w.Write(d.Hits.Count);
-            foreach (LoopHit h in d.Hits) { w.Write(h.T); w.Write(h.Range); w.Write(h.Angle); w.Write(h.Radius); w.Write(h.Area); V(w, h.Pos); V(w, h.Dir); w.Write(h.Effects.Length); foreach (string s in h.Effects) w.Write(s ?? ""); }
+            foreach (LoopHit h in d.Hits) { w.Write(h.T); w.Write(h.Range); w.Write(h.Angle); w.Write(h.Radius); w.Write(h.Area); WriteVec(w, h.Pos); WriteVec(w, h.Dir); w.Write(h.Effects.Length); foreach (string s in h.Effects) w.Write(s ?? ""); }
             w.Write(d.Actions.Count);
-            foreach (LoopAction a in d.Actions) { w.Write(a.T); w.Write(a.Mod ?? ""); w.Write(a.Id ?? ""); w.Write(a.Data ?? ""); V(w, a.Pos); Q(w, a.Rot); }
+            foreach (LoopAction a in d.Actions) { w.Write(a.T); w.Write(a.Mod ?? ""); w.Write(a.Id ?? ""); w.Write(a.Data ?? ""); WriteVec(w, a.Pos); WriteQuat(w, a.Rot); }
             w.Write(d.BodyScale);
             w.Write(ClothMagic);
             foreach (LoopSegment se in d.Segments) if (se.Tpl != null)
@@ -235,30 +235,30 @@ namespace Quariza.ContentTools
                 tr.HasEm = new bool[nn]; tr.Em = new UnityEngine.Color[nn];
                 for (int i = 0; i < nn; i++)
                 {
-                    tr.HasHsv[i] = r.ReadBoolean(); if (tr.HasHsv[i]) tr.Hsv[i] = RV(r);
-                    tr.HasEm[i] = r.ReadBoolean(); if (tr.HasEm[i]) tr.Em[i] = RC(r);
+                    tr.HasHsv[i] = r.ReadBoolean(); if (tr.HasHsv[i]) tr.Hsv[i] = ReadVec(r);
+                    tr.HasEm[i] = r.ReadBoolean(); if (tr.HasEm[i]) tr.Em[i] = ReadColor(r);
                 }
             }
             int ao = r.ReadInt32();
             for (int i = 0; i < ao; i++)
             {
-                var o = new LoopObj { T = r.ReadSingle(), End = r.ReadSingle(), Prefab = r.ReadString(), Scale = RV(r) };
+                var o = new LoopObj { T = r.ReadSingle(), End = r.ReadSingle(), Prefab = r.ReadString(), Scale = ReadVec(r) };
                 int k = r.ReadInt32();
-                for (int j = 0; j < k; j++) { o.Times.Add(r.ReadSingle()); o.Pos.Add(RV(r)); o.Rot.Add(RQ(r)); }
+                for (int j = 0; j < k; j++) { o.Times.Add(r.ReadSingle()); o.Pos.Add(ReadVec(r)); o.Rot.Add(ReadQuat(r)); }
                 d.Objects.Add(o);
             }
-            if (r.ReadBoolean()) { d.HasStart = true; d.StartPos = RV(r); d.StartYaw = r.ReadSingle(); }
+            if (r.ReadBoolean()) { d.HasStart = true; d.StartPos = ReadVec(r); d.StartYaw = r.ReadSingle(); }
             int nh = r.ReadInt32();
             for (int i = 0; i < nh; i++)
             {
-                var h = new LoopHit { T = r.ReadSingle(), Range = r.ReadSingle(), Angle = r.ReadSingle(), Radius = r.ReadSingle(), Area = r.ReadBoolean(), Pos = RV(r), Dir = RV(r) };
+                var h = new LoopHit { T = r.ReadSingle(), Range = r.ReadSingle(), Angle = r.ReadSingle(), Radius = r.ReadSingle(), Area = r.ReadBoolean(), Pos = ReadVec(r), Dir = ReadVec(r) };
                 int ncs = r.ReadInt32(); h.Effects = new string[ncs]; for (int j = 0; j < ncs; j++) h.Effects[j] = r.ReadString();
                 d.Hits.Add(h);
             }
             int na = r.ReadInt32();
             for (int i = 0; i < na; i++)
             {
-                var a = new LoopAction { T = r.ReadSingle(), Mod = r.ReadString(), Id = r.ReadString(), Data = r.ReadString(), Pos = RV(r), Rot = RQ(r) };
+                var a = new LoopAction { T = r.ReadSingle(), Mod = r.ReadString(), Id = r.ReadString(), Data = r.ReadString(), Pos = ReadVec(r), Rot = ReadQuat(r) };
                 d.Actions.Add(a);
             }
             float bs = r.ReadSingle(); d.BodyScale = bs > 0.05f && bs < 20f ? bs : 1f;
@@ -303,11 +303,11 @@ namespace Quariza.ContentTools
                 int nk = br.ReadInt32();
                 for (int j = 0; j < nk; j++)
                 {
-                    var k = new LoopKey { T = br.ReadSingle(), Pos = RV(br), Rot = RQ(br) };
+                    var k = new LoopKey { T = br.ReadSingle(), Pos = ReadVec(br), Rot = ReadQuat(br) };
                     int nq = br.ReadInt32(); k.Q = new short[nq];
                     for (int x = 0; x < nq; x++) k.Q[x] = br.ReadInt16();
                     int np = br.ReadInt32(); k.PI = new int[np]; k.PP = new UnityEngine.Vector3[np];
-                    for (int x = 0; x < np; x++) { k.PI[x] = br.ReadInt32(); k.PP[x] = RV(br); }
+                    for (int x = 0; x < np; x++) { k.PI[x] = br.ReadInt32(); k.PP[x] = ReadVec(br); }
                     s.Keys.Add(k);
                 }
                 d.Segments.Add(s);
@@ -316,7 +316,7 @@ namespace Quariza.ContentTools
                 int n1 = br.ReadInt32();
                 for (int i = 0; i < n1; i++)
                 {
-                    var f = new LoopFx { T = br.ReadSingle(), End = br.ReadSingle(), Prefab = br.ReadString(), Attached = br.ReadBoolean(), Pos = RV(br), Rot = RQ(br), Scale = RV(br) };
+                    var f = new LoopFx { T = br.ReadSingle(), End = br.ReadSingle(), Prefab = br.ReadString(), Attached = br.ReadBoolean(), Pos = ReadVec(br), Rot = ReadQuat(br), Scale = ReadVec(br) };
                     d.Fx.Add(f);
                 }
             }
@@ -327,7 +327,7 @@ namespace Quariza.ContentTools
                     var pc = new LoopPiece { T = br.ReadSingle(), Prefab = br.ReadString(), State = br.ReadInt32(), End = br.ReadSingle() };
                     int nch = br.ReadInt32();
                     for (int j = 0; j < nch; j++) pc.Changes.Add(new PieceChange { T = br.ReadSingle(), State = br.ReadInt32() });
-                    pc.Pos = RV(br); pc.Rot = RQ(br); pc.Scale = RV(br);
+                    pc.Pos = ReadVec(br); pc.Rot = ReadQuat(br); pc.Scale = ReadVec(br);
                     d.Pieces.Add(pc);
                 }
             }
@@ -338,7 +338,7 @@ namespace Quariza.ContentTools
         private static void WriteTpl(BinaryWriter w, TemplateData t)
         {
             w.Write(t.Nodes.Count);
-            foreach (TplNode n in t.Nodes) { w.Write(n.Name ?? ""); w.Write(n.Parent); V(w, n.Pos); Q(w, n.Rot); V(w, n.Scale); w.Write(n.Active); }
+            foreach (TplNode n in t.Nodes) { w.Write(n.Name ?? ""); w.Write(n.Parent); WriteVec(w, n.Pos); WriteQuat(w, n.Rot); WriteVec(w, n.Scale); w.Write(n.Active); }
             w.Write(t.Rends.Count);
             foreach (TplRenderer r in t.Rends)
             {
@@ -346,13 +346,13 @@ namespace Quariza.ContentTools
                 w.Write(r.Mats.Length);
                 for (int i = 0; i < r.Mats.Length; i++)
                 {
-                    w.Write(r.Mats[i] ?? ""); w.Write(r.HasSkin[i]); C(w, r.Skin[i]);
+                    w.Write(r.Mats[i] ?? ""); w.Write(r.HasSkin[i]); WriteColor(w, r.Skin[i]);
                     string[] tn = r.TexProp != null && r.TexProp[i] != null ? r.TexProp[i] : new string[0];
                     w.Write(tn.Length);
                     for (int x = 0; x < tn.Length; x++) { w.Write(tn[x]); w.Write(r.TexName[i][x]); }
                 }
-                w.Write(r.HasBlockColor); C(w, r.BlockColor);
-                w.Write(r.HasBlockSkin); C(w, r.BlockSkin);
+                w.Write(r.HasBlockColor); WriteColor(w, r.BlockColor);
+                w.Write(r.HasBlockSkin); WriteColor(w, r.BlockSkin);
                 int bn = r.Bones != null ? r.Bones.Length : 0;
                 w.Write(bn);
                 for (int i = 0; i < bn; i++) w.Write(r.Bones[i]);
@@ -367,7 +367,7 @@ namespace Quariza.ContentTools
             var t = new TemplateData();
             int nn = br.ReadInt32();
             for (int i = 0; i < nn; i++)
-                t.Nodes.Add(new TplNode { Name = br.ReadString(), Parent = br.ReadInt32(), Pos = RV(br), Rot = RQ(br), Scale = RV(br), Active = br.ReadBoolean() });
+                t.Nodes.Add(new TplNode { Name = br.ReadString(), Parent = br.ReadInt32(), Pos = ReadVec(br), Rot = ReadQuat(br), Scale = ReadVec(br), Active = br.ReadBoolean() });
             int nr = br.ReadInt32();
             for (int i = 0; i < nr; i++)
             {
@@ -377,12 +377,12 @@ namespace Quariza.ContentTools
                 r.TexProp = new string[nm][]; r.TexName = new string[nm][];
                 for (int x = 0; x < nm; x++)
                 {
-                    r.Mats[x] = br.ReadString(); r.HasSkin[x] = br.ReadBoolean(); r.Skin[x] = RC(br);
+                    r.Mats[x] = br.ReadString(); r.HasSkin[x] = br.ReadBoolean(); r.Skin[x] = ReadColor(br);
                     int tn = br.ReadInt32(); r.TexProp[x] = new string[tn]; r.TexName[x] = new string[tn];
                     for (int q = 0; q < tn; q++) { r.TexProp[x][q] = br.ReadString(); r.TexName[x][q] = br.ReadString(); }
                 }
-                r.HasBlockColor = br.ReadBoolean(); r.BlockColor = RC(br);
-                r.HasBlockSkin = br.ReadBoolean(); r.BlockSkin = RC(br);
+                r.HasBlockColor = br.ReadBoolean(); r.BlockColor = ReadColor(br);
+                r.HasBlockSkin = br.ReadBoolean(); r.BlockSkin = ReadColor(br);
                 int bn = br.ReadInt32();
                 r.Bones = new int[bn];
                 for (int x = 0; x < bn; x++) r.Bones[x] = br.ReadInt32();
@@ -396,12 +396,12 @@ namespace Quariza.ContentTools
         }
 
         // ----- binary helpers -----
-        private static void V(BinaryWriter w, UnityEngine.Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
-        private static void Q(BinaryWriter w, UnityEngine.Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
-        private static void C(BinaryWriter w, UnityEngine.Color c) { w.Write(c.r); w.Write(c.g); w.Write(c.b); w.Write(c.a); }
-        private static UnityEngine.Vector3 RV(BinaryReader r) { return new UnityEngine.Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
-        private static UnityEngine.Quaternion RQ(BinaryReader r) { return new UnityEngine.Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
-        private static UnityEngine.Color RC(BinaryReader r) { return new UnityEngine.Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
+        private static void WriteVec(BinaryWriter w, UnityEngine.Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
+        private static void WriteQuat(BinaryWriter w, UnityEngine.Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
+        private static void WriteColor(BinaryWriter w, UnityEngine.Color c) { w.Write(c.r); w.Write(c.g); w.Write(c.b); w.Write(c.a); }
+        private static UnityEngine.Vector3 ReadVec(BinaryReader r) { return new UnityEngine.Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
+        private static UnityEngine.Quaternion ReadQuat(BinaryReader r) { return new UnityEngine.Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
+        private static UnityEngine.Color ReadColor(BinaryReader r) { return new UnityEngine.Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
     }
     // Per-frame vertex positions of a cloth renderer, stored as deltas from the previous frame.
     internal sealed class ClothTrack
