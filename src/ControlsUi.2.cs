@@ -358,7 +358,7 @@ internal static class ControlsUi
         dl.onClick.AddListener(() => { if (!Admin.CanChange) { Admin.Deny(); return; } if (ReferenceEquals(Sel, p)) Sel = null; Instances.RemoveUndoable(p); });   // undoable
         GameUi.Put(del.transform, "X", _head * 0.8f, GameUi.Orange, 40f, 31f,
             TextAlignmentOptions.Center, FontStyles.Normal, false, 80f).fontStyle = FontStyles.Bold;
-        GameUi.AddFade(del, 1);
+        GameUi.AddFade(del, GameUi.NeedChange);
         row.Del = del;
         GameUi.Tip(del.transform, "Removes this recording from the world. The undo shortcut brings it back.");
         GameUi.Tip(rowGo.transform, "Click to pick this recording: the timelines then work on it. Click again to pick none. Hold Shift and left click to freeze it (red name). Hold Shift and right click to mute it (blue name). Do the same again to undo it.");
@@ -366,7 +366,7 @@ internal static class ControlsUi
             () => Instances.SetInvis(p, !p.Invis), 0,
             "On: this recording plays but you cannot see it.");
         row.Lock = GameUi.DotButton(body, 1156.4f, y + 23.725f, p.LoopFrom,
-            () => Instances.SetLoopFrom(p, !p.LoopFrom), 1,
+            () => Instances.SetLoopFrom(p, !p.LoopFrom), GameUi.NeedChange,
             "On: the point you scrubbed to becomes the frame this recording starts from every time it plays.");
         row.Group = NumberBox(body, 1214.4f, y + 4.75f, GameUi.Green, p.Group,
             n => Instances.SetGroup(p, n), 93.5f, 38f);
@@ -378,11 +378,11 @@ internal static class ControlsUi
         GameUi.Tip(row.Order.transform.parent, "Play order. Recordings without a number start first, then 1, then 2 and so on, each when the one before has finished.");
         GameUi.OctButton(body, "Reset", 1564.4f, y + 4.75f, 160f,
             38f, _btn * 1.05f, 27.5f, () =>
-        { if (!Admin.Deny()) Instances.ResetOne(p); }, 1, default, FontStyles.Normal,
+        { if (!Admin.Deny()) Instances.ResetOne(p); }, GameUi.NeedChange, default, FontStyles.Normal,
             "Sends this recording back to its first frame.");
         GameUi.BoxRef pl = GameUi.OctButton(body, "Pause", 1732.4f, y + 4.75f, 177f,
             38f, _btn * 1.05f, 27.5f, () => { if (!Admin.Deny()) Instances.TogglePause(p); },
-            1, default, FontStyles.Normal, "Plays or pauses this recording.");
+            GameUi.NeedChange, default, FontStyles.Normal, "Plays or pauses this recording.");
         row.PauseLabel = pl.Rt.GetComponentInChildren<TMP_Text>(true);
     }
 
@@ -394,7 +394,7 @@ internal static class ControlsUi
         var field = GameUi.Field(parent, value == 0 ? "" : value.ToString(), "0", 4, x, y,
             width, height, false, border, size > 0f ? size : _body, true, true, 33f, FontStyles.Italic, 1.2f);
         RectTransform box = (RectTransform)field.transform.parent;
-        GameUi.AddFade(box.gameObject, 1);
+        GameUi.AddFade(box.gameObject, GameUi.NeedChange);
         field.onEndEdit.AddListener(v =>
         {
             if (!Admin.CanChange) return;
@@ -434,7 +434,7 @@ internal static class ControlsUi
             size > 0f ? size : _body, true, false, 33f, FontStyles.Italic, 1.2f);
         field.characterValidation = TMP_InputField.CharacterValidation.Decimal;
         RectTransform box = (RectTransform)field.transform.parent;
-        GameUi.AddFade(box.gameObject, 1);
+        GameUi.AddFade(box.gameObject, GameUi.NeedChange);
         field.onEndEdit.AddListener(v =>
         {
             if (!Admin.CanChange) return;
@@ -472,7 +472,7 @@ internal static class ControlsUi
         GameUi.Put(c, "<color=" + Hi + ">Lock:</color> This will make the scrubbed point the new starting point.", _body, GameUi.White, 33f, 942f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1330f);
         _groupField = GameUi.Field(c, Controls.GroupSel == 0 ? "" : Controls.GroupSel.ToString(),
             "0", 4, 1378f, 815f, 192f, 78f, false, GameUi.Green, _head, true, true, 33f, FontStyles.Italic, 1.2f);
-        GameUi.AddFade(_groupField.transform.parent.gameObject, 3);
+        GameUi.AddFade(_groupField.transform.parent.gameObject, GameUi.NeedChange | GameUi.NeedRecordings);
         GuiInputField gf = _groupField;
         gf.onEndEdit.AddListener(v =>
         {
@@ -493,10 +493,10 @@ internal static class ControlsUi
         });
         GameUi.Tip(_groupField.transform.parent, "The group number the two buttons next to it work on. Turn the mouse wheel over it to change it. With no group (empty) they work on all placed recordings.");
         GameUi.OctButton(c, "Reset", 1578f, 815f, 192f, 78f, _btn, 45f,
-            () => { if (!Admin.Deny()) Instances.GroupReset(Controls.GroupSel); }, 3, default, FontStyles.Normal,
+            () => { if (!Admin.Deny()) Instances.GroupReset(Controls.GroupSel); }, GameUi.NeedChange | GameUi.NeedRecordings, default, FontStyles.Normal,
             "Sends every recording of the group back to its first frame.");
         GameUi.BoxRef gBox = GameUi.OctButton(c, "Play", 1777f, 815f, 191f, 78f, _btn, 45f,
-            () => { if (!Admin.Deny()) Instances.GroupToggle(Controls.GroupSel); }, 3, default, FontStyles.Normal,
+            () => { if (!Admin.Deny()) Instances.GroupToggle(Controls.GroupSel); }, GameUi.NeedChange | GameUi.NeedRecordings, default, FontStyles.Normal,
             "Plays or pauses every recording of the group together.");
         _groupPause = gBox.Rt.GetComponentInChildren<TMP_Text>(true);
     }
@@ -523,9 +523,9 @@ internal static class ControlsUi
         _selName = GameUi.Put(sel.Rt, "", _head, GameUi.Green, 26f, 41f, TextAlignmentOptions.Left, FontStyles.Normal, false, 500f);
         _selName.richText = false;
         _selName.overflowMode = TextOverflowModes.Ellipsis;
-        GameUi.OctButton(c, "Go to Recording Location", 31f, 1085f + dy, 547f, 38f, _body, 27f, GoTo, 4, default, FontStyles.Normal,
+        GameUi.OctButton(c, "Go to Recording Location", 31f, 1085f + dy, 547f, 38f, _body, 27f, GoTo, GameUi.NeedSelection, default, FontStyles.Normal,
             "Takes you to the spot where the picked recording stands.");
-        GameUi.OctButton(c, "Place At Recording Start", 31f, 1138f + dy, 547f, 38f, _body, 27f, PlaceAtStart, 5, default, FontStyles.Normal,
+        GameUi.OctButton(c, "Place At Recording Start", 31f, 1138f + dy, 547f, 38f, _body, 27f, PlaceAtStart, GameUi.NeedChange | GameUi.NeedSelection, default, FontStyles.Normal,
             "Puts the picked recording back where it started, on its first frame, ready to play again.");
         GameUi.Tip(sel.Rt, "The recording you picked. Click here to pick any placed recording from a list.");
         DropButton(c, sel, dy);
@@ -534,7 +534,7 @@ internal static class ControlsUi
         GameObject st = new GameObject("StartTimeline", new Type[] { typeof(RectTransform) });
         st.transform.SetParent(c, false);
         GameUi.PlaceD((RectTransform)st.transform, TrackX, 1017f + dy, TrackW, 140f);
-        GameUi.AddFade(st, 7);
+        GameUi.AddFade(st, GameUi.NeedChange | GameUi.NeedRecordings | GameUi.NeedSelection);
         Plain(st.transform, "Track", 0f, 111f, TrackW, 6f, GameUi.Track, false);
         _marker = GameUi.Pic(st.transform, Art.FrameOff, 0f, 65f, 27f, 150f, false);
         _markerRt = _marker.rectTransform;
@@ -564,7 +564,7 @@ internal static class ControlsUi
         GameObject sc = new GameObject("ScrubTimeline", new Type[] { typeof(RectTransform) });
         sc.transform.SetParent(c, false);
         GameUi.PlaceD((RectTransform)sc.transform, TrackX, 1016f + dy, TrackW, 76f);
-        GameUi.AddFade(sc, 3);
+        GameUi.AddFade(sc, GameUi.NeedChange | GameUi.NeedRecordings);
         Plain(sc.transform, "Track", 0f, 34f, TrackW, 6f, GameUi.Track, false);
         GameObject scrubArea = Plain(sc.transform, "Area", 0f, 10f, TrackW, 54f, Color.clear, true);
         GameUi.BoxRef thumb = GameUi.Box(sc.transform, 0f, 10f, 54f, 54f, GameUi.Panel, GameUi.White, false);
@@ -647,12 +647,12 @@ internal static class ControlsUi
     {
         GameUi.Hit(c, 101f, 1212f, 520f, 86f, "On: scrubbing and the play button work on the whole group of the picked recording, not just on it.",
             () => { if (Sel != null) GroupLink = !GroupLink; });
-        _dotLink = GameUi.DotButton(c, 61f, 1255f, GroupLink, () => { GroupLink = !GroupLink; }, 4,
+        _dotLink = GameUi.DotButton(c, 61f, 1255f, GroupLink, () => { GroupLink = !GroupLink; }, GameUi.NeedSelection,
             "On: scrubbing and the play button work on the whole group of the picked recording, not just on it.");
         Lines(c, 101f, "Turning this on will scrub the group", "of the selected recording");
         GameUi.Hit(c, 695f, 1212f, 470f, 86f, "On: the starting frame of a locked recording can be moved with the lower timeline. Off: it is kept where it is.",
             () => { if (Sel != null) MoveLock = !MoveLock; });
-        _dotMove = GameUi.DotButton(c, 655f, 1255f, MoveLock, () => { MoveLock = !MoveLock; }, 4,
+        _dotMove = GameUi.DotButton(c, 655f, 1255f, MoveLock, () => { MoveLock = !MoveLock; }, GameUi.NeedSelection,
             "On: the starting frame of a locked recording can be moved with the lower timeline. Off: it is kept where it is.");
         Lines(c, 695f, "Move the scrub lock to change", "the starting frame");
         GameUi.Hit(c, 1203f, 1212f, 765f, 86f, "With no recording picked, scrubbing affects every recording and the Lock controls are switched off.", null);

@@ -594,7 +594,7 @@ namespace Quariza.ContentTools
                 }
             });
             GameUi.Put(del.transform, "X", _head * 0.8f, GameUi.Orange, 40f, 31f, TextAlignmentOptions.Center, FontStyles.Normal, false, 80f).fontStyle = FontStyles.Bold;
-            GameUi.AddFade(del, 1);
+            GameUi.AddFade(del, GameUi.NeedChange);
             row.Del = del;
             GameUi.Tip(del.transform, "Removes this recording from the world. The undo shortcut brings it back.", 0f);
             GameUi.Tip(bg.transform, "Click to pick this recording: the timelines then work on it. Click again to pick none. Hold Ctrl (Cmd on a Mac) and click to pick several, or drag a box over the empty part of the rows: a setting changed on one of them changes all of them, and so do the timelines, Space and the buttons. Drag a name onto another recording to put them in one group (onto the empty part of the list to take them out of it). Hold Shift and left click to freeze it (red name). Hold Shift and right click to mute it (blue name). Do the same again to undo it.", 0f);
@@ -611,7 +611,7 @@ namespace Quariza.ContentTools
                 // As with Invis: one value for the whole set.
                 bool v = !p.LoopFrom;
                 ForChosen(p, q => Instances.SetLoopFrom(q, v));
-            }, 1, "On: the point you scrubbed to becomes the frame this recording starts from every time it plays.");
+            }, GameUi.NeedChange, "On: the point you scrubbed to becomes the frame this recording starts from every time it plays.");
 
             row.Group = NumberBox(body, 1214.4f, y + 4.75f, GameUi.Green, p.Group, n => ForChosen(p, q => Instances.SetGroup(q, n)), 93.5f, 38f, -1f);
             row.Delay = DelayBox(body, 1330.9f, y + 4.75f, p, 93.5f, 38f, -1f);
@@ -625,11 +625,11 @@ namespace Quariza.ContentTools
             GameUi.OctButton(body, "Reset", 1564.4f, y + 4.75f, 160f, 38f, _btn * 1.05f, 27.5f, () =>
             {
                 if (!Admin.Deny()) ForChosen(p, q => Instances.ResetOne(q));
-            }, 1, null, FontStyles.Normal, "Sends this recording (and all the ones picked together with it) back to its first frame.");
+            }, GameUi.NeedChange, null, FontStyles.Normal, "Sends this recording (and all the ones picked together with it) back to its first frame.");
             GameUi.BoxRef pause = GameUi.OctButton(body, "Pause", 1732.4f, y + 4.75f, 177f, 38f, _btn * 1.05f, 27.5f, () =>
             {
                 if (!Admin.Deny()) Instances.ToggleMany(SetOf(p));
-            }, 1, null, FontStyles.Normal, "Plays or pauses this recording (and all the ones picked together with it).");
+            }, GameUi.NeedChange, null, FontStyles.Normal, "Plays or pauses this recording (and all the ones picked together with it).");
             // The label is kept so Refresh can switch it between Play, Pause, Resume and Waiting.
             row.PauseLabel = pause.Rt.GetComponentInChildren<TMP_Text>(true);
         }
@@ -645,7 +645,7 @@ namespace Quariza.ContentTools
             GuiInputField field = GameUi.Field(body, TsText(p.Inst.TS), "1", 7, 1097.4f, y + 4.75f, 93.5f, 38f, false, GameUi.White, _body, true, false, 33f, FontStyles.Italic, 1.2f);
             field.characterValidation = TMP_InputField.CharacterValidation.Decimal;
             RectTransform box = (RectTransform)field.transform.parent;
-            GameUi.AddFade(box.gameObject, 1);
+            GameUi.AddFade(box.gameObject, GameUi.NeedChange);
             GameUi.Tip(box, TsTip, 0f);
             Transform border = box.Find("Border");
             r.TsBorder = border != null ? border.GetComponent<OctGraphic>() : null;
@@ -684,7 +684,7 @@ namespace Quariza.ContentTools
         {
             GuiInputField field = GameUi.Field(parent, value == 0 ? "" : value.ToString(), "0", 4, x, y, width, height, false, border, size > 0f ? size : _body, true, true, 33f, FontStyles.Italic, 1.2f);
             RectTransform box = (RectTransform)field.transform.parent;
-            GameUi.AddFade(box.gameObject, 1);
+            GameUi.AddFade(box.gameObject, GameUi.NeedChange);
             field.onEndEdit.AddListener(v =>
             {
                 if (!Admin.CanChange) return;
@@ -720,7 +720,7 @@ namespace Quariza.ContentTools
             GuiInputField field = GameUi.Field(parent, DelayText(p.Delay), "0", 6, x, y, width, height, false, GameUi.Gold, size > 0f ? size : _body, true, false, 33f, FontStyles.Italic, 1.2f);
             field.characterValidation = TMP_InputField.CharacterValidation.Decimal;
             RectTransform box = (RectTransform)field.transform.parent;
-            GameUi.AddFade(box.gameObject, 1);
+            GameUi.AddFade(box.gameObject, GameUi.NeedChange);
             field.onEndEdit.AddListener(v =>
             {
                 if (!Admin.CanChange) return;
@@ -751,7 +751,7 @@ namespace Quariza.ContentTools
             GameUi.Put(c, "<color=#F9B52A>Lock:</color> This will make the scrubbed point the new starting point.", _body, GameUi.White, 33f, 942f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1330f);
 
             _groupField = GameUi.Field(c, Controls.GroupSel == 0 ? "" : Controls.GroupSel.ToString(), "0", 4, 1378f, 815f, 192f, 78f, false, GameUi.Green, _head, true, true, 33f, FontStyles.Italic, 1.2f);
-            GameUi.AddFade(_groupField.transform.parent.gameObject, 3);
+            GameUi.AddFade(_groupField.transform.parent.gameObject, GameUi.NeedChange | GameUi.NeedRecordings);
             GuiInputField gf = _groupField;
             gf.onEndEdit.AddListener(v =>
             {
@@ -774,11 +774,11 @@ namespace Quariza.ContentTools
             GameUi.OctButton(c, "Reset", 1578f, 815f, 192f, 78f, _btn, 45f, () =>
             {
                 if (!Admin.Deny()) Instances.GroupReset(Controls.GroupSel);
-            }, 3, null, FontStyles.Normal, "Sends every recording of the group back to its first frame.");
+            }, GameUi.NeedChange | GameUi.NeedRecordings, null, FontStyles.Normal, "Sends every recording of the group back to its first frame.");
             _groupPause = GameUi.OctButton(c, "Play", 1777f, 815f, 191f, 78f, _btn, 45f, () =>
             {
                 if (!Admin.Deny()) Instances.GroupToggle(Controls.GroupSel);
-            }, 3, null, FontStyles.Normal, "Plays or pauses every recording of the group together.").Rt.GetComponentInChildren<TMP_Text>(true);
+            }, GameUi.NeedChange | GameUi.NeedRecordings, null, FontStyles.Normal, "Plays or pauses every recording of the group together.").Rt.GetComponentInChildren<TMP_Text>(true);
         }
 
         // The picked recording's name with its pick list, the two place buttons, and the
@@ -789,15 +789,15 @@ namespace Quariza.ContentTools
             _selName = GameUi.Put(sel.Rt, "", _head, GameUi.Green, 26f, 41f, TextAlignmentOptions.Left, FontStyles.Normal, false, 500f);
             _selName.richText = false;
             _selName.overflowMode = TextOverflowModes.Ellipsis;
-            GameUi.OctButton(c, "Go to Recording Location", 31f, 1085f + dy, 547f, 38f, _body, 27f, GoTo, 4, null, FontStyles.Normal, "Takes you to the spot where the picked recording stands.");
-            GameUi.OctButton(c, "Place At Recording Start", 31f, 1138f + dy, 547f, 38f, _body, 27f, PlaceAtStart, 5, null, FontStyles.Normal, "Puts the picked recording back where it started, on its first frame, ready to play again.");
+            GameUi.OctButton(c, "Go to Recording Location", 31f, 1085f + dy, 547f, 38f, _body, 27f, GoTo, GameUi.NeedSelection, null, FontStyles.Normal, "Takes you to the spot where the picked recording stands.");
+            GameUi.OctButton(c, "Place At Recording Start", 31f, 1138f + dy, 547f, 38f, _body, 27f, PlaceAtStart, GameUi.NeedChange | GameUi.NeedSelection, null, FontStyles.Normal, "Puts the picked recording back where it started, on its first frame, ready to play again.");
             GameUi.Tip(sel.Rt, "The recording you picked. Click here to pick any placed recording from a list.", 0f);
             DropButton(c, sel, dy);
 
             GameObject start = new GameObject("StartTimeline", typeof(RectTransform));
             start.transform.SetParent(c, false);
             GameUi.PlaceD((RectTransform)start.transform, TrackX, 1017f + dy, TrackW, 140f);
-            GameUi.AddFade(start, 7);
+            GameUi.AddFade(start, GameUi.NeedChange | GameUi.NeedRecordings | GameUi.NeedSelection);
             Plain(start.transform, "Track", 0f, 111f, TrackW, 6f, GameUi.Track, false);
             _marker = GameUi.Pic(start.transform, Art.FrameOff, 0f, 65f, 27f, 150f, false);
             _markerRt = _marker.rectTransform;
@@ -829,7 +829,7 @@ namespace Quariza.ContentTools
             GameObject scrub = new GameObject("ScrubTimeline", typeof(RectTransform));
             scrub.transform.SetParent(c, false);
             GameUi.PlaceD((RectTransform)scrub.transform, TrackX, 1016f + dy, TrackW, 76f);
-            GameUi.AddFade(scrub, 3);
+            GameUi.AddFade(scrub, GameUi.NeedChange | GameUi.NeedRecordings);
             Plain(scrub.transform, "Track", 0f, 34f, TrackW, 6f, GameUi.Track, false);
             GameObject area = Plain(scrub.transform, "Area", 0f, 10f, TrackW, 54f, Color.clear, true);
             GameUi.BoxRef thumb = GameUi.Box(scrub.transform, 0f, 10f, 54f, 54f, GameUi.Panel, GameUi.White, false);
@@ -915,14 +915,14 @@ namespace Quariza.ContentTools
             {
                 if (Sel != null) GroupLink = !GroupLink;
             });
-            _dotLink = GameUi.DotButton(c, 61f, 1255f, GroupLink, () => { GroupLink = !GroupLink; }, 4, "On: scrubbing and the play button work on the whole group of the picked recording, not just on it.");
+            _dotLink = GameUi.DotButton(c, 61f, 1255f, GroupLink, () => { GroupLink = !GroupLink; }, GameUi.NeedSelection, "On: scrubbing and the play button work on the whole group of the picked recording, not just on it.");
             Lines(c, 101f, "Turning this on will scrub the group", "of the selected recording");
 
             GameUi.Hit(c, 695f, 1212f, 470f, 86f, "On: the starting frame of a locked recording can be moved with the lower timeline. Off: it is kept where it is.", () =>
             {
                 if (Sel != null) MoveLock = !MoveLock;
             });
-            _dotMove = GameUi.DotButton(c, 655f, 1255f, MoveLock, () => { MoveLock = !MoveLock; }, 4, "On: the starting frame of a locked recording can be moved with the lower timeline. Off: it is kept where it is.");
+            _dotMove = GameUi.DotButton(c, 655f, 1255f, MoveLock, () => { MoveLock = !MoveLock; }, GameUi.NeedSelection, "On: the starting frame of a locked recording can be moved with the lower timeline. Off: it is kept where it is.");
             Lines(c, 695f, "Move the scrub lock to change", "the starting frame");
 
             GameUi.Hit(c, 1203f, 1212f, 765f, 86f, "With no recording picked, scrubbing affects every recording and the Lock controls are switched off.", null);

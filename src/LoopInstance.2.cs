@@ -491,7 +491,7 @@ namespace Quariza.ContentTools
             ClearLive(); SeekFx();
             Pose(); UpdatePieces(); UpdateObjs();
             _posedT = _t;
-            Prof.Add(3, p);
+            Prof.Add(Prof.Scrub, p);
         }
 
         public void ResetToStart()
@@ -635,10 +635,10 @@ namespace Quariza.ContentTools
             {
                 long tp = Prof.Start();
                 Pose();
-                Prof.Add(0, tp);
+                Prof.Add(Prof.Pose, tp);
                 tp = Prof.Start();
                 UpdatePieces();
-                Prof.Add(1, tp);
+                Prof.Add(Prof.Pieces, tp);
                 UpdateObjs();
                 _posedT = _t;
             }
@@ -650,7 +650,7 @@ namespace Quariza.ContentTools
             FireHits();
             FireActions();
             EndEffects(dt);
-            Prof.Add(2, t2);
+            Prof.Add(Prof.Fx, t2);
         }
 
         public void Destroy()

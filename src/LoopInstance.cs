@@ -431,7 +431,7 @@ internal sealed partial class LoopInstance
         UpdatePieces();
         UpdateObjs();
         _posedT = _t;
-        Prof.Add(3, tJ);
+        Prof.Add(Prof.Scrub, tJ);
     }
 
     private float EndT => Mathf.Max(0f, _d.Duration - 0.001f);

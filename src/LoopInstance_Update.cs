@@ -78,10 +78,10 @@ internal sealed partial class LoopInstance
         {
             var tP = Prof.Start();
             Pose();
-            Prof.Add(0, tP);
+            Prof.Add(Prof.Pose, tP);
             var tPc = Prof.Start();
             UpdatePieces();
-            Prof.Add(1, tPc);
+            Prof.Add(Prof.Pieces, tPc);
             // UpdateObjs runs in both directions; only the SyncObjsRev call is conditional.
             if (_rev) SyncObjsRev(); UpdateObjs(!_rev);   // dropped while sp<0, respawned on transition
             _posedT = _t;
@@ -102,7 +102,7 @@ internal sealed partial class LoopInstance
         FireActions();
         EndEffects(dt * Mathf.Max(0f, sp));
         ApplyLiveSpeed(sp);   // effect rates track the body's own time scale
-        Prof.Add(2, tE);
+        Prof.Add(Prof.Fx, tE);
     }
     private void EndOfPass(bool backwards)
     {

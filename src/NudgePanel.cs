@@ -96,13 +96,13 @@ namespace Quariza.ContentTools
             GameUi.Put(panel, "Animation Controls", bs, GameUi.White, 1771f, 84.000f, TextAlignmentOptions.Center, FontStyles.Normal, false, 1400f);
 
             GameUi.OctButton(panel, "Place At Recording Start", 31.000f, 120.000f, 570.000f, 80.000f, cbs, 45f,
-                             () => PlaceAtStart(), 1, null, FontStyles.Normal,
+                             () => PlaceAtStart(), GameUi.NeedChange, null, FontStyles.Normal,
                              "Puts this recording back where it started, on its first frame, ready to play again.");
             _invis = GameUi.DotButton(panel, 707f, 160f, p.Invis,
                 () => { if (_p != null) Instances.SetInvis(_p, !_p.Invis); }, 0,
                 "On: this recording plays but you cannot see it.");
             _lock = GameUi.DotButton(panel, 875f, 160f, p.LoopFrom,
-                () => { if (_p != null) Instances.SetLoopFrom(_p, !_p.LoopFrom); }, 1,
+                () => { if (_p != null) Instances.SetLoopFrom(_p, !_p.LoopFrom); }, GameUi.NeedChange,
                 "On: the point you scrubbed to becomes the frame this recording starts from every time it plays.");
             _group = ControlsUi.NumberBox(panel, 978f, 120f, GameUi.Green, p.Group,
                 delegate (int n) { if (_p != null) Instances.SetGroup(_p, n); }, 192f, 80f, bs);
@@ -115,11 +115,11 @@ namespace Quariza.ContentTools
             GameUi.Tip(_order.transform.parent, "Play order. Recordings without a number start first, "
                        + "then 1, then 2 and so on, each when the one before has finished.");
 
-            var reset = GameUi.OctButton(panel, "Reset", 1577.000f, 120.000f, 192.000f, 80.000f, cbs, 45f,
-                             () => { if (_p != null && !Admin.Deny()) Instances.ResetOne(_p); }, 1, null, FontStyles.Normal,
+            GameUi.OctButton(panel, "Reset", 1577.000f, 120.000f, 192.000f, 80.000f, cbs, 45f,
+                             () => { if (_p != null && !Admin.Deny()) Instances.ResetOne(_p); }, GameUi.NeedChange, null, FontStyles.Normal,
                              "Sends this recording back to its first frame.");
             var play = GameUi.OctButton(panel, "Play", 1776.000f, 120.000f, 192.000f, 80.000f, cbs, 45f,
-                             () => { if (_p != null && !Admin.Deny()) Instances.TogglePause(_p); }, 1, null, FontStyles.Normal,
+                             () => { if (_p != null && !Admin.Deny()) Instances.TogglePause(_p); }, GameUi.NeedChange, null, FontStyles.Normal,
                              "Plays or pauses this recording.");
             _play = play.Rt.GetComponentInChildren<TMP_Text>(true);
 
@@ -148,7 +148,7 @@ namespace Quariza.ContentTools
                 : "Moves the recording to the " + names[dir] + ". Hold the button to keep moving it.";
             // The click action is empty; movement comes only from the hold component, which
             // repeats Nudge while the button is held.
-            var b = GameUi.OctButton(c, "", x, 261f, 192f, 80f, 10f, 0f, () => { }, 1, null, FontStyles.Normal, tip);
+            var b = GameUi.OctButton(c, "", x, 261f, 192f, 80f, 10f, 0f, () => { }, GameUi.NeedChange, null, FontStyles.Normal, tip);
             GameUi.Pic(b.Rt, icon, 96f, 40f, 57.97f, 57.97f, false);
             b.Rt.gameObject.AddComponent<GameUi.HoldButton>().Step = () => Nudge(dir);
         }

@@ -13,9 +13,9 @@ namespace Quariza.ContentTools
         /// </summary>
         public const int Pose = 0, Pieces = 1, Fx = 2, Scrub = 3, Count = 4;
         private static readonly string[] Names = { "pose", "pieces", "effects", "scrub" };
-        private static readonly double[] Sum = new double[4];
-        private static readonly double[] Frame = new double[4];
-        private static readonly double[] Worst = new double[4];
+        private static readonly double[] Sum = new double[Count];
+        private static readonly double[] Frame = new double[Count];
+        private static readonly double[] Worst = new double[Count];
         private static int _frames;
         private static int _far;
         private static double _worstTotal;
