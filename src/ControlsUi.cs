@@ -297,7 +297,7 @@ namespace Quariza.ContentTools
             if (_page != 3 || mini) _listen = null;
             ConfigEntry<int> scale = mini ? Plugin.MiniScale : Plugin.ControlsScale;
             float s = scale.Value;
-            float h = mini ? 209.55f : 728f;
+            float h = mini ? 209.55f : GameUi.H;
             Vector2? pos = null;
             if (mini)
             {
@@ -311,7 +311,7 @@ namespace Quariza.ContentTools
                 }
                 pos = _miniPos;
             }
-            GameUi.Begin(1100f, h, s, mini ? Art.BgSmall : null, pos, scale, Build);
+            GameUi.Begin(GameUi.W, h, s, mini ? Art.BgSmall : null, pos, scale, Build);
             GameUi.WindowDrag.Enabled = mini;
             GameUi.WindowDrag.Moved = v => _miniPos = v;
             Transform c = GameUi.Content;
@@ -744,11 +744,11 @@ namespace Quariza.ContentTools
 
         static void BuildGroupControls(Transform c)
         {
-            GameUi.Put(c, "<color=#F9B52A>Group Controls:</color> This will affect everything in the group when the shortcut key [<color=#F9B52A>" + Combo(Plugin.GroupKey.Value) + "</color>] is used.", _body, GameUi.White, 33f, 843f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1330f);
-            GameUi.Put(c, "When there is no group this acts the same as the universal play/pause [<color=#F9B52A>" + Combo(Plugin.PlayPauseKey.Value) + "</color>].", _body, GameUi.White, 33f, 877f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1330f);
+            GameUi.Put(c, "<color=" + Hi + ">Group Controls:</color> This will affect everything in the group when the shortcut key [<color=" + Hi + ">" + Combo(Plugin.GroupKey.Value) + "</color>] is used.", _body, GameUi.White, 33f, 843f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1330f);
+            GameUi.Put(c, "When there is no group this acts the same as the universal play/pause [<color=" + Hi + ">" + Combo(Plugin.PlayPauseKey.Value) + "</color>].", _body, GameUi.White, 33f, 877f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1330f);
             GameUi.Hit(c, 33f, 815f, 1330f, 80f, "Group Controls: the group box, Reset and Play on the right work on every recording of that group. The shortcut keys are in the config.", null);
             GameUi.Hit(c, 33f, 910f, 900f, 46f, "Lock: when a recording's lock is on, the point you scrub to becomes its new starting point.", null);
-            GameUi.Put(c, "<color=#F9B52A>Lock:</color> This will make the scrubbed point the new starting point.", _body, GameUi.White, 33f, 942f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1330f);
+            GameUi.Put(c, "<color=" + Hi + ">Lock:</color> This will make the scrubbed point the new starting point.", _body, GameUi.White, 33f, 942f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1330f);
 
             _groupField = GameUi.Field(c, Controls.GroupSel == 0 ? "" : Controls.GroupSel.ToString(), "0", 4, 1378f, 815f, 192f, 78f, false, GameUi.Green, _head, true, true, 33f, FontStyles.Italic, 1.2f);
             GameUi.AddFade(_groupField.transform.parent.gameObject, GameUi.NeedChange | GameUi.NeedRecordings);
@@ -1143,7 +1143,7 @@ namespace Quariza.ContentTools
             GameUi.Hit(c, 883f, 1086f, 1085f, 40f, "Most of the settings are in this window. The rest, such as sizes and key combinations of other windows, are in the config file, which a config manager (a mod, or Thunderstore's) shows in the game.", null);
             GameUi.Put(c, "A few finer settings can only be changed with a config manager.", note, GameUi.White, 891f, 1118f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1070f);
             GameUi.Hit(c, 883f, 1138f, 1085f, 40f, "Hold the resize key (Ctrl by default) and turn the mouse wheel over any window of my UI design v5.0 to make it bigger or smaller. Each window keeps its own size.", null);
-            GameUi.Put(c, "Every window of my UI design v5.0 can be resized with [<color=#F9B52A>" + Show(Plugin.ResizeKey.Value) + "+Mouse Scroll Wheel</color>].", note, GameUi.White, 891f, 1170f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1070f);
+            GameUi.Put(c, "Every window of my UI design v5.0 can be resized with [<color=" + Hi + ">" + Show(Plugin.ResizeKey.Value) + "+Mouse Scroll Wheel</color>].", note, GameUi.White, 891f, 1170f, TextAlignmentOptions.Left, FontStyles.Normal, false, 1070f);
             GameUi.Hit(c, 883f, 1190f, 1085f, 84f, "Blueprints are not the main job of my mod. Infinity Hammer and PlanBuild have far better tools for building and sharing them.", null);
             Wrap(c, "For blueprints, Infinity Hammer and PlanBuild will always give you better control. My mod can make blueprints, but that is not its main job.", 891f, 1222f, 1070f, note).richText = false;
 

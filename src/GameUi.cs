@@ -274,7 +274,7 @@ namespace Quariza.ContentTools
                     _tipGo = new GameObject("Tip", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
                     _tipGo.transform.SetParent(_root.transform, false);
                     Image box = _tipGo.GetComponent<Image>();
-                    box.color = new Color(0.020f, 0.016f, 0.016f, 1); // the game's own black
+                    box.color = Black; // the game's own black
                     box.raycastTarget = false;
 
                     // The plain body face on a plain panel.

@@ -794,7 +794,7 @@ internal static class GhostScrub
         rig.ResetPositions();
         rig.Root.transform.SetParent(_holder.transform, false);
         // Rig parts go on the ghost layer, like the rest of the hammer ghost.
-        var gl = LayerMask.NameToLayer("ghost");
+        var gl = GhostLayer;
         if (gl >= 0) foreach (var tr in rig.Root.GetComponentsInChildren<Transform>(true)) tr.gameObject.layer = gl;
         rig.Root.SetActive(false);
         _rigs[s] = rig;

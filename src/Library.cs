@@ -34,7 +34,7 @@ internal sealed class RecEntry
 internal static class Library
 {
     public const string Ext = ".record";
-    private static readonly string[] Exts = new[] { ".record", ".ctrec" };
+    private static readonly string[] Exts = new[] { Ext, ".ctrec" };
     private static readonly List<RecEntry> All = new();
     private static readonly Dictionary<string, RecEntry> ById = new();
     private static readonly HashSet<string> Bad = new(); // unreadable files, given up once

@@ -18,13 +18,13 @@ internal sealed partial class LoopInstance
         // With the time-scale switch off, every recording plays at 1x.
         if (Plugin.TimeScaleOn != null && !Plugin.TimeScaleOn.Value) return 1f;
         // Clamped to ±10; ramp points win over TS when the ramp has any.
-        return Mathf.Clamp(Ramp != null && Ramp.Any ? Ramp.Speed(clock) : TS, -10f, 10f);
+        return Mathf.Clamp(Ramp != null && Ramp.Any ? Ramp.Speed(clock) : TS, -SpeedRamp.MaxSpeed, SpeedRamp.MaxSpeed);
     }
 
     private float StartSpeed()
     {
         if (Plugin.TimeScaleOn != null && !Plugin.TimeScaleOn.Value) return 1f;
-        return Mathf.Clamp(Ramp != null && Ramp.Any ? Ramp.At(0f) : TS, -10f, 10f);
+        return Mathf.Clamp(Ramp != null && Ramp.Any ? Ramp.At(0f) : TS, -SpeedRamp.MaxSpeed, SpeedRamp.MaxSpeed);
     }
 
     // Past the ramp's last point with a speed that no longer moves forward.

@@ -7,11 +7,7 @@ using UnityEngine;
 
 namespace Quariza.ContentTools
 {
-    /// <summary>
-    /// The attribute repeats the literals of Guid, Name and Version. Both copies have to change
-    /// together.
-    /// </summary>
-    [BepInPlugin("Quariza.ContentTools", "Quariza.ContentTools", "1.1.0")]
+    [BepInPlugin(Guid, Name, Version)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "Quariza.ContentTools";
@@ -321,7 +317,7 @@ namespace Quariza.ContentTools
         {
             // Set first, because ReadOldConfig and Bind already write warnings to Log.
             Log = Logger;
-            Logger.LogInfo("Content Tools 1.1.0");
+            Logger.LogInfo("Content Tools " + Version);
             Cfg = Config;
             // Any change to the config, key bindings included, drops the cached key sets. The next
             // AllSets call then rebuilds them with the new keys.
@@ -474,9 +470,8 @@ namespace Quariza.ContentTools
             Library.Load();
             Library.PreloadAsync();
 
-            // The same id as Guid. UnpatchSelf in OnDestroy removes only patches made under this
-            // id.
-            _harmony = new Harmony("Quariza.ContentTools");
+            // UnpatchSelf in OnDestroy removes only patches made under this id.
+            _harmony = new Harmony(Guid);
             System.Type[] patches =
             {
                 typeof(RecordPatches), typeof(HammerPatches), typeof(MobPatches), typeof(DialogPatches),

@@ -220,7 +220,7 @@ namespace Quariza.ContentTools
                     RecEntry live = Library.Get(r.Id);
                     string file = live != null && !string.IsNullOrEmpty(live.Path)
                         ? Path.GetFileName(live.Path)
-                        : (r.Name ?? "recording") + ".record";
+                        : (r.Name ?? "recording") + Library.Ext;
 
                     // the name goes on the heading line; tabs and line breaks in it
                     // become spaces

@@ -191,7 +191,7 @@ namespace Quariza.ContentTools
                     string nextId;
                     after.TryGetValue(e.Id, out nextId);
                     RecEntry rec = Library.Get(e.Id);
-                    string file = rec != null && !string.IsNullOrEmpty(rec.Path) ? Path.GetFileName(rec.Path) : (e.Name ?? "recording") + ".record";
+                    string file = rec != null && !string.IsNullOrEmpty(rec.Path) ? Path.GetFileName(rec.Path) : (e.Name ?? "recording") + Library.Ext;
                     // A line break would split the header line, so tabs and line breaks become
                     // spaces.
                     string title = (e.Name ?? "").Replace('\t', ' ').Replace('\n', ' ').Replace('\r', ' ');

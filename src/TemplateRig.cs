@@ -44,20 +44,19 @@ internal sealed class TemplateRig
             short[] a = d.Track.F[i];
             // At the last key b equals a, so the pose holds.
             short[] b = i + 1 < ts.Count ? d.Track.F[i + 1] : a;
-            const float STEP = 0.002f;
             // A zero fraction skips the Lerps.
             for (int v = 0; v < d.Buf.Length; v++)
             {
                 int j = v * 3;
                 // Each frame stores three shorts per vertex; 0.002 per step means 1000 maps to
                 // 2.0.
-                float x = a[j] * STEP, y = a[j + 1] * STEP, z = a[j + 2] * STEP;
+                float x = a[j] * ClothTrack.Step, y = a[j + 1] * ClothTrack.Step, z = a[j + 2] * ClothTrack.Step;
                 d.Buf[v] = frac <= 0f
                     ? new Vector3(x, y, z)
                     : new Vector3(
-                        Mathf.Lerp(x, b[j] * STEP, frac),
-                        Mathf.Lerp(y, b[j + 1] * STEP, frac),
-                        Mathf.Lerp(z, b[j + 2] * STEP, frac));
+                        Mathf.Lerp(x, b[j] * ClothTrack.Step, frac),
+                        Mathf.Lerp(y, b[j + 1] * ClothTrack.Step, frac),
+                        Mathf.Lerp(z, b[j + 2] * ClothTrack.Step, frac));
             }
             if (d.Node != null)
             {
