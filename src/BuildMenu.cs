@@ -23,7 +23,7 @@ namespace Quariza.ContentTools
         {
             if (t == null) { return false; }
             string name = t.gameObject.name;
-            return Compat.IsOtherToolTable(t) ? false : name.IndexOf("Hammer", StringComparison.OrdinalIgnoreCase) >= 0;
+            return !Compat.IsOtherToolTable(t) && name.IndexOf("Hammer", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         public static void Inject(PieceTable table, HashSet<string> known)

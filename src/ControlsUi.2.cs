@@ -962,7 +962,7 @@ internal static class ControlsUi
     static void BuildShortcuts(Transform c)
     {
         KeyRows.Clear();
-        _k3Head = GameUi.Put(c, K3Intro, _head * 1f, GameUi.White, 1000f, 187f,
+        _k3Head = GameUi.Put(c, K3Intro, _head, GameUi.White, 1000f, 187f,
             TextAlignmentOptions.Center, FontStyles.Normal, false, 1700f);
         _k3Head.richText = false;
         Plain(c, "PanelKeys", K3X, 215f, 1935f, 1078f, PanelTint, false);

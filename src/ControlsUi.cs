@@ -1260,7 +1260,7 @@ namespace Quariza.ContentTools
         static void BuildShortcuts(Transform c)
         {
             KeyRows.Clear();
-            _k3Head = GameUi.Put(c, K3Intro, _head * 1f, GameUi.White, 1000f, 187f, TextAlignmentOptions.Center, FontStyles.Normal, false, 1700f);
+            _k3Head = GameUi.Put(c, K3Intro, _head, GameUi.White, 1000f, 187f, TextAlignmentOptions.Center, FontStyles.Normal, false, 1700f);
             _k3Head.richText = false;
             Plain(c, "PanelKeys", K3X, 215f, 1935f, 1078f, PanelTint, false);
             List<ConfigEntryBase> entries = ShortcutEntries();
@@ -2480,7 +2480,7 @@ namespace Quariza.ContentTools
                 _insLine.GetComponent<Image>().raycastTarget = false;
                 _insLine.GetComponent<Image>().color = GameUi.Gold;
             }
-            GameUi.PlaceD((RectTransform)_insLine.transform, 8f, 10f + (float)row * RowH - 2f, 1900f, 4f);
+            GameUi.PlaceD((RectTransform)_insLine.transform, 8f, 10f + row * RowH - 2f, 1900f, 4f);
         }
 
         static void FinishGroupDrag()

@@ -154,8 +154,7 @@ namespace Quariza.ContentTools
                 }
             }
             if (candidates.Count == 0) return "Nothing similar is loaded. Set Sound > Poof Sound Prefab to the right name.";
-            var list2 = new List<string>(candidates);
-            return "Similar names found: " + string.Join(", ", list2.ToArray()) + ". Set Sound > Poof Sound Prefab to one of them.";
+            return "Similar names found: " + string.Join(", ", candidates) + ". Set Sound > Poof Sound Prefab to one of them.";
         }
 
         // Tool/build effects that must never be muted: they are infrastructure, not content.

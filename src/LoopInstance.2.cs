@@ -114,7 +114,7 @@ namespace Quariza.ContentTools
             if (_victimFx != null) return _victimFx;
             if (Player.m_localPlayer == null) return new List<string>();
             _victimFx = new List<string>();
-            EffectList e = ((Character)Player.m_localPlayer).m_hitEffects;
+            EffectList e = Player.m_localPlayer.m_hitEffects;
             if (e != null && e.m_effectPrefabs != null)
                 foreach (EffectList.EffectData d in e.m_effectPrefabs)
                     if (d != null && d.m_prefab != null) _victimFx.Add(d.m_prefab.name);

@@ -487,7 +487,6 @@ namespace Quariza.ContentTools
                     // under the root using the captured root-local pose. Its name is the last path
                     // segment with the ordinal removed, for example "Glow#1" becomes "Glow", or
                     // "Lamp" for the root path. The new light casts no shadows.
-                    Transform par = Find(root, lp.Parent);
                     var lo = new GameObject(lp.Path.Length > 0
                         ? lp.Path.Substring(lp.Path.LastIndexOf('/') + 1).Split('#')[0] : "Lamp");
                     lo.transform.SetParent(root, false);

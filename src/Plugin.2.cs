@@ -586,8 +586,7 @@ namespace Quariza.ContentTools
             else if (Down(ControlsKey.Value)) Controls.Open();
             else if (Down(GroupKey.Value))
             {
-                int group = Controls.GroupSel;
-                if (!Admin.Deny()) Instances.GroupToggle(group);
+                if (!Admin.Deny()) Instances.GroupToggle(Controls.GroupSel);
             }
             else if (Down(ClearEffectsKey.Value))
             {

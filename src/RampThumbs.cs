@@ -110,7 +110,7 @@ namespace Quariza.ContentTools
             _cam.clearFlags = CameraClearFlags.SolidColor;
             _cam.backgroundColor = new Color(0.10f, 0.09f, 0.09f, 1f);
             // This sets bit 31 only: the cast comes before the shift.
-            _cam.cullingMask = (int)1u << Layer;
+            _cam.cullingMask = 1 << Layer;
             _cam.fieldOfView = 26f;
             _cam.nearClipPlane = 0.1f;
             _cam.farClipPlane = 30f;
@@ -122,7 +122,7 @@ namespace Quariza.ContentTools
             Light l = _lightGo.AddComponent<Light>();
             l.type = LightType.Directional;
             // The light reaches only this layer, so nothing in the world is lit by it.
-            l.cullingMask = (int)1u << Layer;
+            l.cullingMask = 1 << Layer;
             l.intensity = 1.10f;
             _lightGo.transform.rotation = Quaternion.Euler(30f, 200f, 0f);
 

@@ -222,8 +222,7 @@ namespace Quariza.ContentTools
         private static float[] ToStereo(float[] raw, int channels)
         {
             int ch = Mathf.Max(1, channels);
-            int n0 = raw.Length / ch;
-            int b = n0;
+            int b = raw.Length / ch;
             int start = 0;
             // Leading frames count as silent only when the left channel, and the right channel
             // too, are exactly zero.
