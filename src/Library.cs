@@ -163,7 +163,7 @@ internal static class Library
         // The first six characters of the id keep two recordings with the same name apart; the id
         // must be at least six characters long, or Substring throws. Example: name "Tower: west",
         // id "a1b2c3d4..." gives "Tower_ west [a1b2c3].record".
-        return $"{sb} [{id.Substring(0, 6)}].record";
+        return $"{sb} [{id.Substring(0, 6)}]{Ext}";
     }
 
     /// <summary>The picture of a recording, per id, in the local cache — not next to the file.</summary>

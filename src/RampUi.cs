@@ -47,7 +47,7 @@ namespace Quariza.ContentTools
         private static float _clock;
         private static int _vmode;
         private static Mode _mode;
-        private static int _hoverKind;
+        private static Mode _hoverKind;
         private static bool _panning;
         private static float _panX;
         private static float _panScroll;
@@ -287,7 +287,7 @@ namespace Quariza.ContentTools
         /// </summary>
         private static float LineV(float t)
         {
-            return Mathf.Clamp(_r.Any ? _r.At(t) : Ts, -10f, 10f);
+            return Mathf.Clamp(_r.Any ? _r.At(t) : Ts, -SpeedRamp.MaxSpeed, SpeedRamp.MaxSpeed);
         }
 
         /// <summary>
@@ -524,7 +524,7 @@ namespace Quariza.ContentTools
         /// </summary>
         private static float Spd(float t)
         {
-            return Mathf.Clamp(_r.Any ? _r.Speed(t) : Ts, -10f, 10f);
+            return Mathf.Clamp(_r.Any ? _r.Speed(t) : Ts, -SpeedRamp.MaxSpeed, SpeedRamp.MaxSpeed);
         }
 
         /// <summary>
@@ -974,11 +974,11 @@ namespace Quariza.ContentTools
             if (ParseNum(_typed, out n))
             {
                 // TS is clamped to ±10 and delay to 0..60 s.
-                v = Mathf.Clamp(n, -10f, 10f);
+                v = Mathf.Clamp(n, -SpeedRamp.MaxSpeed, SpeedRamp.MaxSpeed);
             }
             if (ParseNum(_typedD, out n))
             {
-                delay = Mathf.Clamp(n, 0f, 60f);
+                delay = Mathf.Clamp(n, 0f, SpeedRamp.MaxDelay);
             }
             // Only a real change to either number adds an undo step. Empty or unparsable fields
             // keep the point's old value.
@@ -1059,7 +1059,7 @@ namespace Quariza.ContentTools
                 return;
             }
             // Rounded to 3 decimals and kept within ±10. A change under 0.0001 adds no undo step.
-            ts = Mathf.Clamp(Mathf.Round(ts * 1000f) / 1000f, -10f, 10f);
+            ts = Mathf.Clamp(Mathf.Round(ts * 1000f) / 1000f, -SpeedRamp.MaxSpeed, SpeedRamp.MaxSpeed);
             if (Mathf.Abs(ts - _tsEdit) > 0.0001f)
             {
                 Push();
@@ -1420,12 +1420,12 @@ namespace Quariza.ContentTools
                 float min = _sel > 0 ? _r.P[_sel - 1].T + 0.02f : 0f;
                 float max = _sel + 1 < _r.P.Count ? _r.P[_sel + 1].T - 0.02f : float.MaxValue;
                 float t = Mathf.Clamp(TAt(m.x, _sel), min, Mathf.Max(min, max));
-                float v = Mathf.Clamp(VAt(m.y), -10f, 10f);
+                float v = Mathf.Clamp(VAt(m.y), -SpeedRamp.MaxSpeed, SpeedRamp.MaxSpeed);
                 if (!(Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)))
                 {
                     // Snaps to quarters: 1.37 becomes 1.25 (5.48 steps rounds to 5). Holding
                     // either Alt key keeps the raw value.
-                    v = Mathf.Clamp(Mathf.Round(v / SnapStep) * SnapStep, -10f, 10f);
+                    v = Mathf.Clamp(Mathf.Round(v / SnapStep) * SnapStep, -SpeedRamp.MaxSpeed, SpeedRamp.MaxSpeed);
                 }
                 pt.T = t;
                 pt.V = v;
@@ -1590,21 +1590,21 @@ namespace Quariza.ContentTools
             {
                 Vector2 m;
                 int hover = -1;
-                int kind = 0;
+                Mode kind = Mode.None;
                 if (Local(_plot, out m) && m.x >= -2f && m.x <= PW + 2f && m.y >= -2f && m.y <= PH + 2f)
                 {
                     bool outSide;
                     if (HitHandle(m, out outSide))
                     {
                         hover = _sel;
-                        kind = outSide ? 3 : 2;
+                        kind = outSide ? Mode.HandleOut : Mode.HandleIn;
                     }
                     else
                     {
                         hover = HitPoint(m);
                         if (hover >= 0)
                         {
-                            kind = 1;
+                            kind = Mode.Point;
                         }
                     }
                 }
@@ -1676,19 +1676,19 @@ namespace Quariza.ContentTools
                     // 48 thumbnails cover the recording. The playback position is clamped to [0,
                     // Dur] and scaled to 0..47. With Dur 12, a position of 3 s gives 11.75, which
                     // rounds to frame 12.
-                    int frame = Mathf.Clamp(Mathf.RoundToInt(Mathf.Clamp(_prof.At(t) + Origin, 0f, Dur) / Dur * 47f), 0, 47);
+                    int frame = Mathf.Clamp(Mathf.RoundToInt(Mathf.Clamp(_prof.At(t) + Origin, 0f, Dur) / Dur * (RampThumbs.Count - 1)), 0, RampThumbs.Count - 1);
                     Texture2D tex = set != null ? set.T[frame] : null;
                     // Thumbnails that are not made yet fall back to the nearest loaded one,
                     // checking the earlier neighbour before the later one at each distance.
                     if (tex == null && set != null)
                     {
-                        for (int k = 1; k < 48 && tex == null; k++)
+                        for (int k = 1; k < RampThumbs.Count && tex == null; k++)
                         {
                             if (frame - k >= 0 && set.T[frame - k] != null)
                             {
                                 tex = set.T[frame - k];
                             }
-                            else if (frame + k < 48 && set.T[frame + k] != null)
+                            else if (frame + k < RampThumbs.Count && set.T[frame + k] != null)
                             {
                                 tex = set.T[frame + k];
                             }
@@ -1797,14 +1797,14 @@ namespace Quariza.ContentTools
                     float hx = XU(pt.T + pt.InDx);
                     float hy = Y(pt.V + pt.InDy);
                     RampGraph.Line(vh, x, y, hx, hy, 1.8f, HandleCol);
-                    RampGraph.Disc(vh, hx, hy, HandleR, 14, _hover == _sel && _hoverKind == 2 ? HandleOn : HandleCol);
+                    RampGraph.Disc(vh, hx, hy, HandleR, 14, _hover == _sel && _hoverKind == Mode.HandleIn ? HandleOn : HandleCol);
                 }
                 if (HandleShown(_sel, true))
                 {
                     float hx = XU(pt.T + pt.OutDx);
                     float hy = Y(pt.V + pt.OutDy);
                     RampGraph.Line(vh, x, y, hx, hy, 1.8f, HandleCol);
-                    RampGraph.Disc(vh, hx, hy, HandleR, 14, _hover == _sel && _hoverKind == 3 ? HandleOn : HandleCol);
+                    RampGraph.Disc(vh, hx, hy, HandleR, 14, _hover == _sel && _hoverKind == Mode.HandleOut ? HandleOn : HandleCol);
                 }
             }
             for (int i = 0; i < _r.P.Count; i++)
@@ -1815,7 +1815,7 @@ namespace Quariza.ContentTools
                 if (!(x < -NodeR) && !(x > w + NodeR))
                 {
                     bool selected = i == _sel;
-                    bool hovered = _hover == i && _hoverKind == 1;
+                    bool hovered = _hover == i && _hoverKind == Mode.Point;
                     // Points whose play time lies past the point where playback ends are dimmed.
                     byte alpha = pt.T + _r.Before(pt.T, -1) > _len + 0.001f ? (byte)110 : (byte)255;
                     Color32 edge = selected ? NodeSelEdge : NodeEdge;
