@@ -45,7 +45,7 @@ namespace Quariza.ContentTools
         public static GameObject ItemGo;  // The Paid Actor: a moving thing
         public static string RecordPrefab;
         public static bool God;
-        public static string LastName
+        public static string FormName
         {
             get { return Entry == null ? "form" : Entry.Name; }
         }

@@ -247,13 +247,13 @@ namespace Quariza.ContentTools
             if (_tool != null)
             {
                 string t = ActorTools.Label(ActorTools.Mode);
-                _tool.text = t.Length > 0 ? Actor.LastName + ": " + t.ToLowerInvariant() + "." : "No tool in hand.";
+                _tool.text = t.Length > 0 ? Actor.FormName + ": " + t.ToLowerInvariant() + "." : "No tool in hand.";
             }
             if (_status != null)
             {
                 // A message stays for 6 seconds (while a key is awaited, until it comes).
                 if (_msg != null && _listen == null && Time.unscaledTime - _msgAt > 6f) _msg = null;
-                _status.text = _msg ?? (Actor.Active ? "You are " + Actor.LastName + "." : "You are yourself.");
+                _status.text = _msg ?? (Actor.Active ? "You are " + Actor.FormName + "." : "You are yourself.");
             }
             GameUi.ApplyFades(Admin.CanChange, true, _sel != null);
         }

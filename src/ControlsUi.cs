@@ -2665,7 +2665,7 @@ namespace Quariza.ContentTools
                     });
                     GameUi.Tip(del.transform, "Deletes '" + sv.Label + "' from the list for good.", 0f);
                     del.SetActive(false); // shown while the row is hovered
-                    hover.X = del;
+                    hover.Delete = del;
                     GameUi.Tip(item.transform, sv.Label + ": " + sv.Ramp.P.Count + " point(s), speed " + sv.TS.ToString("0.###", CultureInfo.InvariantCulture) + ", made on a recording " + sv.Dur.ToString("0.##", CultureInfo.InvariantCulture) + " s long.", 0f);
                 }
             }

@@ -11,7 +11,7 @@ namespace Quariza.ContentTools
     {
         public Image Bg;
         public TMP_Text Txt;
-        public GameObject X;
+        public GameObject Delete;
         public Color Idle = Color.clear;
         public Color Lit = new Color(0.00f, 0.00f, 0.00f, 1.00f);
         public Color TxtIdle = Color.white;
@@ -30,7 +30,7 @@ namespace Quariza.ContentTools
         {
             if (Bg != null) Bg.color = on ? Lit : Idle;
             if (Txt != null) Txt.color = on ? TxtLit : TxtIdle;
-            if (X != null) X.SetActive(on);
+            if (Delete != null) Delete.SetActive(on);
         }
     }
 
@@ -58,7 +58,7 @@ namespace Quariza.ContentTools
         /// Callers give y growing downward; the mesh wants y up, so y is negated. For example, (10,
         /// 20) becomes (10, -20).
         /// </summary>
-        private static Vector2 L(float x, float y) { return new Vector2(x, -y); }
+        private static Vector2 FlipY(float x, float y) { return new Vector2(x, -y); }
 
         public static void Quad(VertexHelper vh, Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color32 col)
         {
@@ -74,7 +74,7 @@ namespace Quariza.ContentTools
 
         public static void Rect(VertexHelper vh, float x, float y, float w, float h, Color32 col)
         {
-            Quad(vh, L(x, y), L(x + w, y), L(x + w, y + h), L(x, y + h), col);
+            Quad(vh, FlipY(x, y), FlipY(x + w, y), FlipY(x + w, y + h), FlipY(x, y + h), col);
         }
 
         public static void Line(VertexHelper vh, float x0, float y0, float x1, float y1, float width, Color32 col)
@@ -87,20 +87,20 @@ namespace Quariza.ContentTools
             // segment. For example, (0,0)→(10,0) with width 2 gives px=0, py=1.
             float px = (-dir.y / len) * width * 0.5f;
             float py = (dir.x / len) * width * 0.5f;
-            Quad(vh, L(x0 + px, y0 + py), L(x1 + px, y1 + py),
-                     L(x1 - px, y1 - py), L(x0 - px, y0 - py), col);
+            Quad(vh, FlipY(x0 + px, y0 + py), FlipY(x1 + px, y1 + py),
+                     FlipY(x1 - px, y1 - py), FlipY(x0 - px, y0 - py), col);
         }
 
         public static void Disc(VertexHelper vh, float cx, float cy, float r, int sides, Color32 col)
         {
             int i = vh.currentVertCount;
-            vh.AddVert(L(cx, cy), col, Vector2.zero);
+            vh.AddVert(FlipY(cx, cy), col, Vector2.zero);
             for (int i2 = 0; i2 < sides; i2++)
             {
                 // Rim points sit half a step off the axis. With sides 0, only the centre vertex is
                 // added.
                 float a = ((i2 + 0.5f) / sides) * Mathf.PI * 2f;
-                vh.AddVert(L(cx + Mathf.Cos(a) * r, cy + Mathf.Sin(a) * r), col, Vector2.zero);
+                vh.AddVert(FlipY(cx + Mathf.Cos(a) * r, cy + Mathf.Sin(a) * r), col, Vector2.zero);
             }
             // The modulo joins the last wedge back to the first rim vertex.
             for (int i2 = 0; i2 < sides; i2++)

@@ -1182,7 +1182,7 @@ namespace Quariza.ContentTools
                 hover.Txt = label;
                 hover.TxtIdle = GameUi.White;
                 hover.TxtLit = GameUi.Green;
-                hover.X = delete;
+                hover.Delete = delete;
                 hover.Lit = Color.black;
             }
         }

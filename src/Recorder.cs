@@ -196,7 +196,7 @@ namespace Quariza.ContentTools
             for (int i = 1; i < n; i++)
             {
                 Quaternion q = _nodes[i].localRotation;
-                k.Q[i * 4] = Qs(q.x); k.Q[i * 4 + 1] = Qs(q.y); k.Q[i * 4 + 2] = Qs(q.z); k.Q[i * 4 + 3] = Qs(q.w);
+                k.Q[i * 4] = RotToShort(q.x); k.Q[i * 4 + 1] = RotToShort(q.y); k.Q[i * 4 + 2] = RotToShort(q.z); k.Q[i * 4 + 3] = RotToShort(q.w);
                 Vector3 p = _nodes[i].localPosition;
                 if ((p - _seg.Tpl.Nodes[i].Pos).sqrMagnitude > 1e-6f) { pi.Add(i); pp.Add(p); }
             }
@@ -211,7 +211,7 @@ namespace Quariza.ContentTools
             _held = null;
         }
 
-        private static short Qs(float v) { return (short)Mathf.RoundToInt(v * 32767f); }
+        private static short RotToShort(float v) { return (short)Mathf.RoundToInt(v * 32767f); }
 
         private static bool Same(LoopKey a, LoopKey b)
         {
@@ -339,7 +339,7 @@ namespace Quariza.ContentTools
                     int w = v.Length == r.Tr.Verts ? i : r.Map[i];
                     if (w >= v.Length) { f = null; break; }
                     Vector3 p = inv * (t.TransformPoint(v[w]) - t.position);
-                    f[i * 3] = Cs(p.x); f[i * 3 + 1] = Cs(p.y); f[i * 3 + 2] = Cs(p.z);
+                    f[i * 3] = ClothToShort(p.x); f[i * 3 + 1] = ClothToShort(p.y); f[i * 3 + 2] = ClothToShort(p.z);
                 }
                 if (f == null) continue;
                 r.Tr.T.Add(_t);
@@ -347,7 +347,7 @@ namespace Quariza.ContentTools
             }
         }
 
-        private static short Cs(float v) { return (short)Mathf.Clamp(Mathf.RoundToInt(v / ClothTrack.Step), -32767, 32767); }
+        private static short ClothToShort(float v) { return (short)Mathf.Clamp(Mathf.RoundToInt(v / ClothTrack.Step), -32767, 32767); }
 
         // ---- pieces ----
 
