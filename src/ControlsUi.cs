@@ -1099,30 +1099,30 @@ namespace Quariza.ContentTools
             _s2Content.pivot = new Vector2(0f, 1f);
             _s2Content.sizeDelta = new Vector2(418f, Mathf.Max(S2ContentH, S2H) * 0.55f);
             _s2Content.anchoredPosition = new Vector2(0f, _s2Scroll * 0.55f);
-            RectTransform L = _s2Content;
+            RectTransform left = _s2Content;
             Color gold = GameUi.Gold;
 
-            Heading(L, "Display Related", 396f, 52f, gold);
-            Switch(L, 33f, 703f, 118f, "Ghost Mode for Recordings:", "Creatures never target or attack placed recordings. You and creatures still walk through them, and hitting one with the hammer's remove button or a punch still pops it.", Plugin.GhostRecordings);
-            Switch(L, 33f, 703f, 221f, "Pieces Appear One by One:", "Each recorded building piece shows up at the moment it was placed. Off: all pieces are there from the start, which is cheaper to draw.", Plugin.PiecesOverTime);
-            Switch(L, 33f, 703f, 324f, "Show Recorded Characters:", "Shows the recorded character in replays. Off: the character and its gear are invisible, while effects, pieces and everything else still play.", Plugin.ShowCharacter);
-            Switch(L, 33f, 703f, 427f, "Invisible Player Character:", "Hides your own character from you and from the free fly camera, so you can film without being in the picture. A recording you make still records the character as visible. It does not hide a creature you are playing.", Plugin.InvisiblePlayer);
+            Heading(left, "Display Related", 396f, 52f, gold);
+            Switch(left, 33f, 703f, 118f, "Ghost Mode for Recordings:", "Creatures never target or attack placed recordings. You and creatures still walk through them, and hitting one with the hammer's remove button or a punch still pops it.", Plugin.GhostRecordings);
+            Switch(left, 33f, 703f, 221f, "Pieces Appear One by One:", "Each recorded building piece shows up at the moment it was placed. Off: all pieces are there from the start, which is cheaper to draw.", Plugin.PiecesOverTime);
+            Switch(left, 33f, 703f, 324f, "Show Recorded Characters:", "Shows the recorded character in replays. Off: the character and its gear are invisible, while effects, pieces and everything else still play.", Plugin.ShowCharacter);
+            Switch(left, 33f, 703f, 427f, "Invisible Player Character:", "Hides your own character from you and from the free fly camera, so you can film without being in the picture. A recording you make still records the character as visible. It does not hide a creature you are playing.", Plugin.InvisiblePlayer);
 
-            Heading(L, "Snapping Related", 396f, 530f, gold);
-            Switch(L, 33f, 703f, 606f, "Snap Recordings To The Build Grid:", "With Relative Positioning on, the first recording you place is turned and moved in steps of the build grid, so the whole set keeps the same angle to your build pieces as where it was recorded.", Plugin.SnapPlacement);
-            FloatSetting(L, 33f, 646f, 709f, "Snap Distance to Real Pieces:", "How close (in metres) a recorded piece's snap point has to be to a real piece's snap point for it to snap. The game itself uses 0.5.", Plugin.SnapPieceRadius, 0.1f, 10f);
-            Switch(L, 33f, 703f, 812f, "Snap To Real Build Pieces:", "While you place a recording, its ghost build pieces snap to real pieces nearby, and the character turns with them to fix small angle errors. Hold Shift to place without snapping.", Plugin.SnapToRealPieces);
+            Heading(left, "Snapping Related", 396f, 530f, gold);
+            Switch(left, 33f, 703f, 606f, "Snap Recordings To The Build Grid:", "With Relative Positioning on, the first recording you place is turned and moved in steps of the build grid, so the whole set keeps the same angle to your build pieces as where it was recorded.", Plugin.SnapPlacement);
+            FloatSetting(left, 33f, 646f, 709f, "Snap Distance to Real Pieces:", "How close (in metres) a recorded piece's snap point has to be to a real piece's snap point for it to snap. The game itself uses 0.5.", Plugin.SnapPieceRadius, 0.1f, 10f);
+            Switch(left, 33f, 703f, 812f, "Snap To Real Build Pieces:", "While you place a recording, its ghost build pieces snap to real pieces nearby, and the character turns with them to fix small angle errors. Hold Shift to place without snapping.", Plugin.SnapToRealPieces);
 
-            Heading(L, "Animation Related", 396f, 920f, gold);
+            Heading(left, "Animation Related", 396f, 920f, gold);
             string classicTip = "Before the 1.0 update of the game the player character had a different walk, run and sprint animation. Turn this on to bring those classic animations back. Recordings you make while it is on keep them. A hammer, torches, lanterns and two-handed weapons keep the new animations.";
             if (Classic.Clash)
                 classicTip += " Right now another animation mod is changing the same animations, so this is switched off to keep that mod working. Turn it off and on again to try once more.";
-            Switch(L, 33f, 703f, 996f, "Pre 1.0 Character Animations:", classicTip, Plugin.ClassicAnim);
+            Switch(left, 33f, 703f, 996f, "Pre 1.0 Character Animations:", classicTip, Plugin.ClassicAnim);
 
-            Heading(L, "Time Scale Related", 396f, 1104f, gold);
-            Switch(L, 33f, 703f, 1180f, "Share Ramp Settings Between Recordings:", "On: the drop-down of the speed ramp panel lists the saved ramps of every recording, and any of them can be put on the recording you are editing (stretched to its length). Off: it lists only the ramps saved for that recording.", Plugin.ShareRamps);
-            Switch(L, 33f, 703f, 1256f, "Wait For Menu Close:", "On: playing a recording while the Recording Controls (Shift+Alt+O) or the Paid Actor window (Shift+Alt+P) is open makes it wait until those windows are closed. Scrubbing still moves the recordings but does not start them. The minimised Recording Controls never hold anything.", Plugin.WaitForMenu);
-            ManageRamps(L, 33f, 1332f);
+            Heading(left, "Time Scale Related", 396f, 1104f, gold);
+            Switch(left, 33f, 703f, 1180f, "Share Ramp Settings Between Recordings:", "On: the drop-down of the speed ramp panel lists the saved ramps of every recording, and any of them can be put on the recording you are editing (stretched to its length). Off: it lists only the ramps saved for that recording.", Plugin.ShareRamps);
+            Switch(left, 33f, 703f, 1256f, "Wait For Menu Close:", "On: playing a recording while the Recording Controls (Shift+Alt+O) or the Paid Actor window (Shift+Alt+P) is open makes it wait until those windows are closed. Scrubbing still moves the recordings but does not start them. The minimised Recording Controls never hold anything.", Plugin.WaitForMenu);
+            ManageRamps(left, 33f, 1332f);
 
             _s2Handle = (RectTransform)Plain(Plain(c, "SettingsStrip", 807f, 224f, 12f, 1050f, GameUi.Black, false).transform, "Handle", 1.5f, 0f, 9f, 60f, GameUi.Gold, false).transform;
             _s2Handle.gameObject.SetActive(_s2Max > 0f);
@@ -1679,7 +1679,7 @@ namespace Quariza.ContentTools
                     bool hr = r.P.Inst.Ramp != null && r.P.Inst.Ramp.Any;
                     Color bc = hr ? Violet : GameUi.White;
                     if (r.TsBorder != null && r.TsBorder.color != bc) r.TsBorder.color = bc;
-                    if (r.Ts.textComponent != null && r.Ts.textComponent.color != (hr ? Violet : GameUi.White)) r.Ts.textComponent.color = hr ? Violet : GameUi.White;
+                    if (r.Ts.textComponent != null && r.Ts.textComponent.color != bc) r.Ts.textComponent.color = bc;
                 }
             }
 
@@ -2584,13 +2584,13 @@ namespace Quariza.ContentTools
 
         // The saved ramps of every recording, in a pick list: Delete All first, then
         // one row per ramp with an x to delete it.
-        static void ManageRamps(Transform L, float lx, float cy)
+        static void ManageRamps(Transform left, float lx, float cy)
         {
             List<TimeScaleData.Saved> saved = TimeScaleData.SavedFor(null, true);
-            GameUi.Put(L, "Saved Ramps:", _rowSize, GameUi.White, lx, cy + 9f, TextAlignmentOptions.Left, FontStyles.Normal, false, RampsX - lx - 8f);
+            GameUi.Put(left, "Saved Ramps:", _rowSize, GameUi.White, lx, cy + 9f, TextAlignmentOptions.Left, FontStyles.Normal, false, RampsX - lx - 8f);
             float top = cy - 33f;
             float h = 66f;
-            GameUi.BoxRef box = GameUi.Box(L, RampsX, top, RampsW, h, GameUi.Panel, GameUi.Orange, true);
+            GameUi.BoxRef box = GameUi.Box(left, RampsX, top, RampsW, h, GameUi.Panel, GameUi.Orange, true);
             GameUi.Put(box.Rt, "Saved ramps (" + saved.Count + ")", _body, GameUi.White, 22f, 43f, TextAlignmentOptions.Left, FontStyles.Normal, false, 293f).raycastTarget = false;
             GameUi.Pic(box.Rt, Art.Dropdown, 344f, h * 0.5f + 1f, 27f, 28f, false);
             GameObject hit = Plain(box.Rt, "Drop", 0f, 0f, RampsW, h, Color.clear, true);
@@ -2613,7 +2613,7 @@ namespace Quariza.ContentTools
             _rampsOff = Mathf.Clamp(_rampsOff, 0, Mathf.Max(0, total - rows));
             float pad = GameUi.CornerPad(rows * RampsRow + 20f);
             float listH = rows * RampsRow + pad * 2f;
-            GameUi.BoxRef list = GameUi.Box(L, RampsX, top + h + 4f, RampsW, listH, GameUi.Panel, GameUi.Orange, true);
+            GameUi.BoxRef list = GameUi.Box(left, RampsX, top + h + 4f, RampsW, listH, GameUi.Panel, GameUi.Orange, true);
             GameUi.AddWheel(list.Rt, dir =>
             {
                 _rampsOff = Mathf.Clamp(_rampsOff - dir, 0, Mathf.Max(0, total - rows));
