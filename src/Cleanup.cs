@@ -96,20 +96,7 @@ namespace Quariza.ContentTools
             int n = 0;
             n += Instances.ClearAllEffects();
             n += EffectPool.ClearAll();
-            foreach (ZNetView v in Tracked)
-            {
-                if (v == null) { continue; }
-                try
-                {
-                    // Take ownership first, so the removal is accepted.
-                    if (v.GetZDO() != null && !v.IsOwner()) { v.ClaimOwnership(); }
-                    if (ZNetScene.instance != null) { ZNetScene.instance.Destroy(v.gameObject); }
-                    else { UnityEngine.Object.Destroy(v.gameObject); }
-                    n++;
-                }
-                catch { }
-            }
-            Tracked.Clear();
+            n += ClearTracked();
             // EffectPool.ClearAll has already found the marked effect objects across the scene, so
             // even untracked ones placed by this mod are removed, each counted once.
             return n;
