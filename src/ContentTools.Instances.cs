@@ -577,7 +577,7 @@ namespace Quariza.ContentTools
             { Plugin.Warn("Undo: '" + s.Rec.Meta.Name + "' is not in the saved recordings any more, so it cannot be put back."); return null; }
             // Placed at its start and then carried to where it was, with its
             // playhead set afterwards.
-            Placed p = Place(s.Rec, s.Pos, s.Rot, s.Tag, true, s.PlaceT, s.LoopFrom, s.StartT);
+            Placed p = Place(s.Rec, s.Pos, s.Rot, s.Tag, false, s.PlaceT, s.LoopFrom, s.StartT);
             if (p == null)
             {
                 // Place's own message says why, so it is not repeated here.
@@ -596,6 +596,7 @@ namespace Quariza.ContentTools
             p.Inst.Muted = s.Muted;
             // Stillness is set last, after the seek, so the copy freezes in the captured pose.
             if (s.Still) p.Inst.SetStill(true);
+            Persist();   // saved once all of it is back: id, group and delay included
             return p;
         }
 

@@ -22,7 +22,7 @@ namespace Quariza.ContentTools
             // The flag is reset first, so After never restores values that were not saved in this
             // update.
             _lifted = false;
-            if (Plugin.ZoomOn == null || !Plugin.ZoomOn.Value || __instance == null) return;
+            if (Plugin.ZoomOn == null || !Plugin.ZoomOn.Value || !Plugin.Enabled.Value || __instance == null) return;
             // A limit of 1 or less means no limit, which is 100000 units here.
             float limit = Plugin.ZoomLimit.Value > 1f ? Plugin.ZoomLimit.Value : 100000f;
             _max = __instance.m_maxDistance;
