@@ -483,6 +483,7 @@ namespace Quariza.ContentTools
 
         void Update()
         {
+            Frame = Time.frameCount;
             if (!Enabled.Value)
             {
                 if (Controls.Opened) Controls.Close();
@@ -496,7 +497,6 @@ namespace Quariza.ContentTools
                 }
                 return;
             }
-            Frame = Time.frameCount;
 
             Controls.Poll();
             Actor.Tick();

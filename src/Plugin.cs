@@ -553,6 +553,7 @@ namespace Quariza.ContentTools
             Recorder.FlushCloth();
             TimeScaleData.Tick();
             RecFolder.Tick();
+            Frame = Time.frameCount;
             // While the mod is off, windows are closed, the actor is undone, recording is
             // cancelled and playback suspended. Each step is guarded, so after the first frame
             // this does almost nothing. The three calls above still run every frame.
@@ -569,7 +570,6 @@ namespace Quariza.ContentTools
                 }
                 return;
             }
-            Frame = Time.frameCount;
             Controls.Poll();
             Actor.Tick();
             ActorNet.Tick();

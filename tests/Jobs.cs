@@ -31,6 +31,8 @@ namespace ContentTools.Tests
             Assert.True(Recorder.Recording && Controls.Opened);
             Plugin.Enabled.Value = false;
             Host.Frame();
+            Host.Frame();
+            Assert.True(Player.m_localPlayer.TakeInput()); // the closed window no longer holds the game's keys
             Plugin.Enabled.Value = true;
             Assert.False(Recorder.Recording || Controls.Opened);
         }
