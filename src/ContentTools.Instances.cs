@@ -284,6 +284,7 @@ namespace Quariza.ContentTools
         /// the point, and only moving the native gameobject would undo that on the next frame.</summary>
         public static Placed PlaceAtStart(Placed p)
         {
+            FlushNudge();   // a nudge just made is logged first, so it undoes after this
             // A frozen clip already stays where it is by design: it is there to be looked
             // at, so snapping it back to a start once and then leaving it frozen where it
             // stood reads exactly like nothing happened.
@@ -757,7 +758,7 @@ namespace Quariza.ContentTools
                 _paused = false;
                 bool resumed = false;
                 foreach (var p in Items)
-                    if ((p.Inst.Started || p.Inst.Scrubbed) && !p.Inst.Done) { p.Inst.Resume(); resumed = true; }
+                    if ((p.Inst.Started || p.Inst.Scrubbed) && !p.Inst.Done && (!_sequence || p.Tag <= _groups[_gi])) { p.Inst.Resume(); resumed = true; }
                 if (resumed)
                 {
                     Plugin.Toast("Recordings playing");
@@ -841,6 +842,7 @@ namespace Quariza.ContentTools
             {
                 _world = w;
                 ClearAll();
+                Undo.Clear();   // its steps point at item ids that the reload does not keep
                 // Followers load nothing from disk. Their list comes from SyncTo.
                 if (!Admin.Follower) LoadPlaced();
             }

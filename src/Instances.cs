@@ -502,6 +502,7 @@ namespace Quariza.ContentTools
         /// </summary>
         public static Placed PlaceAtStart(Placed p)
         {
+            FlushNudge();   // a nudge just made is logged first, so it undoes after this
             // The freeze check comes before the null check. A null block fails the first condition
             // and is caught on the next line.
             if (p != null && p.Inst.Still) { Plugin.Toast("This recording is frozen: it stays where it is"); return null; }
@@ -919,7 +920,8 @@ namespace Quariza.ContentTools
                 {
                     // Paused mid-play: carries on from the frame it had got to in this pass.
                     // Stopped or never played: it has no pass to resume, so goes through StartFresh below.
-                    if ((p.Inst.Started || p.Inst.Scrubbed) && !p.Inst.Done) { p.Inst.Resume(); resumed = true; }
+                    // In a sequence, a later order number waits for its turn.
+                    if ((p.Inst.Started || p.Inst.Scrubbed) && !p.Inst.Done && (!_sequence || p.Tag <= _groups[_gi])) { p.Inst.Resume(); resumed = true; }
                 }
                 if (resumed) { Plugin.Toast("Recordings playing"); return; }
             }
@@ -1038,6 +1040,7 @@ namespace Quariza.ContentTools
             {
                 _world = world;
                 ClearAll();
+                Undo.Clear();   // its steps point at item ids that the reload does not keep
                 // Read whatever this world last had placed, which is how a restart finds them where they
                 // were. A follower gets its placements from the host instead.
                 if (!Admin.Follower) LoadPlaced();

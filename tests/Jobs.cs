@@ -180,11 +180,14 @@ namespace ContentTools.Tests
             Click("0#3"); Type("1\n"); // the Order boxes
             Click("0#5"); Type("2\n");
             Key(KeyCode.Escape);
+            b.Inst.Scrub(0.5f); // the second is held where it was scrubbed to until its turn, also across a pause
             int m = Mark;
             ShiftAlt(KeyCode.I);
             Assert.Contains("[message] Recordings playing in order", Since(m));
+            ShiftAlt(KeyCode.I);
+            ShiftAlt(KeyCode.I);
             Host.Frames(10);
-            Assert.True(a.Inst.Now > 0f && b.Inst.Now == 0f);
+            Assert.True(a.Inst.Now > 0f && b.Inst.Now == 0.5f);
             Host.Frames((int)(a.Inst.Duration * 60f) + 10);
             Assert.True(a.Inst.Done && b.Inst.Now > 0f);
             ShiftAlt(KeyCode.I);
@@ -284,6 +287,10 @@ namespace ContentTools.Tests
             ZNet.World.m_name = "Second"; Host.Frame(); ZNet.World.m_name = "StandIn"; Host.Frame();
             Placed q = Assert.Single(Instances.List);
             Assert.Equal((4, 2f, p.Pid), (q.Group, q.Delay, q.Pid));
+            // Removed, then on in another world: the undo does not put it into that world.
+            Key(KeyCode.LeftShift, KeyCode.Backspace);
+            try { ZNet.World.m_name = "Second"; Host.Frame(); ShiftAlt(KeyCode.Z); Assert.Empty(Instances.List); }
+            finally { ZNet.World.m_name = "StandIn"; Host.Frame(); }
         }
 
         [Fact]

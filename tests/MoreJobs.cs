@@ -138,12 +138,18 @@ namespace ContentTools.Tests
             ShiftAlt(KeyCode.Z);
             Assert.Contains("[message] Undone: placing 'Walk and wall'", Since(m));
             // Placed At Recording Start from the panel, the Delay box goes to the recording now in it.
-            Place(Rec);
+            // With an arrow just before it, the undos bring the recording back where it was placed.
+            from = Place(Rec).Pos;
             Key(KeyCode.E);
+            Click("ArrowRight");
             Click("Place At Recording Start");
             Click("0#2");
             Type("2.5\n");
             Assert.Equal(2.5f, Assert.Single(Instances.List).Delay);
+            Key(KeyCode.Escape);
+            Host.Frames(60);
+            for (int i = 0; i < 3; i++) ShiftAlt(KeyCode.Z);
+            Assert.Equal(from, Assert.Single(Instances.List).Pos);
         }
 
         [Fact]
